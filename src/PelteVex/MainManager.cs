@@ -4,9 +4,6 @@ using System.Threading;
 using System.Diagnostics;
 using PelteVex.Common;
 using System.IO;
-using PelteVex.Config;
-using PelteVex.Rewrite;
-using PelteVex.ConfigManager;
 
 namespace PelteVex {
 	/// <summary>

@@ -6,8 +6,6 @@ using SelvaBex;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.IO;
-using PelteVex.Config;
-using PelteVex.Rewrite;
 using System.Security.Principal;
 
 namespace PelteVex {

@@ -1,7 +1,4 @@
 using PelteVex.Common;
-using PelteVex.Config;
-using PelteVex.ConfigManager;
-using PelteVex.Rewrite;
 using SelvaBex;
 using System;
 using System.Diagnostics;

@@ -741,7 +741,7 @@ namespace SelvaBex {
             while (true) {
                 long nres = 0;
                 fixed (iovec* iov = iovs) {
-                    nres = (long)UnixSocketApis.pwritev(sock, iov, iovCount, (IntPtr)already_sended_length);
+                    nres = WritevFrom(sock, iov, iovCount, already_sended_length);
                 }
 
                 // 返回0 说明失败，为什么返回0？？

@@ -741,7 +741,7 @@ namespace PelteVex.AspxCore
 				this.SendUnknownResponseHeader(name, value);
 		}
 
-		public override void SendResponseFromMemory(nint data, int length)
+		public override void SendResponseFromMemory(IntPtr data, int length)
 		{
 			if (data == IntPtr.Zero || length < 1 || this._responseStreamWriter.SocketError)
 			{
@@ -827,7 +827,7 @@ namespace PelteVex.AspxCore
 			}
 		}
 
-		public override void SendResponseFromFile(nint handle, long offset, long length)
+		public override void SendResponseFromFile(IntPtr handle, long offset, long length)
 		{
 			this._appHost.WriteSysLog("DEBUG: PelteVex.AspxCore.AspxWorkerRequest.SendResponseFromFile(IntPtr...)");
 			if (!_isConnected)

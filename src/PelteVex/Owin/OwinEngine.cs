@@ -14,7 +14,7 @@ using AlmeLio.Sockets;
 using PelteVex.AspxCore;
 using PelteVex.Common;
 using PelteVex.OwinStream;
-using PelteVex.OwinWebSockets;
+using OwinWebSockets;
 
 namespace PelteVex.Owin
 {
@@ -155,7 +155,7 @@ namespace PelteVex.Owin
 			context.Set ("owin.RequestPath", path);
 			context.Set ("owin.RequestId", "00000000-0000-0000-0000-000000000000");
 			context.Set ("owin.ResponseStatusCode", 0);
-			context.Set ("owin.ResponnseReasonPhreas", "");
+			context.Set ("owin.ResponseReasonPhrase", "");
 			context.Set ("host.AppName", _appName);
 
 			// The request stream reads the preloaded body first; the response stream writes
