@@ -164,11 +164,9 @@ namespace PelteVex.AspxCore
 			string physicalDir = System.IO.Path.GetFullPath(root);
 			if (!physicalDir.EndsWith("/")) physicalDir += "/";
 			string dynamicDir = string.Format("{0}/pid-{1}", JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, Libc.GetPid());
-			if (!Directory.Exists(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase)) {
-				// Shared by workers of every user, as /tmp is: rwx for all, sticky.
-				Directory.CreateDirectory(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase);
-				Libc.Syscall_chmod(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, 0x3FF);
-			}
+			// Shared by the workers of every user, as /tmp is: rwx for all, sticky (01777).
+			Directory.CreateDirectory(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase);
+			Libc.Syscall_chmod(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, 0x3FF);
 			Directory.CreateDirectory(dynamicDir);
 
 			string domainId = (name + vpath).Replace('/', '_').Replace(' ', '_')
