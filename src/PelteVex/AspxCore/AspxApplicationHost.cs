@@ -44,6 +44,7 @@ namespace PelteVex.AspxCore
 	internal sealed class AspxApplicationHost : MarshalByRefObject, IAspxApplicationHost, IAspxApplicationHostIn
 	{
 		private IBroker _broker;
+		private bool _hostAtRenvero;
 		private OwinEngine _owin;
 		private int _working;
 		private Encoding _responseEncoding;
@@ -94,6 +95,7 @@ namespace PelteVex.AspxCore
 		public void SetParameters(IBroker broker, string defaultPage, bool hostAtRenvero, bool keepAlive, string owinDll, string owinType)
 		{
 			_broker = broker;
+			_hostAtRenvero = hostAtRenvero;
 			DefaultPage.IndexPage = defaultPage;
 			AspxWorkerRequest._Def_Keep_Alive = keepAlive;
 			if (!string.IsNullOrEmpty(owinDll))
