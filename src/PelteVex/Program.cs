@@ -76,9 +76,7 @@ namespace PelteVex {
 			sb.AppendFormat("==================== PelteVex Error Message =========================\n");
 			sb.AppendFormat("WebSite Name:{0}\n", _sitename);
 			sb.AppendFormat("Sender: {0}, Sender TypeName: {1}\n", sender.ToString(), sender.GetType().Name);
-			// The TargetSite values used in this handler can be null, for example for some inner
-			// or base exceptions, which would throw inside the handler.
-			sb.AppendFormat("Exception Source: {0}, TargetSite Name: {1}\n", ex.Source, ex.TargetSite.Name);
+			sb.AppendFormat("Exception Source: {0}, TargetSite Name: {1}\n", ex.Source, ex.TargetSite?.Name);
 			sb.AppendFormat("Message is:\n{0}\n", ex.Message);
 			sb.AppendFormat("StackTrace is:\n{0}\n", ex.StackTrace);
 
@@ -87,12 +85,12 @@ namespace PelteVex {
 			Exception inner = ex.InnerException;
 			Exception _base = ex.GetBaseException();
 			if (inner != null) {
-				sb.AppendFormat("InnerException Source:{0}\n, TargetSite Name:{1}", inner.Source, inner.TargetSite.Name);
+				sb.AppendFormat("InnerException Source:{0}\n, TargetSite Name:{1}", inner.Source, inner.TargetSite?.Name);
 				sb.AppendFormat("InnerException message:{0}\n", inner.Message);
 				sb.AppendFormat("InnerException's additional information:{0}\n", inner.ToString());
 			}
 
-			sb.AppendFormat("BaseException Source:{0}, TargetSite Name:{1}\n", _base.Source, _base.TargetSite.Name);
+			sb.AppendFormat("BaseException Source:{0}, TargetSite Name:{1}\n", _base.Source, _base.TargetSite?.Name);
 			sb.AppendFormat("BaseException message:{0}\n", _base.Message);
 			sb.AppendFormat("Exception's additional information:{0}\n", _base.ToString());
 			sb.AppendLine();
