@@ -120,7 +120,7 @@ namespace PelteVex.AspxCore
 				if (_owin == null) {
 					new AspxWorkerRequest(this, rdt).ProcessRequest();
 				} else if (!_owin.CallOwin(rdt)) {
-					rdt.Socket.SendAsync(AspHttpHandles.Error400, 30).ContinueWith(t => RequestCompleted(rdt, false));
+					RequestCompleted(rdt, false);
 				}
 			} catch (Exception ex) {
 				WriteSysLog("PelteVex: request failed: " + ex);
