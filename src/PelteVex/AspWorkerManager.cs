@@ -12,20 +12,19 @@ namespace PelteVex {
 	internal sealed class AspWorkerManager {
 		private readonly object _lck = new object();
 		private readonly string _siteName;
-		private readonly string _rootPath;
 		private readonly int _workCount;
-		private readonly int _fdListen;
-		private readonly int _fdPipe;
+		private readonly string[] _argv = BuildArgv();
 		private readonly List<int> _workers = new List<int>();
 		private readonly List<int> _retired = new List<int>();
 		private bool _stopping;
 
 		public AspWorkerManager(string siteName, string rootPath, int workCount, int fd_listen, int fd_pipe_write) {
 			_siteName = siteName;
-			_rootPath = rootPath;
 			_workCount = workCount < 1 ? 1 : workCount;
-			_fdListen = fd_listen;
-			_fdPipe = fd_pipe_write;
+			// Every worker inherits these, with the listener and the pipe (PELTEVEX_PIPE_FD_).
+			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, fd_listen.ToString());
+			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_NAME_KEY, siteName);
+			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_ROOT_KEY, rootPath);
 		}
 
 		public void Start() {
@@ -89,18 +88,11 @@ namespace PelteVex {
 		}
 
 		private bool StartWorker() {
-			string[] argv = BuildArgv();
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, _fdListen.ToString());
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_NAME_KEY, _siteName);
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_ROOT_KEY, _rootPath);
 			int pid = Libc.Fork();
 			if (pid == 0) {
-				Libc.Execvp(argv[0], argv);
+				Libc.Execvp(_argv[0], _argv);
 				Libc._Exit(127);
 			}
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, null);
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_NAME_KEY, null);
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_ROOT_KEY, null);
 			if (pid < 0) {
 				Console.WriteLine("PelteVex: fork failed, errno={0}", Libc.GetLastError());
 				return false;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -169,12 +170,10 @@ namespace PelteVex.AspxCore
 			// Shared by the workers of every user, as /tmp is: rwx for all, sticky (01777).
 			Directory.CreateDirectory(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase);
 			Libc.Syscall_chmod(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, 0x3FF);
-			Directory.CreateDirectory(dynamicDir);
 
 			string domainId = (name + vpath).Replace('/', '_').Replace(' ', '_')
 				+ Environment.GetEnvironmentVariable("__MONO_DOMAIN_ID_SUFFIX");
-			string webConfig = Directory.GetFiles(physicalDir, "?eb.?onfig").Length > 0
-				? Directory.GetFiles(physicalDir, "?eb.?onfig")[0] : physicalDir + "web.config";
+			string webConfig = Directory.GetFiles(physicalDir, "?eb.?onfig").FirstOrDefault() ?? physicalDir + "web.config";
 			var setup = new AppDomainSetup {
 				ApplicationBase = physicalDir,
 				ConfigurationFile = webConfig,
