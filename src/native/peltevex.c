@@ -44,7 +44,7 @@ system_defines *get_system_defines(void) { return &g_defines; }
 enum { EV_NONE = 0, EV_CAN_READ = 1, EV_CAN_WRITE = 2, EV_TIMEOUT = 3, EV_CLOSE_OR_ERROR = 4 };
 typedef void (*event_callback)(int fd, int event, void *udata);
 
-typedef struct { int active; void *udata; event_callback cb; time_t deadline; } slot;
+typedef struct { int active; void *udata; event_callback cb; long long deadline_ms; } slot;
 typedef struct { slot rd, wr; int in_epoll; } fd_entry;
 typedef struct { int fd; int event; void *udata; event_callback cb; } fired;
 
@@ -54,11 +54,11 @@ static int g_capacity;
 static int g_epfd = -1;
 static volatile int g_running;
 
-static time_t now_sec(void)
+static long long now_ms(void)
 {
     struct timespec ts;
     clock_gettime(CLOCK_MONOTONIC, &ts);
-    return ts.tv_sec;
+    return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
 }
 
 /* Sets the epoll interest of fd to what its active slots ask for. Called with g_lock held. */
@@ -106,7 +106,7 @@ static void *epoll_loop(void *arg)
 {
     (void)arg;
     struct epoll_event events[128];
-    time_t last_scan = now_sec();
+    long long last_scan = now_ms();
     int max_fired = 256;
     fired *list = malloc(sizeof(fired) * max_fired);
     g_running = 1;
@@ -133,8 +133,9 @@ static void *epoll_loop(void *arg)
             }
             update_interest(fd);
         }
-        time_t now = now_sec();
-        if (now != last_scan) {
+        long long now = now_ms();
+        /* timeouts are looked for four times a second */
+        if (now - last_scan >= 250) {
             last_scan = now;
             for (int fd = 0; fd < g_capacity; fd++) {
                 fd_entry *e = &g_entries[fd];
@@ -144,8 +145,8 @@ static void *epoll_loop(void *arg)
                     list = realloc(list, sizeof(fired) * max_fired);
                 }
                 int changed = 0;
-                if (e->rd.active && now >= e->rd.deadline) { take(&e->rd, fd, EV_TIMEOUT, list, &nf); changed = 1; }
-                if (e->wr.active && now >= e->wr.deadline) { take(&e->wr, fd, EV_TIMEOUT, list, &nf); changed = 1; }
+                if (e->rd.active && now >= e->rd.deadline_ms) { take(&e->rd, fd, EV_TIMEOUT, list, &nf); changed = 1; }
+                if (e->wr.active && now >= e->wr.deadline_ms) { take(&e->wr, fd, EV_TIMEOUT, list, &nf); changed = 1; }
                 if (changed) update_interest(fd);
             }
         }
@@ -189,7 +190,7 @@ int RenveroEpoll_Listen(int fd, int event, void *udata, event_callback cb, unsig
     s->active = 1;
     s->udata = udata;
     s->cb = cb;
-    s->deadline = now_sec() + (timeout_sec ? timeout_sec : 30);
+    s->deadline_ms = now_ms() + 1000LL * (timeout_sec ? timeout_sec : 30);
     int r = update_interest(fd);
     if (r != 0) {
         int err = errno;
