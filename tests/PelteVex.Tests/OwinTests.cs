@@ -68,7 +68,7 @@ public class EchoApp {
             var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll" }, Path.Combine(Site.Root, "bin", "EchoApp.dll"));
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options, AppSource);
             Assert.False(built.Errors.HasErrors, string.Join("\n", built.Errors.Cast<CompilerError>().Select(e => e.ToString())));
-            string conf = Site.Write("../" + Path.GetFileName(Site.Root) + ".conf", "root=/app " + Site.Root + "\nowinmain=EchoApp.dll, EchoApp\n");
+            string conf = Site.Write("../" + Path.GetFileName(Site.Root) + ".conf", "root=/app " + Site.Root + "\nowinmain=EchoApp, EchoApp\n");
             Server = new Server("--port " + Port + " --conf " + conf);
             HttpConn.Fetch(Port, "/app/");
         }
@@ -118,19 +118,36 @@ public class EchoApp {
             return c;
         }
 
-        static void SendFrame(Stream s, int opcode, byte[] payload)
+        static void SendFrame(Stream s, int opcode, byte[] payload, bool fin = true)
         {
             var frame = new MemoryStream();
-            frame.WriteByte((byte)(0x80 | opcode));
+            frame.WriteByte((byte)((fin ? 0x80 : 0) | opcode));
             if (payload.Length < 126) frame.WriteByte((byte)(0x80 | payload.Length));
-            else { frame.WriteByte(0x80 | 126); frame.WriteByte((byte)(payload.Length >> 8)); frame.WriteByte((byte)payload.Length); }
+            else if (payload.Length <= 0xFFFF) { frame.WriteByte(0x80 | 126); frame.WriteByte((byte)(payload.Length >> 8)); frame.WriteByte((byte)payload.Length); }
+            else { frame.WriteByte(0x80 | 127); for (int i = 7; i >= 0; i--) frame.WriteByte((byte)((long)payload.Length >> (8 * i))); }
             byte[] mask = { 1, 2, 3, 4 };
             frame.Write(mask, 0, 4);
             for (int i = 0; i < payload.Length; i++) frame.WriteByte((byte)(payload[i] ^ mask[i % 4]));
             s.Write(frame.ToArray(), 0, (int)frame.Length);
         }
 
-        static (int opcode, byte[] payload) ReadFrame(Stream s)
+        /// <summary>One message, whose frames after the first are continuations.</summary>
+        static (int opcode, byte[] payload) ReadMessage(Stream s)
+        {
+            var (fin, opcode, payload) = ReadOneFrame(s);
+            var all = new MemoryStream();
+            all.Write(payload, 0, payload.Length);
+            while (!fin)
+            {
+                var next = ReadOneFrame(s);
+                Assert.Equal(0, next.opcode);
+                all.Write(next.payload, 0, next.payload.Length);
+                fin = next.fin;
+            }
+            return (opcode, all.ToArray());
+        }
+
+        static (bool fin, int opcode, byte[] payload) ReadOneFrame(Stream s)
         {
             int b0 = s.ReadByte(), b1 = s.ReadByte();
             Assert.True(b1 >= 0, "connection closed");
@@ -139,29 +156,30 @@ public class EchoApp {
             if (len == 126) len = (s.ReadByte() << 8) | s.ReadByte();
             byte[] payload = new byte[len];
             for (int got = 0; got < len;) got += s.Read(payload, got, len - got);
-            return (b0 & 0x0F, payload);
+            return ((b0 & 0x80) != 0, b0 & 0x0F, payload);
         }
 
         [Theory]
         [InlineData("/app/ws")]
         [InlineData("/app/ws2")]
-        public void WebSocketEchoesTextAndBinaryAndClosesCleanly(string path)
+        public void WebSocketEchoesMessagesInSeveralPartsWithTheirTypeAndClosesCleanly(string path)
         {
             using (var c = Upgrade(_f.Port, path))
             {
-                SendFrame(c.Stream, 1, Encoding.UTF8.GetBytes("hello ws"));
-                var text = ReadFrame(c.Stream);
+                SendFrame(c.Stream, 1, Encoding.UTF8.GetBytes("hello "), false);
+                SendFrame(c.Stream, 0, Encoding.UTF8.GetBytes("ws"));
+                var text = ReadMessage(c.Stream);
                 Assert.Equal(1, text.opcode);
                 Assert.Equal("hello ws", Encoding.UTF8.GetString(text.payload));
 
-                byte[] bin = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+                byte[] bin = Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray();
                 SendFrame(c.Stream, 2, bin);
-                var echoed = ReadFrame(c.Stream);
+                var echoed = ReadMessage(c.Stream);
                 Assert.Equal(2, echoed.opcode);
                 Assert.Equal(bin, echoed.payload);
 
                 SendFrame(c.Stream, 8, new byte[] { 0x03, 0xE8 });
-                var close = ReadFrame(c.Stream);
+                var close = ReadMessage(c.Stream);
                 Assert.Equal(8, close.opcode);
                 Assert.Equal(1000, (close.payload[0] << 8) | close.payload[1]);
                 Assert.True(c.ClosedByServer());

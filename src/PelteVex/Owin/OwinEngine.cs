@@ -51,11 +51,11 @@ namespace PelteVex.Owin
 				assemblyName = Path.Combine (binpath, assemblyName);
 			}
 
-			// The check accepts either the exact name or the name plus ".dll", but the path loaded
-			// below is always the one without ".dll".
+			// The check accepts either the exact name or the name plus ".dll"; the file found is loaded.
 			if (!File.Exists (assemblyName)) {
 				if (!File.Exists (assemblyName + ".dll"))
 					throw new Exception ("Can't find file:" + assemblyName);
+				assemblyName += ".dll";
 			}
 
 			AssemblyName an = AssemblyName.GetAssemblyName (assemblyName);
