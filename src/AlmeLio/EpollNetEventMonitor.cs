@@ -112,7 +112,8 @@ namespace AlmeLio
                     Errno checkRet = Libc.GetLastError();
                     Console.WriteLine("AlmeLio.EpollNetEventMonitor.ListenSocketEvent调用JwsEpoll_Listen函数失败: fd:{0}, Errno:{1}", fd, checkRet);
 
-                    // On failure the node stays in the dictionary under its id.
+                    // On failure no callback will come, so the node is dropped from the dictionary.
+                    _taskDictionary.TryRemove(id, out node);
                     return false;
                 }
             }
@@ -120,6 +121,7 @@ namespace AlmeLio
             {
                 Console.WriteLine("RenveroNeetEngine.EpollNetEventMonitor.ListenSocketEvent方法: 调用 RenveroEpoll_Listen函数失败:");
                 Console.WriteLine(ex);
+                _taskDictionary.TryRemove(id, out node);
                 throw;
             }
 

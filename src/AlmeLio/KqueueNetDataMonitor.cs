@@ -25,6 +25,7 @@ namespace AlmeLio
         {
             public SocketEventCallbackFunc CbFunc;
             public readonly long StartTimeMsec = RenveroFuncs.NowTimeMsecUtc;
+            public long TimeoutMsec;
             public SOCKEVENT Reevent = SOCKEVENT.CloseOrError;
             public object UserObject = null;
         }
@@ -36,6 +37,7 @@ namespace AlmeLio
             {
                 CbFunc = cbfunc,
                 UserObject = ustate,
+                TimeoutMsec = timeout * 1000L,
             };
             lock (_onlineSockets)
             {
@@ -57,8 +59,8 @@ namespace AlmeLio
         internal override void Close()
         {
             if (0 == _kqueueId) return;
-            // The loop thread exits at its next check, within about 300 ms of the wait timeout.
-            // The kqueue descriptor is not closed here.
+            // The loop thread exits at its next check, within about 300 ms of the wait timeout,
+            // and closes the kqueue descriptor then.
             _kqueueId = 0;
         }
 
@@ -68,6 +70,7 @@ namespace AlmeLio
             // A 300 ms wait timeout lets the loop notice Close and refresh the timeout watchdog
             // regularly.
             var st = new Timespec { sec = (IntPtr)0, nsec = (IntPtr)300000000 };
+            int kqueueId = _kqueueId;
             while (_kqueueId != 0)
             {
                 int cnt;
@@ -79,6 +82,7 @@ namespace AlmeLio
                     cnt = Kevent(_kqueueId, null, 0, ptrevent, events.Length, &st);
                 }
                 PollEventStartTimeSec = RenveroFuncs.NowTimeMsecUtc / 1000;
+                CheckTimeOut(null);
                 // 时间到啦 或 没有事件啊
                 if (cnt == 0) continue;
 
@@ -115,6 +119,7 @@ namespace AlmeLio
                     }
                 }
             }
+            Libc.Close(kqueueId);
         }
         private UserInfo GetAndRemove(int fd)
         {
@@ -135,24 +140,30 @@ namespace AlmeLio
             {
                 item.CbFunc(item.Reevent, item.UserObject);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Console.WriteLine("AlmeLio.KqueueNetDataMonitor: the socket event callback failed:\n{0}", ex);
+            }
         }
 
         #region Timeout
 
         private void CheckTimeOut(object o)
         {
-            // Entries older than 30 seconds are reported as TimeOut, and a scan runs at most once
-            // every 2 seconds.
+            // Entries older than their own timeout are reported as TimeOut, and a scan runs at
+            // most once every 2 seconds.
             if (_onlineSockets.Count < 1) return;
             if (RenveroFuncs.NowTimeMsecUtc - _lastCheckTimeoutMsc < 2000) return;
             _lastCheckTimeoutMsc = RenveroFuncs.NowTimeMsecUtc;
             List<int> fds = new List<int>();
-            foreach (int t in _onlineSockets.Keys)
+            lock (_onlineSockets)
             {
-                var o1 = this._onlineSockets[t];
-                if (this._lastCheckTimeoutMsc - o1.StartTimeMsec < 30000) continue;
-                fds.Add(t);
+                foreach (int t in _onlineSockets.Keys)
+                {
+                    var o1 = this._onlineSockets[t];
+                    if (this._lastCheckTimeoutMsc - o1.StartTimeMsec < o1.TimeoutMsec) continue;
+                    fds.Add(t);
+                }
             }
             if (fds.Count < 1) return;
             foreach (int aFd in fds)

@@ -23,6 +23,7 @@ namespace AlmeLio
 		{
 			public SocketEventCallbackFunc CbFunc;
 			public readonly long StartTimeMsec = RenveroFuncs.NowTimeMsecUtc;
+			public long TimeoutMsec = _TIMEOUT_TIMESPAN;
 			public SOCKEVENT Reevent = SOCKEVENT.CloseOrError;
 			public object UserObject = null;
 		}
@@ -77,7 +78,9 @@ namespace AlmeLio
 					var sockfd = (ushort)p.fd;
 					if (p.revents == 0 && needCheckTimeout) {
 						// 超时了
-						var ud = _onlineSockets[sockfd];
+						UserDataInfo ud;
+						lock (_onlineSockets)
+							_onlineSockets.TryGetValue(sockfd, out ud);
 						if (ud == null) {
 							// Close了
 							Move(i);
@@ -86,7 +89,7 @@ namespace AlmeLio
 							continue;
 						}
 						// 处理超时
-						if (lastShowState - ud.StartTimeMsec >= _TIMEOUT_TIMESPAN) {
+						if (lastShowState - ud.StartTimeMsec >= ud.TimeoutMsec) {
 							Move(i);
 							var userinfo = PopUserInfo(sockfd);
 							userinfo.Reevent = SOCKEVENT.TimeOut;
@@ -132,7 +135,7 @@ namespace AlmeLio
 		}
 
 		/// <summary>
-		/// Callback exceptions are swallowed so one bad handler cannot stop the pool worker.
+		/// Callback exceptions are caught and logged so one bad handler cannot stop the pool worker.
 		/// </summary>
 		private static void Work(object state)
 		{
@@ -140,7 +143,8 @@ namespace AlmeLio
 			if (ud.CbFunc == null) return;
 			try {
 				ud.CbFunc(ud.Reevent, ud.UserObject);
-			} catch {
+			} catch (System.Exception ex) {
+				System.Console.WriteLine("AlmeLio.PollNetDataMonitor: the socket event callback failed:\n{0}", ex);
 			}
 		}
 
@@ -169,12 +173,14 @@ namespace AlmeLio
 			lock (_onlineSockets) {
 				var userinfo = new UserDataInfo {
 					CbFunc = cbfunc,
-					UserObject = usrObject
+					UserObject = usrObject,
+					TimeoutMsec = timeout * 1000L
 				};
-				// An fd already present keeps its old entry, so its callback and start time are
-				// not replaced.
-				if (!_onlineSockets.Keys.Contains(fd))
-					_onlineSockets.Add(fd, userinfo);
+				// Each fd may have only one pending wait: a second registration is refused, so no
+				// second poll slot is made for it.
+				if (_onlineSockets.Keys.Contains(fd))
+					return false;
+				_onlineSockets.Add(fd, userinfo);
 			}
 
 			var wantEvts = PollEvents.POLLIN | PollEvents.POLLRDNORM;
@@ -211,10 +217,12 @@ namespace AlmeLio
 
 		private UserDataInfo PopUserInfo(int fd)
 		{
-			if (!_onlineSockets.TryGetValue(fd, out var udi))
-				return null;
-			_onlineSockets.Remove(fd);
-			return udi;
+			lock (_onlineSockets) {
+				if (!_onlineSockets.TryGetValue(fd, out var udi))
+					return null;
+				_onlineSockets.Remove(fd);
+				return udi;
+			}
 		}
 	}
 }

@@ -161,7 +161,7 @@ namespace AlmeLio
 
 				// On BSD the first byte is sa_len and the family is at index 1; elsewhere the
 				// family is a short, read from byte 0 on little-endian.
-				byte efamily = addr[0] == 0 ? addr[1] : addr[0]; // BSD 家族的 efamily:short定义在索引[1]，0 强制 [0]为零字节
+				byte efamily = addr[0] == 0 || !RenveroFuncs.IsLinux ? addr[1] : addr[0]; // BSD 家族的 efamily:short定义在索引[1]，0 强制 [0]为零字节
 				if (OsDefs.Defs.AF_INET_VALUE == efamily && addrlen > UnixSocketApis.SizeOf_sockaddr_in) {
 					// BSD 家族 accpet() 函数得到的 sockaddr 结构里包含了 'sa_len'字节
 					Console.WriteLine("*** ERROR: AlmeLio.SocketAcceptor.AcceptLoop(): accept AF_INET's size>{0}", UnixSocketApis.SizeOf_sockaddr_in);

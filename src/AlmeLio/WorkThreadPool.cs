@@ -74,8 +74,9 @@ namespace AlmeLio
                 // subscription is ignored.
                 AppDomain.CurrentDomain.DomainUnload += (_,__)=>_exit = true;
             }catch {}
-            // One worker is started up front; more are added on demand by QueueUserWorkItem.
-            CreateWorkThread();
+            // One worker is started up front when the semaphore exists; more are added on demand
+            // by QueueUserWorkItem.
+            if(_sem != IntPtr.Zero) CreateWorkThread();
         }
 
         #endregion

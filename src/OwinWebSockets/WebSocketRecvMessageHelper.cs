@@ -51,7 +51,8 @@ namespace OwinWebSockets
         {
             if (CloseTag) return;
             CloseTag = true;
-            _messageFrames.Enqueue(new MessageFrame() { Body = null, EndOfMsg = true, MsgType = (int)WebSocketOpCode.CloseFrame, Size = 0 });
+            lock (_messageFrames)
+                _messageFrames.Enqueue(new MessageFrame() { Body = null, EndOfMsg = true, MsgType = (int)WebSocketOpCode.CloseFrame, Size = 0 });
         }
 
         public bool CloseTag { get; private set; }
@@ -181,11 +182,7 @@ namespace OwinWebSockets
                 CloseTag = true;
             }
 
-            if (msgType == (int)WebSocketOpCode.PingFrame)
-            {
-                CloseTag = true;
-                return;
-            }
+            // A ping is queued like the other frames, for the reader to answer with a pong.
             if (msgType != (int)WebSocketOpCode.PongFrame)
             {
                 lock (_messageFrames)

@@ -114,7 +114,7 @@ namespace PelteVex {
 
 			lock (Lck) {
 				if (_creator != null) return;
-				_creator = new AspApplication {
+				var app = new AspApplication {
 					_broker = broker,
 					_name = name,
 					_root = root,
@@ -125,9 +125,10 @@ namespace PelteVex {
 					_owin_dll_name = owindll,
 					_owin_typ_name = owintype
 				};
-				// The host is created inside the lock; if NewAspEngine throws, _creator is already
-				// set but its _host is null, and later Init calls return early without retrying.
-				_creator._host = _creator.NewAspEngine();
+				// The host is created inside the lock, and _creator is set only once it exists, so a
+				// later Init tries again after NewAspEngine threw.
+				app._host = app.NewAspEngine();
+				_creator = app;
 
 			} // end lck
 		}

@@ -516,9 +516,14 @@ namespace PelteVex
         */
         private bool TryFindLiseneerPortOrUnixPath()
         {
-            this.SiteName = Environment.GetEnvironmentVariable("ASPNET_BOUND_SITE_NAME");
-            if (!string.IsNullOrEmpty(this.SiteName))
+            // A site name already given on the command line or in a config file stays when the
+            // variable is unset.
+            string boundSiteName = Environment.GetEnvironmentVariable("ASPNET_BOUND_SITE_NAME");
+            if (!string.IsNullOrEmpty(boundSiteName))
+            {
+                this.SiteName = boundSiteName;
                 Environment.SetEnvironmentVariable("ASPNET_BOUND_SITE_NAME", null);
+            }
 
             #region read : "ASPNETCORE_URLS"
 

@@ -217,6 +217,9 @@ namespace SelvaBex
         [SuppressUnmanagedCodeSecurity]
         [DllImport(LibsslSo, SetLastError = true)]
         unsafe public static extern int SSL_read(IntPtr ssl, byte* buf, int len);
+
+        [DllImport(LibsslSo, SetLastError = true)]
+        public static extern int SSL_pending(IntPtr ssl);
         
         [SuppressUnmanagedCodeSecurity]
         [DllImport(LibsslSo, SetLastError = true)]

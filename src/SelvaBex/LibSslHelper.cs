@@ -206,11 +206,11 @@ namespace SelvaBex
             // A null or empty version means TLS 1.2 only.
             if (string.IsNullOrEmpty(version)) version = "TLSv1.2";
             string[] versionList;
-            // Spaces take priority as the separator, so a list such as "tls1.1, tls1.2" still
-            // splits correctly once each piece is trimmed of empty entries by the space split.
+            // With a space in the list, spaces and commas both separate, so a list such as
+            // "tls1.1, tls1.2" splits into "tls1.1" and "tls1.2".
             if (version.IndexOf(" ") != -1)
             {
-                versionList = version.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                versionList = version.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
             else if (version.IndexOf(",") != -1)
             {

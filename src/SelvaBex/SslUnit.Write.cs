@@ -8,7 +8,7 @@ namespace SelvaBex
         /// Encrypts size bytes (none when data is null) and returns what the output BIO holds for
         /// the network; the flag is true when the session failed or is closed.
         /// </summary>
-        public unsafe (byte[] data, bool isOpen, int size) LocalDataToNetData(byte* data, int size)
+        public unsafe (byte[] data, bool isClosed, int size) LocalDataToNetData(byte* data, int size)
         {
             lock (_rwlock)
             {

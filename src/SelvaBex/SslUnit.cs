@@ -53,7 +53,7 @@ namespace SelvaBex {
     /// <summary>
     ///    尝试从本地解析数据的缓冲区内读取数据，如果有任何数据可读，将全部可读数据返回，否则返回空值。
     /// </summary>
-    public unsafe (byte[] data, bool isOpen) TryReadAtLocalData(int max) {
+    public unsafe (byte[] data, bool isClosed) TryReadAtLocalData(int max) {
       if (max < 1)
         return (null, false);
 
@@ -67,11 +67,11 @@ namespace SelvaBex {
     /// <summary>
     ///   向本单元的net_rbio 输入一段需要解密并返回给查看的数据。只能在同一个线程中执行该方法
     /// </summary>
-    public unsafe (byte[] data, bool isOpen) NetDataToLocalData(byte[] data, int offset, int size, int max_return) {
+    public unsafe (byte[] data, bool isClosed) NetDataToLocalData(byte[] data, int offset, int size, int max_return) {
       fixed (byte* dataPtr = data) return NetDataToLocalData(dataPtr + offset, size, max_return);
     }
 
-    public unsafe (byte[] data, bool isOpen) NetDataToLocalData(byte* data, int size, int max_return) {
+    public unsafe (byte[] data, bool isClosed) NetDataToLocalData(byte* data, int size, int max_return) {
       lock (_rwlock) {
         if (handle == IntPtr.Zero)
           return (null, true);
@@ -81,8 +81,8 @@ namespace SelvaBex {
         if (!(data == null || size == 0)) {
           LibSslApis.BIO_clear_retry_flags(_IN_BIO);
           int wd;
-          // A short write returns (null, true) at once, so the caller sees no data but still
-          // treats the session as open.
+          // A short write returns (null, true) at once: no data, and the session is reported
+          // closed.
           if ((wd = LibSslApis.BIO_write(_IN_BIO, data, size)) != size) {
             WriteLine("****>>> 重要问题：SsllUnit.NetDataToLocalData中调用 BIO_write 函数返回值与应该写入值不同： 函数返回{0},应写入{1},BIO_should_retry:{2}", wd, size,
               (object) LibSslApis.BIO_should_retry(_IN_BIO));
@@ -109,9 +109,9 @@ namespace SelvaBex {
 
         var offset = 0;
         var closed = false;
-        // Reading stops when the input BIO has no bytes left or the output buffer of max_return
-        // bytes is full, whichever comes first.
-        while (LibSslApis.BIO_pending(_IN_BIO) > 0 && dt_len - offset > 0) {
+        // Reading stops when neither the input BIO nor the SSL object holds bytes any more, or the
+        // output buffer of max_return bytes is full, whichever comes first.
+        while ((LibSslApis.BIO_pending(_IN_BIO) > 0 || LibSslApis.SSL_pending(handle) > 0) && dt_len - offset > 0) {
           var rd = 0;
 
           LibSslApis.BIO_clear_retry_flags(_IN_BIO);
@@ -154,7 +154,7 @@ namespace SelvaBex {
         }
 
 
-        // When nothing was decrypted, data is null and only the closed flag carries information.
+        // When nothing was decrypted, data is null and only the isClosed flag carries information.
         if (offset == 0) return (null, closed);
 
         // The buffer is trimmed to the bytes actually read, e.g. max_return 4096 with 300
@@ -168,16 +168,16 @@ namespace SelvaBex {
     ///  尝试从本端加密的数据到网络传输的数据,如果建议不继续进行读或写操作，此方法将返回空值
     /// </summary>
     /// <returns>尝试从 OUT_BIO 中读取数据，并返回需要通过网络传输的数据。</returns>
-    public unsafe (byte[] data, bool isOpen) TryReadAtNetData() {
-      var (data, isOpen, size) = LocalDataToNetData(null, 0);
-      return (data, isOpen);
+    public unsafe (byte[] data, bool isClosed) TryReadAtNetData() {
+      var (data, isClosed, size) = LocalDataToNetData(null, 0);
+      return (data, isClosed);
     }
 
     /// <summary>
     ///  向本端输入一段需要加密的数据并，返回需要通过网络传输的数据。
     ///  尽量保证每次只有一个完整的客户端请求，给它一定输入数据，
     /// </summary>
-    public unsafe  (byte[] data, bool isOpen, int size) LocalDataToNetData(byte[] data, int offset, int size) {
+    public unsafe  (byte[] data, bool isClosed, int size) LocalDataToNetData(byte[] data, int offset, int size) {
       fixed (byte* dataPtr = data) return LocalDataToNetData(dataPtr + offset, size);
     }
     #endregion - Wrtie/Read methods. -

@@ -393,11 +393,11 @@ namespace SelvaBex {
 
                 // Debug: 
                 int len = addr.Length;
-                // Only for the message: a leading NUL in the address is shown as '@'. This writes
-                // into the caller's array.
-                if (addr[2] == 0)
-                    addr[2] = (byte)'@';
+                // Only for the message: a leading NUL in the address is shown as '@'; the caller's
+                // array is left as it is.
                 string strAdd = Encoding.ASCII.GetString(addr, 2, len -2);
+                if (addr[2] == 0)
+                    strAdd = "@" + strAdd.Substring(1);
                 System.Console.WriteLine("* UnixSocketApi.ConnectStreamUnixSocket() Call connect func error. errno:{0}", lastErr);
                 System.Console.WriteLine("      The unix domain socket path is '{0}'", strAdd);
                 string strErrInfo = string.Format("Can't connection unix domain socket. errno:{0}, Path:{1}", lastErr, strAdd);
@@ -565,7 +565,8 @@ namespace SelvaBex {
             }
 
 
-            byte[] buffer = CreateSockaddr_un(bindPath);
+            byte[] buffer;
+            try { buffer = CreateSockaddr_un(bindPath); } catch { Libc.Close(sock); throw; }
 
             int bindResult = UnixSocketApis.bind(sock, buffer, (uint)buffer.Length);
             if (bindResult != 0) {

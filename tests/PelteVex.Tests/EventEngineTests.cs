@@ -143,5 +143,46 @@ namespace PelteVex.Tests
             }
             finally { NetCore.RemoveListener(lfd); }
         }
+
+        [Fact]
+        public void PollMonitorKeepsTheWaitsOwnTimeoutAndRefusesASecondWaitOnTheSameFd()
+        {
+            int a = 0, b = 0;
+            Assert.True(UnixSocketApis.SocketPair(ref a, ref b));
+            var monitor = new PollNetDataMonitor();
+            try
+            {
+                var fired = new TaskCompletionSource<SOCKEVENT>();
+                Assert.True(monitor.ListenSocketEvent(a, SOCKEVENT.CanRead, (e, o) => fired.TrySetResult(e), null, 2));
+                Assert.False(monitor.ListenSocketEvent(a, SOCKEVENT.CanRead, (e, o) => { }, null, 2));
+                Assert.True(fired.Task.Wait(10000));
+                Assert.Equal(SOCKEVENT.TimeOut, fired.Task.Result);
+            }
+            finally { monitor.Close(); Libc.Close(a); Libc.Close(b); }
+        }
+
+        [Fact]
+        public void AspxWriterSendsNothingAfterAFailedPieceAndEndsKeepAlive()
+        {
+            var (sock, peer) = Pair();
+            try
+            {
+                var keepAlive = new TaskCompletionSource<bool>();
+                var writer = new PelteVex.AspxCore.AspxStreamWriter(sock, w => keepAlive.TrySetResult(w.KeepAlive));
+                writer.Write(System.Text.Encoding.ASCII.GetBytes("head;"));
+                writer.SendFile(new byte[0], 0, 0, "/nonexistent/file.bin", 0, 10);
+                writer.Write(System.Text.Encoding.ASCII.GetBytes("tail"));
+                writer.CompleteAndFlush(true);
+                Assert.True(keepAlive.Task.Wait(10000));
+                Assert.False(keepAlive.Task.Result);
+                UnixSocketApis.SetRecvTimeout(peer, 500);
+                var got = new MemoryStream();
+                var buf = new byte[64];
+                int n;
+                while ((n = ReadPeer(peer, buf, 0, buf.Length)) > 0) got.Write(buf, 0, n);
+                Assert.Equal("head;", System.Text.Encoding.ASCII.GetString(got.ToArray()));
+            }
+            finally { sock.Close(); Libc.Close(peer); }
+        }
     }
 }

@@ -90,8 +90,11 @@ namespace PelteVex.Tests
             {
                 int port = Server.FreePort();
                 var env = new Dictionary<string, string> { ["ASPNETCORE_URLS"] = "http://127.0.0.1:" + port, ["ASPNET_BOUND_ROOT_PATH"] = site.Root };
-                using (new Server("", env))
+                using (var server = new Server("--name front-site", env))
+                {
                     Assert.Equal("static text", HttpConn.Fetch(port, "/a.txt").Body);
+                    Assert.Contains("Web Application Name Is 'front-site'", server.Output);
+                }
 
                 string sock = site.Root + ".sock";
                 env = new Dictionary<string, string> { ["ASPNET_BOUND_UNIX_PATH"] = sock, ["ASPNET_BOUND_ROOT_PATH"] = site.Root };

@@ -159,6 +159,13 @@ public class EchoApp {
             return ((b0 & 0x80) != 0, b0 & 0x0F, payload);
         }
 
+        [Fact]
+        public void HeaderValuesHoldEveryValueOfEachHeader()
+        {
+            var headers = new PelteVex.Owin.HeaderDictionary { ["Accept"] = new[] { "text/html", "text/plain" }, ["X-Empty"] = new string[0] };
+            Assert.Equal(new[] { new[] { "text/html", "text/plain" }, new string[0] }, headers.Values);
+        }
+
         [Theory]
         [InlineData("/app/ws")]
         [InlineData("/app/ws2")]
@@ -173,7 +180,11 @@ public class EchoApp {
                 Assert.Equal("hello ws", Encoding.UTF8.GetString(text.payload));
 
                 byte[] bin = Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray();
+                SendFrame(c.Stream, 9, Encoding.UTF8.GetBytes("are you there"));
                 SendFrame(c.Stream, 2, bin);
+                var pong = ReadOneFrame(c.Stream);
+                Assert.Equal(10, pong.opcode);
+                Assert.Equal("are you there", Encoding.UTF8.GetString(pong.payload));
                 var echoed = ReadMessage(c.Stream);
                 Assert.Equal(2, echoed.opcode);
                 Assert.Equal(bin, echoed.payload);

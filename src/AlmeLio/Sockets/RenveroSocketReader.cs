@@ -197,7 +197,8 @@ namespace AlmeLio.Sockets {
 			if (sck.Ssl != null) {
 				var re = sck.Ssl.NetDataToLocalData (ssl_buf, 0, ret, pack.Size);
 				var data = re.Item1;
-				var ssl_err = re.Item2;
+				// A zero-byte raw receive is the peer closing the connection.
+				var ssl_err = re.Item2 || ret == 0;
 				if (data != null) {
 					Buffer.BlockCopy (data, 0, pack.Buffer, pack.Offset, data.Length);
 					ret = data.Length;

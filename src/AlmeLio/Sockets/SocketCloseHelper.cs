@@ -57,12 +57,9 @@ namespace AlmeLio.Sockets
                 Errno err = 0;
                 if (Libc.Close(sckfd) == -1)
                 {
-                    // On EINTR the fd is handed to the workers to retry.
+                    // On EINTR the fd is already released, so it is not closed again.
                     if ((err = RenveroFuncs.GetLastError()) == Errno.EINTR)
-                    {
-                        _socketFdPool.Add(sckfd);
-                        ReleaseSemaphore();
-                    }
+                        err = 0;
                 }
                 if (err != 0) Console.WriteLine("AlmeLio.Sockets.SocketCloseHelper.Add/close Error, errno={0}, fd={1}", err, sckfd);
                 return;
@@ -71,9 +68,9 @@ namespace AlmeLio.Sockets
             _socketFdPool.Add(sckfd);
             ReleaseSemaphore();
 
-            // No new worker is started past the cap or while any worker sits idle on the
-            // semaphore.
-            if (c > _maxThreads || System.Threading.Interlocked.CompareExchange(ref _ide_threads, 0, -100) > 0) return;
+            // No new worker is started once the cap is reached or while any worker sits idle on
+            // the semaphore.
+            if (c >= _maxThreads || System.Threading.Interlocked.CompareExchange(ref _ide_threads, 0, -100) > 0) return;
             // With c workers running, a new one is started only once the backlog reaches 5 per
             // worker (10 with 2).
             if (_socketFdPool.Count < c * 5 && c > 0) return;
@@ -161,12 +158,9 @@ namespace AlmeLio.Sockets
                     Errno err = 0;
                     if (Libc.Close(fd) == -1)
                     {
+                        // On EINTR the fd is already released, so it is not closed again.
                         if ((err = RenveroFuncs.GetLastError()) == Errno.EINTR)
-                        {
                             err = 0;
-                            // On EINTR the fd is queued again, so this loop retries the close.
-                            _socketFdPool.Add(fd);
-                        }
                     }
                     if (err != 0) Console.WriteLine("AlmeLio.Sockets.SocketCloseHelper.DoClose/close error, errno={0}, fd={1}", err, fd);
                 }

@@ -215,19 +215,19 @@ namespace PelteVex.AspxCore {
 			// Acting as a lock, this lets only one send loop run at a time; a concurrent caller
 			// simply returns, because the running loop will pick up its queued pieces.
 			if (Interlocked.CompareExchange(ref _sending, 1, 0) == 1) return;
-			if (!_requestDatas.TryDequeue(out var datinf)) {
+			if (SocketError || !_requestDatas.TryDequeue(out var datinf)) {
 				Interlocked.Exchange(ref _sending, 0);
-				// The queue is empty, and the callback is raised only when output has already been
-				// closed.
+				// The queue is empty, or a piece failed and what is left is not sent; the callback
+				// is raised only when output has already been closed.
 				ActivateCompleteCallbackFunc(true);
 				return;
 			}
 			if (!string.IsNullOrEmpty(datinf.FileName) &&
 				datinf.Size > 0) {
 				if (!await _socket.SendFileAsync(datinf.FileName, datinf.Offset, datinf.Size, 30)) {
-					// A failed send counts as a socket error only when the connection has dropped;
-					// either way, the remaining queued data is abandoned.
-					SocketError = !_socket.IsConnected;
+					// A failed send counts as a socket error even while the connection is up, so no
+					// later piece is sent after the gap and blocked writers are let go.
+					SocketError = true;
 					Interlocked.Exchange(ref _sending, 0);
 					ActivateCompleteCallbackFunc(true);
 					return;
@@ -239,7 +239,7 @@ namespace PelteVex.AspxCore {
 				return;
 			}
 			if (!await _socket.SendAsync(datinf.Data, datinf.Offset, datinf.Size, 30)) {
-				SocketError = !_socket.IsConnected;
+				SocketError = true;
 				Interlocked.Exchange(ref _sending, 0);
 				ActivateCompleteCallbackFunc(true);
 				return;

@@ -297,7 +297,7 @@ namespace PelteVex.AspxCore
 			#endregion
 			var path = reqdata.PrimitiveUrlPath;
 			if (path.IndexOf('%') != -1)
-				path = HttpUtility.UrlDecode(path, Encoding.UTF8);
+				path = HttpUtility.UrlDecode(path.Replace("+", "%2B"), Encoding.UTF8);
 			try
 			{
 				Paths.GetPathsFromUri(appHost, _verb, path, out _urlPath, out _pathInfo);
@@ -389,7 +389,6 @@ namespace PelteVex.AspxCore
 
 			this._keepAlive = false;
 			SendUnknownResponseHeader("Connection", "close");
-			this.SendUnknownResponseHeader("Date", DateTime.Now.ToUniversalTime().ToString("r"));
 			var encoding = Encoding.UTF8;
 			var bytes = encoding.GetBytes(html);
 			SendUnknownResponseHeader("Content-Type", "text/html; charset=" + encoding.WebName);
@@ -527,7 +526,7 @@ namespace PelteVex.AspxCore
 			}
 			catch (Exception e)
 			{
-				this._sentConnection = !this._aspRequestReader.ReaderSocketError;
+				this._isConnected = !this._aspRequestReader.ReaderSocketError;
 				this._appHost.WriteSysLog($"*** jxAspxWorkerRequest recv error.{Environment.NewLine}Host path:{_hostPath}{Environment.NewLine}Url path:{_urlPath}{Environment.NewLine}User ip:{this.GetRemoteAddress()}{Environment.NewLine}Exception message:{e.Message}");
 				throw;
 			}
@@ -646,10 +645,13 @@ namespace PelteVex.AspxCore
 		/// <returns>路径参数的物理路径.</returns>
 		public override string MapPath(string path)
 		{
-			if (_mapPathCache.TryGet(path, out var result))
+			// A relative path maps against the page's own folder, so only rooted paths go through the
+			// application-wide cache.
+			bool cacheable = !string.IsNullOrEmpty(path) && (path[0] == '/' || path[0] == '~');
+			if (cacheable && _mapPathCache.TryGet(path, out var result))
 				return result;
 			result = DoMapPath(path);
-			_mapPathCache.Add(path, result);
+			if (cacheable) _mapPathCache.Add(path, result);
 			return result;
 		}
 		private string DoMapPath(string path)

@@ -30,6 +30,7 @@ namespace PelteVex.Common
 					int ret = UnixSocketApis.sendto (fd, _b, 2, UnixSocketApis.MSG_NOSIGNAL, _bp, buf.Length);
 					if (ret != -1) _have_logservice = true;
 				}
+				Libc.Close (fd);
 			}
 			_logwriter = new RenveroMessageSender ();
 		}
@@ -40,8 +41,8 @@ namespace PelteVex.Common
 			if (!_have_logservice) return;
 
 			byte [] content = Encoding.Default.GetBytes (log);
-			// The length is cast to ushort, so a message over 65535 bytes gets a wrapped length.
-			_logwriter.WriteSiteLog (sitename, content, (ushort) content.Length);
+			// A record holds at most 65535 bytes of text, so a longer message is cut there.
+			_logwriter.WriteSiteLog (sitename, content, (ushort) Math.Min (content.Length, ushort.MaxValue));
 		}
 
 		public static void WriteSystemLog (string log)

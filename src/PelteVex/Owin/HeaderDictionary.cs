@@ -94,12 +94,12 @@ namespace PelteVex.Owin
         {
             get
             {
-                // Do not clone the values just return their summaries
+                // Every value of each header, copied like the other reads
                 var values = _Headers.Values.ToList();
                 for (int i = 0; i < values.Count; i++)
                 {
                     var value = values[i];
-                    values[i] = new[] { value[0] };
+                    values[i] = CreateArrayCopy(value);
                 }
                 return values;
             }
