@@ -18,7 +18,7 @@ namespace AlmeLio
                 return false;
             }
         }
-        internal abstract bool ListenSocketEvent(int fd, SOCKEVENT resetEvent, SocketEventCallbackFunc cbfunc, object usrObject = null, uint timeout_sec = 30);
+        internal abstract bool ListenSocketEvent(int fd, SOCKEVENT requestEvent, SocketEventCallbackFunc cbfunc, object usrObject = null, uint timeout_sec = 30);
         internal abstract void ClearEvent(int fd);
         internal abstract void Close();
     }

@@ -30,13 +30,13 @@ namespace AlmeLio
         /// Kept in a static field so the delegate is never collected while native code holds the
         /// function pointer.
         /// </summary>
-        private static readonly RenveroEpollApi.RenveroEpoll_Event_Callback _Event_callback = new RenveroEpollApi.RenveroEpoll_Event_Callback(RenveroEpollEvent_Callback);
-        private static readonly IntPtr _callback_ptr;
+        private static readonly RenveroEpollApi.RenveroEpoll_Event_Callback _eventCallback = new RenveroEpollApi.RenveroEpoll_Event_Callback(RenveroEpollEvent_Callback);
+        private static readonly IntPtr _callbackPtr;
         static EpollNetEventMonitor()
         {
             try
             {
-                _callback_ptr = Marshal.GetFunctionPointerForDelegate(_Event_callback);
+                _callbackPtr = Marshal.GetFunctionPointerForDelegate(_eventCallback);
             }
             catch (Exception ex)
             {
@@ -73,15 +73,15 @@ namespace AlmeLio
         /// 错误返回false
         /// </summary>
         /// <param name="fd">Socket对象</param>
-        /// <param name="resetEvent">欲侦听的时间</param>
+        /// <param name="requestEvent">欲侦听的时间</param>
         /// <param name="cbfunc">处理函数</param>
         /// <param name="usrObject">用户状态参数</param>
         /// <param name="timeout_sec">经过指定的时间后仍未有事件触发将以 SOCKEVENT.TimeOut 作为触发的事件触发Socket事件</param>
-        internal override bool ListenSocketEvent(int fd, SOCKEVENT resetEvent, SocketEventCallbackFunc cbfunc, object usrObject = null, uint timeout_sec = 30)
+        internal override bool ListenSocketEvent(int fd, SOCKEVENT requestEvent, SocketEventCallbackFunc cbfunc, object usrObject = null, uint timeout_sec = 30)
         {
             // A timeout of 0 is replaced by the 30 second default.
             if (timeout_sec < 1) timeout_sec = 30;
-            switch (resetEvent)
+            switch (requestEvent)
             {
                 case SOCKEVENT.CanRead:
                 case SOCKEVENT.CanWrite:
@@ -96,7 +96,7 @@ namespace AlmeLio
                 Callback = cbfunc,
                 UserData = usrObject,
                 ResultEvent = SOCKEVENT.TimeOut,
-                RequestEvent = resetEvent
+                RequestEvent = requestEvent
             };
             int id = IdBuilder.AllocId();
             // The node must be stored before listening starts, since the native callback may fire
@@ -106,11 +106,11 @@ namespace AlmeLio
 
             try
             {
-                int err2 = RenveroEpollApi.RenveroEpoll_Listen(fd, resetEvent, (IntPtr)(id), _callback_ptr, timeout_sec);
-                if (err2 != 0)
+                int err = RenveroEpollApi.RenveroEpoll_Listen(fd, requestEvent, (IntPtr)(id), _callbackPtr, timeout_sec);
+                if (err != 0)
                 {
-                    Errno checkRet = Libc.GetLastError();
-                    Console.WriteLine("AlmeLio.EpollNetEventMonitor.ListenSocketEvent调用JwsEpoll_Listen函数失败: fd:{0}, Errno:{1}", fd, checkRet);
+                    Errno errcode = Libc.GetLastError();
+                    Console.WriteLine("AlmeLio.EpollNetEventMonitor.ListenSocketEvent调用JwsEpoll_Listen函数失败: fd:{0}, Errno:{1}", fd, errcode);
 
                     // On failure no callback will come, so the node is dropped from the dictionary.
                     _taskDictionary.TryRemove(id, out node);
@@ -176,7 +176,7 @@ namespace AlmeLio
                 WorkThreadPool.QueueUserWorkItem(InvokeToCaller, node);
                 GC.KeepAlive(node.Callback);
             }
-            catch (ThreadPollFullException)
+            catch (ThreadPoolFullException)
             {
                 if (sck > 3) Libc.Close(sck);
                 Console.WriteLine("AlmeLio.EpollNetEventMonoitor.RenveroEpollEvent_Callback(): ThreadPoll Full Exception.");
@@ -207,7 +207,7 @@ namespace AlmeLio
                 node.Callback = null;
                 node.UserData = null;
             }
-            catch (ThreadPollFullException)
+            catch (ThreadPoolFullException)
             {
                 Console.WriteLine("AlmeLio.EpollNetEventMonoitor.InvokeToCaller(): Self thread poll is full.");
             }

@@ -11,7 +11,7 @@ namespace AlmeLio
             {
                 ident = (System.UIntPtr)(uint)fd,
                 filter = (short)(eve == SOCKEVENT.CanWrite ? EV_FILTER.EVFILT_WRITE : EV_FILTER.EVFILT_READ),
-                flages = (ushort)(EV_CTL.EV_ADD | EV_CTL.EV_ONESHOT),
+                flags = (ushort)(EV_CTL.EV_ADD | EV_CTL.EV_ONESHOT),
             };
             return Kevent(_kqueueId, &change, 1, null, 0, null) == 0;
         }
@@ -21,7 +21,7 @@ namespace AlmeLio
         /// </summary>
         private unsafe void UnRegister(int fd)
         {
-            _kevent change = new _kevent { ident = (System.UIntPtr)(uint)fd, flages = (ushort)EV_CTL.EV_DELETE };
+            _kevent change = new _kevent { ident = (System.UIntPtr)(uint)fd, flags = (ushort)EV_CTL.EV_DELETE };
             change.filter = (short)EV_FILTER.EVFILT_READ;
             Kevent(_kqueueId, &change, 1, null, 0, null);
             change.filter = (short)EV_FILTER.EVFILT_WRITE;

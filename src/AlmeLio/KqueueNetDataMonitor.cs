@@ -20,23 +20,23 @@ namespace AlmeLio
         }
         // Socket Fd -> flag
         private readonly Dictionary<int, UserInfo> _onlineSockets = new Dictionary<int, UserInfo>();
-        private long _lastCheckTimeoutMsc = RenveroFuncs.NowTimeMsecUtc;
+        private long _lastCheckTimeoutMsec = RenveroFuncs.NowTimeMsecUtc;
         private class UserInfo
         {
             public SocketEventCallbackFunc CbFunc;
             public readonly long StartTimeMsec = RenveroFuncs.NowTimeMsecUtc;
             public long TimeoutMsec;
-            public SOCKEVENT Reevent = SOCKEVENT.CloseOrError;
+            public SOCKEVENT ResultEvent = SOCKEVENT.CloseOrError;
             public object UserObject = null;
         }
 
 
-        internal override bool ListenSocketEvent(int fd, SOCKEVENT resetEvent, SocketEventCallbackFunc cbfunc, object ustate, uint timeout=30)
+        internal override bool ListenSocketEvent(int fd, SOCKEVENT requestEvent, SocketEventCallbackFunc cbfunc, object usrObject, uint timeout=30)
         {
             var item = new UserInfo() 
             {
                 CbFunc = cbfunc,
-                UserObject = ustate,
+                UserObject = usrObject,
                 TimeoutMsec = timeout * 1000L,
             };
             lock (_onlineSockets)
@@ -45,7 +45,7 @@ namespace AlmeLio
                 // wait at a time.
                 _onlineSockets.Add(fd, item);
 
-                if (Register(fd, resetEvent)) return true;
+                if (Register(fd, requestEvent)) return true;
                 
                 _onlineSockets.Remove(fd);
                 return false;
@@ -101,18 +101,17 @@ namespace AlmeLio
                         if (item == null) continue;
                         // EOF takes priority over the filter, so a read filter with EOF set is
                         // reported as CloseOrError.
-                        if ((ev.flages & 0x8000) == 0x8000)
+                        if (((EV_CTL)ev.flags & EV_CTL.EV_EOF) == EV_CTL.EV_EOF)
                         {
-                            // EV_EOF == 0x8000
-                            item.Reevent = SOCKEVENT.CloseOrError;
+                            item.ResultEvent = SOCKEVENT.CloseOrError;
                         }
                         else
                         {
                             if (ev.filter == (int)EV_FILTER.EVFILT_READ)
-                                item.Reevent = SOCKEVENT.CanRead;
+                                item.ResultEvent = SOCKEVENT.CanRead;
                             else if (ev.filter == (int) EV_FILTER.EVFILT_WRITE)
-                                item.Reevent = SOCKEVENT.CanWrite;
-                            else item.Reevent = SOCKEVENT.CloseOrError;
+                                item.ResultEvent = SOCKEVENT.CanWrite;
+                            else item.ResultEvent = SOCKEVENT.CloseOrError;
                         }
                         // 交给线程池处理吧
                         WorkThreadPool.QueueUserWorkItem(Work, item);
@@ -138,7 +137,7 @@ namespace AlmeLio
             if (null == item.CbFunc) return;
             try
             {
-                item.CbFunc(item.Reevent, item.UserObject);
+                item.CbFunc(item.ResultEvent, item.UserObject);
             }
             catch (Exception ex)
             {
@@ -153,15 +152,15 @@ namespace AlmeLio
             // Entries older than their own timeout are reported as TimeOut, and a scan runs at
             // most once every 2 seconds.
             if (_onlineSockets.Count < 1) return;
-            if (RenveroFuncs.NowTimeMsecUtc - _lastCheckTimeoutMsc < 2000) return;
-            _lastCheckTimeoutMsc = RenveroFuncs.NowTimeMsecUtc;
+            if (RenveroFuncs.NowTimeMsecUtc - _lastCheckTimeoutMsec < 2000) return;
+            _lastCheckTimeoutMsec = RenveroFuncs.NowTimeMsecUtc;
             List<int> fds = new List<int>();
             lock (_onlineSockets)
             {
                 foreach (int t in _onlineSockets.Keys)
                 {
-                    var o1 = this._onlineSockets[t];
-                    if (this._lastCheckTimeoutMsc - o1.StartTimeMsec < o1.TimeoutMsec) continue;
+                    var entry = this._onlineSockets[t];
+                    if (this._lastCheckTimeoutMsec - entry.StartTimeMsec < entry.TimeoutMsec) continue;
                     fds.Add(t);
                 }
             }
@@ -171,7 +170,7 @@ namespace AlmeLio
                 var item = GetAndRemove(aFd);
                 if (null == item) continue;
                 UnRegister(aFd);
-                item.Reevent = SOCKEVENT.TimeOut;
+                item.ResultEvent = SOCKEVENT.TimeOut;
                 // 这里不能阻塞的
                 WorkThreadPool.QueueUserWorkItem(Work, item);
             }
@@ -189,7 +188,7 @@ namespace AlmeLio
             EV_DISABLE  = 0x0008,           // disable event (not reported)
             EV_ONESHOT  = 0x0010,           // only report one occurrence
             EV_CLEAR    = 0x0020,           // clear event state after reporting
-            ///////////////////////////////// flages
+            ///////////////////////////////// flags
             EV_EOF      = unchecked((ushort)0x8000),   // EOF detected
             EV_ERROR    = 0x4000,           // error, data contains errno
         }
@@ -206,7 +205,7 @@ namespace AlmeLio
         {
             public UIntPtr ident;           // 事件标识，对于socket等于fd
             public short filter;		// EVFILT_READ == (-1)...
-            public ushort flages;           // 相当于EPOLL的 一堆EPOLLxxx
+            public ushort flags;           // 相当于EPOLL的 一堆EPOLLxxx
             public uint fflags;
             public IntPtr data;
             public unsafe void* udata;      // 用户自定义数据

@@ -10,23 +10,23 @@ namespace AlmeLio
     /// </summary>
     public static class NetCore
     {
-        private static readonly BaseNetEventMonitor _NetEventCore;
+        private static readonly BaseNetEventMonitor _netEventCore;
         static NetCore()
         {
             // Linux 下使用 Epoll，其它系统先尝试 Kqueue，失败则使用 Poll
             if (RenveroFuncs.IsLinux && UnixSocketApis.SOCK_STREAM == 1) 
             {
-                _NetEventCore = new EpollNetEventMonitor();
+                _netEventCore = new EpollNetEventMonitor();
             }
             else
             {
                 try
                 {
-                    _NetEventCore = new KqueueNetDataMonitor();
+                    _netEventCore = new KqueueNetDataMonitor();
                 }
                 catch
                 {
-                    _NetEventCore = new PollNetDataMonitor();
+                    _netEventCore = new PollNetDataMonitor();
                 }
             }
         }
@@ -106,15 +106,15 @@ namespace AlmeLio
             // Calling this again after the first time has no effect.
             _closed = true;
 
-            if (null != _NetEventCore)
+            if (null != _netEventCore)
             {
-                _NetEventCore.Close();
+                _netEventCore.Close();
             }
         }
 
         public static void RemoveEventListenTask(int fd)
         {
-            _NetEventCore.ClearEvent(fd);
+            _netEventCore.ClearEvent(fd);
         }
 
         /// <summary>
@@ -127,13 +127,13 @@ namespace AlmeLio
             if (fd < 3) return false;
             if (timeout_sec < 1) timeout_sec = 30;
 
-            return _NetEventCore.ListenSocketEvent(fd, SOCKEVENT.CanRead, cb, usrObject, timeout_sec);
+            return _netEventCore.ListenSocketEvent(fd, SOCKEVENT.CanRead, cb, usrObject, timeout_sec);
         }
-        public static bool AsyncWaitWrite(int fd, SocketEventCallbackFunc cbFunc, object usrObject = null, uint tmout_sec = 30)
+        public static bool AsyncWaitWrite(int fd, SocketEventCallbackFunc cbFunc, object usrObject = null, uint timeout_sec = 30)
         {
             if (fd < 3) return false;
-            if (tmout_sec < 1) tmout_sec = 30;
-            return _NetEventCore.ListenSocketEvent(fd, SOCKEVENT.CanWrite, cbFunc, usrObject, tmout_sec);
+            if (timeout_sec < 1) timeout_sec = 30;
+            return _netEventCore.ListenSocketEvent(fd, SOCKEVENT.CanWrite, cbFunc, usrObject, timeout_sec);
         }
 
         #endregion

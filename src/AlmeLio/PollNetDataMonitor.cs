@@ -24,7 +24,7 @@ namespace AlmeLio
 			public SocketEventCallbackFunc CbFunc;
 			public readonly long StartTimeMsec = RenveroFuncs.NowTimeMsecUtc;
 			public long TimeoutMsec = _TIMEOUT_TIMESPAN;
-			public SOCKEVENT Reevent = SOCKEVENT.CloseOrError;
+			public SOCKEVENT ResultEvent = SOCKEVENT.CloseOrError;
 			public object UserObject = null;
 		}
 
@@ -37,7 +37,7 @@ namespace AlmeLio
 
 		private void PollEventThread()
 		{
-			long lastShowState = RenveroFuncs.NowTimeMsecUtc;
+			long lastTimeoutCheck = RenveroFuncs.NowTimeMsecUtc;
 			while (!_isExit) {
 				uint onlines;
 				lock (PollFdBuffer)
@@ -56,9 +56,9 @@ namespace AlmeLio
 
 				// The timeout scan runs at most once per second; a poll error or zero result is
 				// ignored on those passes so the scan still happens.
-				bool needCheckTimeout = RenveroFuncs.NowTimeMsecUtc - lastShowState >= 1000;
+				bool needCheckTimeout = RenveroFuncs.NowTimeMsecUtc - lastTimeoutCheck >= 1000;
 				if (needCheckTimeout) {
-					lastShowState = RenveroFuncs.NowTimeMsecUtc;
+					lastTimeoutCheck = RenveroFuncs.NowTimeMsecUtc;
 				}
 				if (nready < 0 && !needCheckTimeout) {
 					// EINTR EFAULT EINVAL (EAGAIN 在FreeBSD 平台应答别的信号)
@@ -89,10 +89,10 @@ namespace AlmeLio
 							continue;
 						}
 						// 处理超时
-						if (lastShowState - ud.StartTimeMsec >= ud.TimeoutMsec) {
+						if (lastTimeoutCheck - ud.StartTimeMsec >= ud.TimeoutMsec) {
 							Move(i);
 							var userinfo = PopUserInfo(sockfd);
-							userinfo.Reevent = SOCKEVENT.TimeOut;
+							userinfo.ResultEvent = SOCKEVENT.TimeOut;
 							try {
 								WorkThreadPool.QueueUserWorkItem(Work, userinfo);
 							} catch {
@@ -107,9 +107,9 @@ namespace AlmeLio
 
 					// Entry is removed before the callback is queued, so a callback that registers
 					// the same fd again creates a fresh entry.
-					var onlinezie = PopUserInfo(sockfd);
+					var readyInfo = PopUserInfo(sockfd);
 					Move(i);
-					if (onlinezie == null) {
+					if (readyInfo == null) {
 						UnixSocketApis.shutdown(sockfd, SocketShutdown.Both);
 						Libc.Close(sockfd);
 						continue;
@@ -117,18 +117,17 @@ namespace AlmeLio
 
 					// Read readiness wins over write; any other revents bit, such as an error or
 					// hangup, is reported as CloseOrError.
-					var evtIn_ = PollEvents.POLLIN | PollEvents.POLLRDNORM;
-					if ((p.revents & evtIn_) != 0)
-						onlinezie.Reevent = SOCKEVENT.CanRead;
-					else if ((p.revents & PollEvents.POLLOUT) == PollEvents.POLLOUT)
-						onlinezie.Reevent = SOCKEVENT.CanWrite;
+					if ((p.revents & POLL_CANREAD) != 0)
+						readyInfo.ResultEvent = SOCKEVENT.CanRead;
+					else if ((p.revents & POLL_CANWRITE) == POLL_CANWRITE)
+						readyInfo.ResultEvent = SOCKEVENT.CanWrite;
 					else
-						onlinezie.Reevent = SOCKEVENT.CloseOrError;
+						readyInfo.ResultEvent = SOCKEVENT.CloseOrError;
 
 					try {
-						WorkThreadPool.QueueUserWorkItem(Work, onlinezie);
+						WorkThreadPool.QueueUserWorkItem(Work, readyInfo);
 					} catch {
-						ThreadPool.UnsafeQueueUserWorkItem(Work, onlinezie);
+						ThreadPool.UnsafeQueueUserWorkItem(Work, readyInfo);
 					}
 				}
 			}
@@ -142,7 +141,7 @@ namespace AlmeLio
 			var ud = (UserDataInfo)state;
 			if (ud.CbFunc == null) return;
 			try {
-				ud.CbFunc(ud.Reevent, ud.UserObject);
+				ud.CbFunc(ud.ResultEvent, ud.UserObject);
 			} catch (System.Exception ex) {
 				System.Console.WriteLine("AlmeLio.PollNetDataMonitor: the socket event callback failed:\n{0}", ex);
 			}
@@ -165,7 +164,7 @@ namespace AlmeLio
 			}
 		}
 
-		internal override bool ListenSocketEvent(int fd, SOCKEVENT resetEvent, SocketEventCallbackFunc cbfunc, object usrObject, uint timeout = 30)
+		internal override bool ListenSocketEvent(int fd, SOCKEVENT requestEvent, SocketEventCallbackFunc cbfunc, object usrObject, uint timeout = 30)
 		{
 			// fds below 3 are refused; the buffer holds at most 10240 entries.
 			if (_onlineCount >= POLL_SIZE || fd < 3) return false;
@@ -183,21 +182,21 @@ namespace AlmeLio
 				_onlineSockets.Add(fd, userinfo);
 			}
 
-			var wantEvts = PollEvents.POLLIN | PollEvents.POLLRDNORM;
+			var wantEvts = POLL_CANREAD;
 
-			if (resetEvent == SOCKEVENT.CanWrite)
-				wantEvts = PollEvents.POLLOUT;
-			else if (resetEvent == SOCKEVENT.None || resetEvent == SOCKEVENT.CloseOrError)
+			if (requestEvent == SOCKEVENT.CanWrite)
+				wantEvts = POLL_CANWRITE;
+			else if (requestEvent == SOCKEVENT.None || requestEvent == SOCKEVENT.CloseOrError)
 				return false;
 
-			var exfd = new Pollfd() {
+			var pollfd = new Pollfd() {
 				events = wantEvts,
 				revents = (PollEvents)0,
 				fd = fd
 			};
 
 			lock (PollFdBuffer) {
-				PollFdBuffer[_onlineCount] = exfd;
+				PollFdBuffer[_onlineCount] = pollfd;
 				++_onlineCount;
 			}
 			return true;

@@ -13,7 +13,7 @@ namespace AlmeLio
 	/// </summary>
 	internal sealed class SocketAcceptor
 	{
-		private bool _asynAcceptCanContinue;
+		private bool _acceptCanContinue;
 		private const int SOCKADDR_SIZE = 112;
 
 		internal int SocketHandle { get; private set; }
@@ -23,12 +23,12 @@ namespace AlmeLio
 		private readonly bool _haveDefer;
 		private readonly bool _sslConnection;
 
-		private readonly IntPtr _OnAcceptCallbackFuncPtr;
+		private readonly IntPtr _acceptCallbackPtr;
 		/// <summary>
 		/// The delegate is kept in a field so the GC does not collect it while native code holds
 		/// its function pointer.
 		/// </summary>
-		private readonly RenveroAcceptApi.AcceptEventCallback __delete_Callback;
+		private readonly RenveroAcceptApi.AcceptEventCallback _acceptCallback;
 
 		static SocketAcceptor()
 		{
@@ -52,8 +52,8 @@ namespace AlmeLio
 			_haveDefer = defaccept > 0;
 
 			//following codes is for Renvero_Accept_Add.
-			__delete_Callback = new RenveroAcceptApi.AcceptEventCallback(OnAccept);
-			_OnAcceptCallbackFuncPtr = Marshal.GetFunctionPointerForDelegate(__delete_Callback);
+			_acceptCallback = new RenveroAcceptApi.AcceptEventCallback(OnAccept);
+			_acceptCallbackPtr = Marshal.GetFunctionPointerForDelegate(_acceptCallback);
 		}
 
 		~SocketAcceptor()
@@ -71,14 +71,14 @@ namespace AlmeLio
 			if (SocketHandle < 1)
 				throw new Exception("AlmeLio.SocketAcceptor.StartAsyncAccept: socket handle error");
 
-			if (_asynAcceptCanContinue)
+			if (_acceptCanContinue)
 				throw new Exception("AsyncAccept is runing.");
-			_asynAcceptCanContinue = true;
+			_acceptCanContinue = true;
 
 			// Setting the callback throws on null after the running flag is already set.
 			_cbAcceptFunc = cbconnected ?? throw new ArgumentNullException();
 
-			int r = RenveroAcceptApi.Renvero_Accept_Add(SocketHandle, _OnAcceptCallbackFuncPtr);
+			int r = RenveroAcceptApi.Renvero_Accept_Add(SocketHandle, _acceptCallbackPtr);
 			if (r != 0) {
 				var err = Libc.GetLastError();
 				var errmsg = string.Format("AlmeLio.SocketAcceptor.StartAsyncAccept() call Renvero_Accept_Add. errno={0}", err);
@@ -89,23 +89,23 @@ namespace AlmeLio
 
 		public void Close()
 		{
-			_asynAcceptCanContinue = false;
+			_acceptCanContinue = false;
 			_lastCallbackFunctionTime = 0;
-			int hand = SocketHandle;
+			int handle = SocketHandle;
 			SocketHandle = 0;
 			IsAccepting = false;
 			// Lock makes Remove and close happen once against concurrent OnAccept on the same
 			// object.
 			lock (this) {
-				if (hand < 3) return;
+				if (handle < 3) return;
 
 				try {
-					RenveroAcceptApi.Renvero_Accept_Remove(hand);
+					RenveroAcceptApi.Renvero_Accept_Remove(handle);
 				} catch { }
 
 				// 处理EINTR错误
 				for (int i = 0; i < 10; ++i) {
-					if (Libc.Close(hand) == -1 && Libc.GetLastError() == Errno.EINTR) {
+					if (Libc.Close(handle) == -1 && Libc.GetLastError() == Errno.EINTR) {
 						Libc.SchedYield();
 						continue;
 					}
@@ -120,7 +120,7 @@ namespace AlmeLio
 			// ask for it.
 			if (evt != RenveroAcceptApi.RENVERO_ACCEPT_EVENTS.RENVERO_ACCEPT_EVENT_CONN) {
 				IsAccepting = false;
-				if (_asynAcceptCanContinue) // 响应异步主动关闭
+				if (_acceptCanContinue) // 响应异步主动关闭
 					Console.WriteLine("Error: RenveroNetNegine.SocketAcceptor.OnAccept: event:{0}", evt);
 				return;
 			}
@@ -131,7 +131,7 @@ namespace AlmeLio
 			IsAccepting = true;
 			// At most 64 accepts per notification, so one busy listener cannot hold the callback
 			// thread forever.
-			for (int i = 0; i++ < 0x40 && _asynAcceptCanContinue && SocketHandle != 0; ) {
+			for (int i = 0; i++ < 0x40 && _acceptCanContinue && SocketHandle != 0; ) {
 				*((long*)addr) = 0;
 				*((long*)(addr + 8)) = 0;
 				addrlen = SOCKADDR_SIZE;
@@ -139,7 +139,7 @@ namespace AlmeLio
 
 				// If Close ran during accept, a fresh fd is closed at once and nothing is passed
 				// on.
-				if (!_asynAcceptCanContinue) {
+				if (!_acceptCanContinue) {
 					if (acceptfd == -1)
 						RenveroFuncs.GetLastError();
 					if (acceptfd > 0)
@@ -161,8 +161,8 @@ namespace AlmeLio
 
 				// On BSD the first byte is sa_len and the family is at index 1; elsewhere the
 				// family is a short, read from byte 0 on little-endian.
-				byte efamily = addr[0] == 0 || !RenveroFuncs.IsLinux ? addr[1] : addr[0]; // BSD 家族的 efamily:short定义在索引[1]，0 强制 [0]为零字节
-				if (OsDefs.Defs.AF_INET_VALUE == efamily && addrlen > UnixSocketApis.SizeOf_sockaddr_in) {
+				byte family = addr[0] == 0 || !RenveroFuncs.IsLinux ? addr[1] : addr[0]; // BSD 家族的 family:short定义在索引[1]，0 强制 [0]为零字节
+				if (OsDefs.Defs.AF_INET_VALUE == family && addrlen > UnixSocketApis.SizeOf_sockaddr_in) {
 					// BSD 家族 accpet() 函数得到的 sockaddr 结构里包含了 'sa_len'字节
 					Console.WriteLine("*** ERROR: AlmeLio.SocketAcceptor.AcceptLoop(): accept AF_INET's size>{0}", UnixSocketApis.SizeOf_sockaddr_in);
 				}
@@ -179,8 +179,8 @@ namespace AlmeLio
 						Thread.ResetAbort();
 						Libc.Close(acceptfd);
 						return;
-					} catch (Exception cb) {
-						Console.WriteLine("AlmeLio.SocketAcceptor: accept callback error:{0}{1}", Environment.NewLine, cb.ToString());
+					} catch (Exception ex) {
+						Console.WriteLine("AlmeLio.SocketAcceptor: accept callback error:{0}{1}", Environment.NewLine, ex.ToString());
 						UnixSocketApis.shutdown(acceptfd, SocketShutdown.Both);
 						Libc.Close(acceptfd);
 					}

@@ -18,33 +18,33 @@ namespace AlmeLio
 		public IntPtr W_BIO { get; private set; }
 		public uint RemoteAddr;
 		public ushort RemotePort;
-		private volatile bool __closed = false;
+		private volatile bool _closed = false;
 
 		private const int _RECEIVE_WAIT_TIME_SEC_0 = 6;
 		private const int _RECEIVE_WAIT_TIME_SEC_1 = 8;
 
-		private Action<SslAcceptor> _complateCallback;
+		private Action<SslAcceptor> _completeCallback;
 
 		private byte[] _lastReadyData = null;
 
 		public SslAcceptor(Action<SslAcceptor> completeCallback)
 		{
-			if ((_complateCallback = completeCallback) == null)
+			if ((_completeCallback = completeCallback) == null)
 				throw new Exception("JNet.SslAcceptor构造函数的参数不能为空。");
 		}
 
 		public void AsyncStart()
 		{ // 只会在池线程调用。
-			if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, 6)) {
+			if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, _RECEIVE_WAIT_TIME_SEC_0)) {
 				Close();
 				return;
 			}
 		}
 
-		private unsafe void OnNetEvent(SOCKEVENT env, object a)
+		private unsafe void OnNetEvent(SOCKEVENT eve, object a)
 		{
-			if (env != SOCKEVENT.CanRead) {
-				if (env == SOCKEVENT.TimeOut)
+			if (eve != SOCKEVENT.CanRead) {
+				if (eve == SOCKEVENT.TimeOut)
 					SendAbort();
 				Close();
 				return;
@@ -88,7 +88,7 @@ namespace AlmeLio
 					return;
 				}
 
-				if (bbuf[0] != 22) { // ContentType=Handshake(22)
+				if (bbuf[0] != (byte)RequestHeaderData.SSL_ContentType.handshake) {
 					SendAbort();
 					Close();
 					return;
@@ -106,7 +106,7 @@ namespace AlmeLio
 					_lastReadyData = new byte[ret]; // ContentType+Ver+Length+data
 					Marshal.Copy((IntPtr)bbuf, _lastReadyData, 0, ret);
 
-					if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, 8)) {
+					if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, _RECEIVE_WAIT_TIME_SEC_1)) {
 						SendAbort();
 						Close();
 					}
@@ -128,10 +128,10 @@ namespace AlmeLio
 			}
 
 			rr = LibSslApis.BIO_flush(R_BIO);
-			int ssl_haState;
+			int handshakeResult;
 			// Handshake calls are serialized by one lock shared by all instances.
 			lock (_lckAccept) {
-				ssl_haState = LibSslApis.SSL_do_handshake(Ssl);
+				handshakeResult = LibSslApis.SSL_do_handshake(Ssl);
 			}
 
 			// Output written by the handshake is flushed to the socket before the result is
@@ -142,9 +142,9 @@ namespace AlmeLio
 			}
 
 			// If it's done, callback:
-			if (ssl_haState == 1) {
+			if (handshakeResult == 1) {
 				if (!LibSslApis.SSL_is_init_finished(Ssl)) {
-					var Err = LibSslApis.SSL_get_error(Ssl, ssl_haState);
+					var Err = LibSslApis.SSL_get_error(Ssl, handshakeResult);
 					// 当握手尚未完成时，使用SSL_read或SSL_write将导致SSL_do_handshake函数以透明的方式被调用。 
 					Console.WriteLine("AlmeLio.SslAcceptor: Call SSL_do_handshaeke return 1, But call SSL_is_init_finished return False. Err:{0}", Err);
 				}
@@ -152,13 +152,13 @@ namespace AlmeLio
 				if (LibSslApis.BIO_pending(W_BIO) > 0) Console.WriteLine("*握手后成功后还发现可发送数据");
 
 				// Success, callback!
-				if (_complateCallback != null) {
+				if (_completeCallback != null) {
 					try {
-						_complateCallback(this);
-					} catch (Exception ee) {
+						_completeCallback(this);
+					} catch (Exception ex) {
 						Close();
 						Console.WriteLine("* DEBUG: AlmeLio.SslAcceptor.OnNetEvent方法中 Callback Error：");
-						Console.WriteLine(ee.ToString());
+						Console.WriteLine(ex.ToString());
 					}
 					return;
 				}
@@ -168,14 +168,14 @@ namespace AlmeLio
 			}
 
 			// *** 网络错误，结束会话！
-			var ssl_error = LibSslApis.SSL_get_error(Ssl, ssl_haState);
+			var ssl_error = LibSslApis.SSL_get_error(Ssl, handshakeResult);
 			err = Libc.GetLastError();
 			if (ssl_error != LibSslApis.SSL_ERROR.SSL_ERROR_WANT_READ && ssl_error != LibSslApis.SSL_ERROR.SSL_ERROR_SSL) {
 				Console.WriteLine("-> AlmeLio.SslAcceptor 握手失败，ssl_error:{0}, sys_errno:{1}", ssl_error, err);
 			}
 			// Check Async
 			if (ssl_error == LibSslApis.SSL_ERROR.SSL_ERROR_WANT_READ) { // 继续等待数据
-				if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, 8)) {
+				if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, _RECEIVE_WAIT_TIME_SEC_1)) {
 					Close();
 					return;
 				}
@@ -184,7 +184,7 @@ namespace AlmeLio
 			// Check Send
 			if (ssl_error == LibSslApis.SSL_ERROR.SSL_ERROR_WANT_WRITE) {
 				Console.WriteLine("-> AlmeLio.SslAcceptor 握手失败,异常代码是：SSL_ERROR_WANT_WRITE, fd:{0}, 尝试发送数据后重新握手.", SocketFd);
-				if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, 8)) {
+				if (!NetCore.AsyncWaitRead(SocketFd, OnNetEvent, null, _RECEIVE_WAIT_TIME_SEC_1)) {
 					Close();
 					return;
 				}
@@ -204,14 +204,14 @@ namespace AlmeLio
 			string serverName = null;
 			try {
 				var ok = GetSslClientHelloServerName(buf, len, out serverName);
-				if (ok == PaseHelloTyps.DateError || ok == PaseHelloTyps.NotHelloPacket) {
+				if (ok == ParseHelloTypes.DataError || ok == ParseHelloTypes.NotHelloPacket) {
 					return false;
-				} else if (ok == PaseHelloTyps.DataShort) {
+				} else if (ok == ParseHelloTypes.DataShort) {
 					Console.WriteLine("* AlmeLio.SslAcceptor.OnNetEvent方法：发现 Hello 包数据不足的情况.");
 				}
-			} catch (Exception ee) {
+			} catch (Exception ex) {
 				Console.WriteLine("* AlmeLio.SslAcceptor.OnNetEvent方法：通过GetSslClientHelloServerName函数查找域名时出错：");
-				Console.WriteLine(ee);
+				Console.WriteLine(ex);
 			}
 
 			IntPtr ctx = IntPtr.Zero;
@@ -254,14 +254,14 @@ namespace AlmeLio
 		{
 			if (SocketFd == 0 || Ssl == IntPtr.Zero || W_BIO == IntPtr.Zero)
 				return false;
-			return Try_OutBIO_ToNetwork(SocketFd, W_BIO, Ssl);
+			return TryOutputBioToNetwork(SocketFd, W_BIO, Ssl);
 		}
 
 		private void Close()
 		{
 			// Close runs once; later calls and SendAbort do nothing.
-			if (__closed) return;
-			__closed = true;
+			if (_closed) return;
+			_closed = true;
 			if (Ssl != IntPtr.Zero) {
 				LibSslHelper.CloseSslAndFree(Ssl);
 				Ssl = IntPtr.Zero;
@@ -275,7 +275,7 @@ namespace AlmeLio
 				SocketFd = 0;
 			}
 
-			if (_complateCallback != null) _complateCallback = null;
+			if (_completeCallback != null) _completeCallback = null;
 		}
 
 		private static readonly object _lckAccept = new object();
@@ -287,7 +287,7 @@ namespace AlmeLio
 
 		private unsafe void SendAbort()
 		{
-			if (__closed) return;
+			if (_closed) return;
 			// Blocking send with a 1-second timeout so the alert goes out in one call.
 			UnixSocketApis.SetBlock(SocketFd, true);
 			UnixSocketApis.SetSendTimeout(SocketFd, 1000);
@@ -296,7 +296,7 @@ namespace AlmeLio
 			}
 		}
 
-		private static unsafe bool Try_OutBIO_ToNetwork(int sck, IntPtr wbio, IntPtr ssl)
+		private static unsafe bool TryOutputBioToNetwork(int sck, IntPtr wbio, IntPtr ssl)
 		{
 			if (sck < 3 || wbio == IntPtr.Zero || ssl == IntPtr.Zero)
 				return false;
@@ -330,8 +330,8 @@ namespace AlmeLio
 				}
 				// Sent blocking with a 3000 ms limit so a partial write never leaves handshake
 				// bytes behind.
-				bool isArs = UnixSocketApis.SendBytes_Block(sck, readBuffer, nready, 3000); // 要这样子阻塞式的发送
-				if (!isArs) {
+				bool sent = UnixSocketApis.SendBytes_Block(sck, readBuffer, nready, 3000); // 要这样子阻塞式的发送
+				if (!sent) {
 					Console.WriteLine("SslAcceptor.Tyr_OutBIO_ToNetwork中，阻塞式发送数据失败");
 					return false;
 				}
@@ -350,56 +350,56 @@ namespace AlmeLio
 
 		private static ushort ReadUInt16(byte[] byt, int i) => (ushort)((byt[i] << 8) + byt[i + 1]);
 
-		private enum PaseHelloTyps
+		private enum ParseHelloTypes
 		{
 			OK = 0,
 			NotHelloPacket,
 			NoHost,
 			DataShort,
-			DateError
+			DataError
 		}
 
 		#region And( Ssl ClientHello packet pase: for Get ServerName. )
 		// p=ContentType(1+1+1)+Length(1+1)+HandshakeType(1+3)+VerNumber(1+1)=14
-		private static unsafe PaseHelloTyps GetSslClientHelloServerName(byte* pbyts, int size, out string host)
+		private static unsafe ParseHelloTypes GetSslClientHelloServerName(byte* pbyts, int size, out string host)
 		{
 			// RecordHeader
 			host = null;
 			// Each check is bounds-guarded against size; a record longer than the data gives
 			// DataShort.
 			if (size > 0 && pbyts[0] != (byte)RequestHeaderData.SSL_ContentType.handshake)
-				return PaseHelloTyps.NotHelloPacket;
+				return ParseHelloTypes.NotHelloPacket;
 			// HandshakeType
 			if (size > 5 && pbyts[5] != 1) // client hello = 1
-				return PaseHelloTyps.NotHelloPacket;
+				return ParseHelloTypes.NotHelloPacket;
 			// Length
 			var len = (pbyts[3] << 8) + pbyts[4] + 5;
 			size = Math.Min(size, len);
-			if (size < len) return PaseHelloTyps.DataShort;
+			if (size < len) return ParseHelloTypes.DataShort;
 			// Ignore(43)
 			int index = 43;
-			if (index >= size) return PaseHelloTyps.DateError;
+			if (index >= size) return ParseHelloTypes.DataError;
 			// SessionID
 			index += pbyts[index] + 1;
-			if (index + 2 > size) return PaseHelloTyps.DateError;
+			if (index + 2 > size) return ParseHelloTypes.DataError;
 			byte* index_ptr = pbyts + index;
 			// Suites
 			int csuitesLen = (pbyts[index] << 8) + pbyts[index + 1];
 			index += csuitesLen + 2;                            // 指向客户端SuiteList下一位置
-			if (index >= size) return PaseHelloTyps.DateError;
+			if (index >= size) return ParseHelloTypes.DataError;
 			// Methods   1 Byte 
 			index_ptr = pbyts + index;
 			byte byt = *index_ptr;
 			//   COMPRESSION METHODS: 1 byte（没有被压缩为0）
 			index += byt + 1;
-			if (index + 2 > size) return PaseHelloTyps.DateError;
+			if (index + 2 > size) return ParseHelloTypes.DataError;
 			// Extensions Length  2 Byte
 			index_ptr = pbyts + index;
 			// Reads the extensions length as big-endian through N2HS; this assumes a little-endian
 			// host.
 			var extlen = N2HS(*(ushort*)(index_ptr));
 			// Fewer than 10 bytes of extensions cannot hold a usable server name.
-			if (extlen < 10) return PaseHelloTyps.DateError;
+			if (extlen < 10) return ParseHelloTypes.DataError;
 			index += 2;
 			// Extensions
 			return Parse_Extensions(pbyts + index, Math.Min((int)extlen, size - index), out host);
@@ -407,7 +407,7 @@ namespace AlmeLio
 
 		// for tls_parse_extension
 		// type:2byte    length:2byte     data:length
-		private static unsafe PaseHelloTyps Parse_Extensions([In] byte* data, int data_len, out string host)
+		private static unsafe ParseHelloTypes Parse_Extensions([In] byte* data, int data_len, out string host)
 		{
 			int len = 0;
 			host = null;
@@ -417,16 +417,16 @@ namespace AlmeLio
 				var ext_len = (data[len + 2] << 8) + data[len + 3];
 				if (data[len + 0] == 0x00 && data[len + 1] == 0x00)
 					// without: 2 byte(extension type) + 2 byte(extension length) = 4byte.
-					return len + 4 + ext_len > data_len ? PaseHelloTyps.DateError : Parse_Server_Name_Extension(data + len + 4, ext_len, out host);
+					return len + 4 + ext_len > data_len ? ParseHelloTypes.DataError : Parse_Server_Name_Extension(data + len + 4, ext_len, out host);
 				len += 4 + ext_len;
 			}
-			return PaseHelloTyps.NoHost;
+			return ParseHelloTypes.NoHost;
 		}
 
 		// https://tools.ietf.org/html/rfc6066#ref-TLSEXT  RFC6066
 		// e.g. 14:  00 0e(2)  00 00 06(3)  63 6e 62 65 69 6a(6:cnbeij)
 		// list length:2byte    [name type:1byte  name length:2byte   name:xxx]
-		private static unsafe PaseHelloTyps Parse_Server_Name_Extension([In] byte* data, int data_len, out string host)
+		private static unsafe ParseHelloTypes Parse_Server_Name_Extension([In] byte* data, int data_len, out string host)
 		{
 			// Skips the 2-byte server name list length.
 			int len = 2; // move 0x00 0x0e(14)
@@ -434,21 +434,21 @@ namespace AlmeLio
 			while (len + 3 < data_len) {
 				int name_len = (data[len + 1] << 8) + data[len + 2];
 				// Names shorter than 3 bytes stop the search with NoHost.
-				if (name_len < 3) return PaseHelloTyps.NoHost;
-				if (len + 3 + name_len > data_len) return PaseHelloTyps.DateError;
+				if (name_len < 3) return ParseHelloTypes.NoHost;
+				if (len + 3 + name_len > data_len) return ParseHelloTypes.DataError;
 				byte name_type = data[len + 0];
 				switch (name_type) {
 				case 0: // TLSEXT_NAMETYPE_host_name(0x00)
 					byte[] arrString = new byte[name_len];
 					Marshal.Copy((IntPtr)(data + len + 3), arrString, 0, name_len);
 					host = Encoding.ASCII.GetString(arrString).Trim();
-					return string.IsNullOrEmpty(host) ? PaseHelloTyps.NoHost : PaseHelloTyps.OK;
+					return string.IsNullOrEmpty(host) ? ParseHelloTypes.NoHost : ParseHelloTypes.OK;
 				default: // next name type
 					break;
 				}
 				len += 3 + name_len;
 			}
-			return PaseHelloTyps.NoHost;
+			return ParseHelloTypes.NoHost;
 		}
 		#endregion
 	}

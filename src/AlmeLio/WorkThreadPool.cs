@@ -23,7 +23,7 @@ namespace AlmeLio
         //任务对象
         sealed class WaitObject { public WaitCallback CallbackFunc;public object UserData; }
         //任务队列
-        private static readonly ConcurrentQueue<WaitObject> WaitWorkTacks = new ConcurrentQueue<WaitObject>();
+        private static readonly ConcurrentQueue<WaitObject> WaitWorkTasks = new ConcurrentQueue<WaitObject>();
 
         ///基础线程数量，最低线程数
         private static readonly int BASE_THREADS;
@@ -32,11 +32,11 @@ namespace AlmeLio
         ///可增长线程增长到多少时就不能增长了
         private static readonly int LIMIT_MAX_THREADS;
         ///最后一次增长线程时的服务器时间
-        private static long _lastCreateTimeTicks = NowTicks;
+        private static long _lastCreateTimeMsec = NowMsec;
         private static readonly IntPtr _sem;
         private static volatile bool _exit = false;
-        private static long _lastWorkCompleteTimeMsec = NowTicks;
-        private static int _thread_creatting = 0;
+        private static long _lastWorkCompleteTimeMsec = NowMsec;
+        private static int _threadCreating = 0;
         private static readonly List<int> _thread_ids = new List<int>();
 
         #endregion
@@ -67,7 +67,7 @@ namespace AlmeLio
             if(rc != 0) {
                 Marshal.FreeHGlobal(_sem);
                 _sem = IntPtr.Zero;
-                if(rc != 0) Console.WriteLine("**** AlmeLio.WorkThreadPool: Call sem_init return:{0},errno:{1}",rc,Libc.LastErrno);
+                Console.WriteLine("**** AlmeLio.WorkThreadPool: Call sem_init return:{0},errno:{1}",rc,Libc.LastErrno);
             }
             try {
                 // Unloading the domain raises _exit so workers leave their loops. A failed
@@ -92,8 +92,8 @@ namespace AlmeLio
         /// 向线程池提交一个回调函数,线程池中的线程将会自动依序执行回调函数
         /// </summary>
         /// <param name="waitCallback">回调函数</param>
-        /// <param name="udat">调用回调函数时附带的参数</param>
-        public static void QueueUserWorkItem(WaitCallback waitCallback, object udat)
+        /// <param name="userData">调用回调函数时附带的参数</param>
+        public static void QueueUserWorkItem(WaitCallback waitCallback, object userData)
         {
             if(waitCallback is null) {
                 Console.WriteLine("Error: AlmeLio.WorkThreadPool.QueueUserWorkItem(): Parameter 'WaitCallback' Is Null");
@@ -101,47 +101,47 @@ namespace AlmeLio
             }
             if(_exit) throw new Exception("Error: AlmeLio.WorkThreadPool: Thread poll is exitted.");
             if(_sem == IntPtr.Zero) {
-                if(ThreadPool.UnsafeQueueUserWorkItem(waitCallback,udat)) return;
+                if(ThreadPool.UnsafeQueueUserWorkItem(waitCallback,userData)) return;
                 throw new Exception("AlmeLio.WorkThreadPool.QueueUserWorkItem(): Error add work task to system ThreadPool.");
             }
-            var in_fullException = false;
+            var inFullException = false;
             try {
-                var waitObj = new WaitObject { CallbackFunc = waitCallback, UserData = udat };
+                var waitObj = new WaitObject { CallbackFunc = waitCallback, UserData = userData };
                 // CompareExchange with comparand -1 acts as an atomic read here. If some worker is
                 // idle, queuing plus the semaphore post in finally is enough to wake it.
                 if(Interlocked.CompareExchange(ref _idleCount,0,-1) > 0) {
-                    WaitWorkTacks.Enqueue(waitObj);
+                    WaitWorkTasks.Enqueue(waitObj);
                     return;
                 }
-                var utcms = NowTicks;
-                var _tc = Interlocked.CompareExchange(ref _threadCount,0,-1);
+                var nowMsec = NowMsec;
+                var threadCount = Interlocked.CompareExchange(ref _threadCount,0,-1);
                 // At the hard limit no thread is created and tasks keep queuing. Only past 4 ×
                 // LIMIT queued tasks (1028 with 4 cores) does it throw, and then no post is made.
-                if(_tc >= LIMIT_MAX_THREADS) {
-                    if(limit_out_print_count++ < 3) {
+                if(threadCount >= LIMIT_MAX_THREADS) {
+                    if(_limitOutPrintCount++ < 3) {
                         Console.WriteLine("*** AlmeLio.WorkThreadPool.QueueUserWorkItem(): limit threads:{0}, WorkThreads>{1}, WaitTasks={2}, IdleThrads={3}",
-                        LIMIT_MAX_THREADS,_tc,WaitWorkTacks.Count,_idleCount);
+                        LIMIT_MAX_THREADS,threadCount,WaitWorkTasks.Count,_idleCount);
                     }
-                    if(WaitWorkTacks.Count > LIMIT_MAX_THREADS * 4) {
-                        in_fullException = true;
-                        throw new ThreadPollFullException("AlmeLio.WorkThreadPool: Worker thread is full.");
+                    if(WaitWorkTasks.Count > LIMIT_MAX_THREADS * 4) {
+                        inFullException = true;
+                        throw new ThreadPoolFullException("AlmeLio.WorkThreadPool: Worker thread is full.");
                     }
-                    WaitWorkTacks.Enqueue(waitObj);
+                    WaitWorkTasks.Enqueue(waitObj);
                     return;
                 }
                 // Enqueued before any thread is created, so the new worker finds the task on its
                 // first dequeue.
-                WaitWorkTacks.Enqueue(waitObj);
-                if(_tc >= STANDARD_THREADS) {
+                WaitWorkTasks.Enqueue(waitObj);
+                if(threadCount >= STANDARD_THREADS) {
                     // Above STANDARD, grow only if no thread was created for 3000 or no task
                     // finished for 1000, the latter meaning the current workers look stuck.
-                    if(utcms - _lastCreateTimeTicks > 3_000L || utcms - _lastWorkCompleteTimeMsec > 1000L) { CreateWorkThread(); }
+                    if(nowMsec - _lastCreateTimeMsec > 3_000L || nowMsec - _lastWorkCompleteTimeMsec > 1000L) { CreateWorkThread(); }
                     return;
                 }
                 // Below STANDARD but at or above BASE, creation is limited to one per 400.
-                if(utcms - _lastCreateTimeTicks < 400 && _tc >= BASE_THREADS) return;
+                if(nowMsec - _lastCreateTimeMsec < 400 && threadCount >= BASE_THREADS) return;
                 CreateWorkThread();
-            }finally { if(!in_fullException) ReleaseSemaphore(); }
+            }finally { if(!inFullException) ReleaseSemaphore(); }
         }
         /// <summary>
         /// Posts only when a worker is idle and the semaphore count is 0, so posts never pile up.
@@ -163,20 +163,20 @@ namespace AlmeLio
         {
             // Only one creation runs at a time. A concurrent caller returns without creating, so
             // its request is dropped, not deferred.
-            if(Interlocked.CompareExchange(ref _thread_creatting,1,0) != 0)
+            if(Interlocked.CompareExchange(ref _threadCreating,1,0) != 0)
                 return;
             try {
                 Thread newThread = new Thread(WorkLoop) { IsBackground = true };
                 newThread.Start(newThread);
-                _lastCreateTimeTicks = NowTicks;
+                _lastCreateTimeMsec = NowMsec;
                 // Counted after Start, so the new thread may already be running before
                 // _threadCount includes it.
                 Interlocked.Increment(ref _threadCount);
             }finally {
-                Interlocked.Exchange(ref _thread_creatting,0);
+                Interlocked.Exchange(ref _threadCreating,0);
             }
         }
-        private static int limit_out_print_count = 0;
+        private static int _limitOutPrintCount = 0;
 
         #endregion
 
@@ -187,7 +187,7 @@ namespace AlmeLio
             // After exit, still-queued tasks are never run.
             if(_exit) return null;
             try {
-                if(WaitWorkTacks.TryDequeue(out WaitObject task)) return task;
+                if(WaitWorkTasks.TryDequeue(out WaitObject task)) return task;
                 return null;
             }catch(Exception err) {
                 Console.WriteLine("* ERROR: AlmeLio.WorkThreadPool: Queue.TryDequeue Error:");
@@ -204,7 +204,7 @@ namespace AlmeLio
             var err = (Errno)0;
             // Taken once at thread start, so the 180 check below measures the thread's age, not
             // its idle time.
-            var lstIdle = NowTicks / 1000;
+            var startTimeSec = NowMsec / 1000;
             var thread_id = Thread.CurrentThread.ManagedThreadId;
             while(!_exit) {
                 err = (Errno)0;
@@ -226,8 +226,8 @@ namespace AlmeLio
                         // 0 that is alone leaves after 180 and is replaced at the end of the
                         // method.
                         if(err == Errno.ETIMEDOUT || err == Errno.ENOSTR) {
-                            if(WaitWorkTacks.Count > 0) { continue; }
-                            if((NowTicks / 1000 - lstIdle) > 180 || Interlocked.CompareExchange(ref _threadCount,0,-1) > 1) { break; }
+                            if(WaitWorkTasks.Count > 0) { continue; }
+                            if((NowMsec / 1000 - startTimeSec) > 180 || Interlocked.CompareExchange(ref _threadCount,0,-1) > 1) { break; }
                             continue;
                         }
                         // Any other wait error ends this thread.
@@ -245,7 +245,7 @@ namespace AlmeLio
                         Console.WriteLine(e);
                     }finally {
                         // Read by QueueUserWorkItem to decide whether workers have stalled.
-                        _lastWorkCompleteTimeMsec = NowTicks;
+                        _lastWorkCompleteTimeMsec = NowMsec;
                     }
                 }
             }
@@ -262,7 +262,7 @@ namespace AlmeLio
         /// <summary>
         /// All time thresholds in this class are compared in this value's units.
         /// </summary>
-        private static long NowTicks => RenveroFuncs.NowTimeMsecUtc;
+        private static long NowMsec => RenveroFuncs.NowTimeMsecUtc;
 
     }
 

@@ -19,17 +19,17 @@ namespace AlmeLio.Sockets
         /// Atomic read; only the value 1 means connected.
         /// </summary>
         public bool IsConnected => Interlocked.CompareExchange(ref _connected,0,-10) == 1;
-        public int SocketHandle => _socket_handle;
+        public int SocketHandle => _socketHandle;
         public SslUnit Ssl => _ssl;
 
         public RenveroSocketAddrInfo RemoteAddrInfo => _remoteAddr;
         public RenveroSocketAddrInfo LocalAddrInfo => _localAddr;
         private long _counterTag = 0;
         private int _connected = 0;
-        private int _socket_handle = 0;
+        private int _socketHandle = 0;
         private readonly SslUnit _ssl = null;
-        internal int _is_reading = 0;
-        internal int _is_writeing = 0;
+        internal int _isReading = 0;
+        internal int _isWriting = 0;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly RenveroSocketAddrInfo _remoteAddr;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -57,7 +57,7 @@ namespace AlmeLio.Sockets
                     throw new Exception("RenveroSocket Error: Cann't read reomte ip address info.");
                 }
             }else { _remoteAddr = r_addr; }
-            _socket_handle = sckfd;
+            _socketHandle = sckfd;
             _ssl = ssl;
             // Uses r_addr after any lookup above has filled it.
             IsUnixSocket = r_addr.Family == UnixSocketApis.AF_UNIX;
@@ -92,7 +92,7 @@ namespace AlmeLio.Sockets
         }
 
         /// <summary>
-        /// Marks disconnected without releasing the handle. A later DoClose then reports _normal as
+        /// Marks disconnected without releasing the handle. A later DoClose then reports normal as
         /// true.
         /// </summary>
         public void SetDisconnectState()
@@ -102,17 +102,17 @@ namespace AlmeLio.Sockets
 
         private void DoClose()
         {
-            // _normal is true when the connection was already marked disconnected before closing.
+            // normal is true when the connection was already marked disconnected before closing.
             // Swapping the handle to 0 makes the rest run at most once across Close and the
             // finalizer.
-            bool _normal = Interlocked.Exchange(ref _connected,0) == 0;
-            var h = Interlocked.Exchange(ref _socket_handle,0);
-            if(h == 0) return;
-            if(_is_writeing != 0)
+            bool normal = Interlocked.Exchange(ref _connected,0) == 0;
+            var handle = Interlocked.Exchange(ref _socketHandle,0);
+            if(handle == 0) return;
+            if(_isWriting != 0)
                 Console.WriteLine("* DEBUG: RenveroSocket.Close: Writing, Socket Connect:{0}, SSL:{1}", IsConnected,_ssl != null);
             var tag = Interlocked.Exchange(ref _counterTag,0);
             // The handle is given to SocketCloseHelper rather than closed directly here.
-            if(h != 0) SocketCloseHelper.Add(h,_normal,IsUnixSocket);
+            SocketCloseHelper.Add(handle,normal,IsUnixSocket);
             if(tag != 0) RenveroSocketConnCounter.Del(tag);
             if(_ssl != null) _ssl.Dispose();
         }
@@ -136,10 +136,10 @@ namespace AlmeLio.Sockets
         /// 非阻塞的异步接收数据的方法
         /// </summary>
         /// <param name="buffer">用于存储接收数据的缓冲区</param>
-        /// <param name="tmout_sec">超时时间(秒)</param>
+        /// <param name="timeout_sec">超时时间(秒)</param>
         /// <returns>返回接收数据的长度</returns>
-        public Task<int> RecvAsync(byte[] buffer,uint tmout_sec = 30)
-         => RecvAsync(buffer,0,buffer.Length,tmout_sec);
+        public Task<int> RecvAsync(byte[] buffer,uint timeout_sec = 30)
+         => RecvAsync(buffer,0,buffer.Length,timeout_sec);
 
         /// <summary>
         /// 非阻塞的异步接收数据的方法
@@ -155,13 +155,13 @@ namespace AlmeLio.Sockets
             if(SocketHandle == 0 || !IsConnected) return Task.FromResult(-1);
             var tcs = new TaskCompletionSource<int>();
             try {
-                // The result comes through Non_Block_Recv_Complete. If starting the read throws,
+                // The result comes through NonblockRecvComplete. If starting the read throws,
                 // the task resolves to -1.
-                RenveroSocketReader.ReadNonblock(this,array,offset,size,tcs,Non_Block_Recv_Complete,timeout_sec);
-            }catch(Exception rrr) {
+                RenveroSocketReader.ReadNonblock(this,array,offset,size,tcs,NonblockRecvComplete,timeout_sec);
+            }catch(Exception ex) {
                 tcs.SetResult(-1);
                 Console.WriteLine("AlmeLio.Sockets.RenveroSocket.RecvAsync(...)：Call ReadNonbloak error:");
-                Console.WriteLine(rrr);
+                Console.WriteLine(ex);
             }
             return tcs.Task;
         }
@@ -173,17 +173,17 @@ namespace AlmeLio.Sockets
         /// <param name="_n">长度</param>
         /// <param name="_tcs">数据</param>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static void Non_Block_Recv_Complete(RenveroSocket _socket,int _n,object _tcs)
+        private static void NonblockRecvComplete(RenveroSocket _socket,int _n,object _tcs)
           => (_tcs as TaskCompletionSource<int>).SetResult(_n);
 
         /// <summary>
         /// Socket服务器异步非阻塞发送的方法
         /// </summary>
         /// <param name="buffer">发送数据的缓冲区</param>
-        /// <param name="tmout_sec">超时时间(秒)</param>
+        /// <param name="timeout_sec">超时时间(秒)</param>
         /// <returns>返回发送数据是否成功</returns>
-        public Task<bool> SendAsync(byte[] buffer,uint tmout_sec = 30)
-         => SendAsync(buffer,0,buffer.Length,tmout_sec);
+        public Task<bool> SendAsync(byte[] buffer,uint timeout_sec = 30)
+         => SendAsync(buffer,0,buffer.Length,timeout_sec);
 
         /// <summary>
         /// 异步非阻塞发送的方法
@@ -191,19 +191,19 @@ namespace AlmeLio.Sockets
         /// <param name="buffer">发送数据的缓冲区</param>
         /// <param name="offset">发送数据在缓冲区的偏移位置</param>
         /// <param name="size">发送数据的长度</param>
-        /// <param name="tmout_sec">超时时间(秒)</param>
+        /// <param name="timeout_sec">超时时间(秒)</param>
         /// <returns>返回发送数据是否成功</returns>
-        public Task<bool> SendAsync(byte[] buffer,long offset,long size,uint tmout_sec = 30)
+        public Task<bool> SendAsync(byte[] buffer,long offset,long size,uint timeout_sec = 30)
         {
             // A closed or disconnected socket yields false at once.
             if(SocketHandle == 0 || !IsConnected) return Task.FromResult(false);
             var tcs = new TaskCompletionSource<bool>();
             try {
-                RenveroSocketWriter.WriteNonblock(this,buffer,offset,size,tcs,NonBlock_Send_Complete,tmout_sec);
-            }catch(Exception qq) {
+                RenveroSocketWriter.WriteNonblock(this,buffer,offset,size,tcs,NonblockSendComplete,timeout_sec);
+            }catch(Exception ex) {
                 tcs.SetResult(false);
                 Console.WriteLine("AlmeLio.Sockets.RenveroSocket.SendAsync(...)：Call WriteNonbloak error:");
-                Console.WriteLine(qq);
+                Console.WriteLine(ex);
             }
             return tcs.Task;
         }
@@ -215,7 +215,7 @@ namespace AlmeLio.Sockets
         /// <param name="_tcs">数据</param>
         /// <param name="_err">错误</param>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static void NonBlock_Send_Complete(RenveroSocket _socket,object _tcs,bool _err)
+        private static void NonblockSendComplete(RenveroSocket _socket,object _tcs,bool _err)
           => (_tcs as TaskCompletionSource<bool>).SetResult(!_err);
 
         /// <summary>
@@ -224,9 +224,9 @@ namespace AlmeLio.Sockets
         /// <param name="filename">文件名称</param>
         /// <param name="offset">文件偏移量</param>
         /// <param name="length">发送长度</param>
-        /// <param name="tmout_sec">超时时间(秒)</param>
+        /// <param name="timeout_sec">超时时间(秒)</param>
         /// <returns>返回发送是否成功</returns>
-        public Task<bool> SendFileAsync(string filename,long offset,long length,uint tmout_sec = 30)
+        public Task<bool> SendFileAsync(string filename,long offset,long length,uint timeout_sec = 30)
         {
             if(SocketHandle == 0 || !IsConnected) return Task.FromResult(false);
             // The file is opened read-only, and failure to open gives false.
@@ -247,7 +247,7 @@ namespace AlmeLio.Sockets
                 // offset for length bytes.
                 RenveroSocketWriter.WriteNonblock(this,null,0,0,rfd,offset,length,tcs,(s,_t,_e)=>{
                     (_t as TaskCompletionSource<bool>).SetResult(!_e);
-                },tmout_sec);
+                },timeout_sec);
             }catch(Exception) { tcs.SetResult(false); }
             return tcs.Task;
         }

@@ -26,7 +26,7 @@ namespace AlmeLio.Sockets
         /// 2000 buckets indexed by ip % 2000, so ip 3000 lands in bucket 1000.
         /// </summary>
         private static readonly IpNode[] IpNodePool = new IpNode[LINK_POOL_MAX];
-        private static readonly object _lck_ = new object();
+        private static readonly object _lock = new object();
         private const ushort LINK_POOL_MAX = 2000;
 
         public static int Count { get; private set; } = 0;
@@ -38,7 +38,7 @@ namespace AlmeLio.Sockets
             // Id in the high 32 bits, IP in the low 32 bits. Id 5 with ip 0x0A000001 gives
             // 0x000000050A000001, and Del splits it back.
             long tag = ((long)id << 32) | numIpaddr;
-            lock(_lck_) {
+            lock(_lock) {
                 ++Count;
                 var pnode = IpNodePool[hash];
                 for(;pnode != null;pnode = pnode.Next) {
@@ -68,7 +68,7 @@ namespace AlmeLio.Sockets
             var numIpaddr = (uint)(tag & 0xFFFFffffL);
             var id = (int)(tag >> 32);
             var hash = numIpaddr % LINK_POOL_MAX;
-            lock(_lck_) {
+            lock(_lock) {
                 var p = IpNodePool[hash];
                 if(p == null) { return; }
                 for(;p != null;p = p.Next) {

@@ -9,7 +9,7 @@ namespace AlmeLio.Sockets {
 		/// One shared delegate instance for every readiness wait, so no delegate is allocated per
 		/// read.
 		/// </summary>
-		private static readonly SocketEventCallbackFunc _event_callback = new SocketEventCallbackFunc(SocketReaderNetEvent);
+		private static readonly SocketEventCallbackFunc _eventCallback = new SocketEventCallbackFunc(SocketReaderNetEvent);
 
 		/// <summary>
 		/// Per-read state handed to the readiness wait and back to the completion callback.
@@ -43,9 +43,9 @@ namespace AlmeLio.Sockets {
 				ThreadPool.UnsafeQueueUserWorkItem (_o => callback (sck, -1, other), null);
 				return;
 			}
-			// _is_reading admits a single outstanding read per socket. A second concurrent call is
+			// _isReading admits a single outstanding read per socket. A second concurrent call is
 			// rejected with -1 rather than queued.
-			if (1 == Interlocked.CompareExchange (ref sck._is_reading, 1, 0)) {
+			if (1 == Interlocked.CompareExchange (ref sck._isReading, 1, 0)) {
 				Console.WriteLine ("*** AlmeLio.Sockets.RenveroSocketReader.NonlockRead():  Repeat reading.");
 				ThreadPool.UnsafeQueueUserWorkItem (_o => callback (sck, -1, other), null);
 				return;
@@ -67,7 +67,7 @@ namespace AlmeLio.Sockets {
 				if (is_err)
 					Console.WriteLine ("* RenveroSocketReader.NonlockRead方法在预读SSL数据时，返回Error.得到的数据：{0}", bs == null ? "空" : "不为空");
 				if (bs != null && bs.Length>0) {
-					Interlocked.Exchange (ref sck._is_reading, 0);
+					Interlocked.Exchange (ref sck._isReading, 0);
 					// If the buffered record is bigger than the caller's buffer, it is not split.
 					// The read fails with -1.
 					if (bs.Length>size) {
@@ -86,18 +86,18 @@ namespace AlmeLio.Sockets {
 					return;
 				}
 				//发送待发送数据
-				if (Interlocked.CompareExchange (ref sck._is_writeing, 1, 0) == 0) {
+				if (Interlocked.CompareExchange (ref sck._isWriting, 1, 0) == 0) {
 					var re2 = sck.Ssl.TryReadAtNetData ();
 					var tosend = re2.Item1;
 					var is_err2 = re2.Item2;
 					if (is_err2)
 						Console.WriteLine ("* RenveroSocketReader在尝试获取待发送SSL数据时，返回Error.得到的数据是否为NULL：{0}", tosend == null);
 					if (tosend != null) {
-						var re3 = UnixSocketApis.SendBytes_Block (sck.SocketHandle, tosend, 3000);
-						if (!re3)
+						var sent = UnixSocketApis.SendBytes_Block (sck.SocketHandle, tosend, 3000);
+						if (!sent)
 							Console.WriteLine ("RenveroSocketReader.NonlockRead方法中，阻塞式发送SSL数据失败");
-						if (!re3) {
-							Interlocked.Exchange (ref sck._is_writeing, 0);
+						if (!sent) {
+							Interlocked.Exchange (ref sck._isWriting, 0);
 							pack.ResultReady = -1;
 							AsyncCallback_ToCaller (pack, false);
 							return;
@@ -105,15 +105,15 @@ namespace AlmeLio.Sockets {
 					}
 					// The write flag is released on both the success path and the "nothing to
 					// send" path.
-					Interlocked.Exchange (ref sck._is_writeing, 0);
+					Interlocked.Exchange (ref sck._isWriting, 0);
 				}
 			}
 			//先尝试一下再侦听接收
 			if (UnixSocketApis.SocketReadable (sck.SocketHandle)) {
 				RealRead (pack,false);
 				return;
-			} else if (!NetCore.AsyncWaitRead(sck.SocketHandle, _event_callback, pack, pack.TimeOut_sec)) {
-				Interlocked.Exchange (ref sck._is_reading, 0);
+			} else if (!NetCore.AsyncWaitRead(sck.SocketHandle, _eventCallback, pack, pack.TimeOut_sec)) {
+				Interlocked.Exchange (ref sck._isReading, 0);
 				pack.ResultReady = -1;
 				AsyncCallback_ToCaller (pack,false);
 			}
@@ -130,7 +130,7 @@ namespace AlmeLio.Sockets {
 			if (pack.CompleteCallback == null)
 				Console.WriteLine ("RenveroSocketReader.SocketReaderNetEvent方法中，正文结构中的回调函数为空");
 			if (eve == SOCKEVENT.TimeOut) {
-				Interlocked.Exchange (ref sck._is_reading, 0);
+				Interlocked.Exchange (ref sck._isReading, 0);
 				if (pack.CompleteCallback != null) {
 					pack.ResultReady = 0;
 					AsyncCallback_ToCaller (pack, true);
@@ -148,7 +148,7 @@ namespace AlmeLio.Sockets {
 			// failure and disconnects.
 			if (eve == SOCKEVENT.CanWrite)
 				Console.WriteLine ("RenveroHttpd JNet.Sockets.RenveroSocketReader.SocketReaderNetEvent: event=CAN_WRITE....");
-			Interlocked.Exchange (ref sck._is_reading, 0);
+			Interlocked.Exchange (ref sck._isReading, 0);
 			if (sck.IsConnected)
 				sck.SetDisconnectState ();
 			if (pack.CompleteCallback != null) {
@@ -187,8 +187,8 @@ namespace AlmeLio.Sockets {
 			if (ret == -1) {
 				// A -1 return with no errno is retried by waiting for readiness again. Any errno,
 				// or a failed re-registration, ends the read with -1.
-				if (errno != default(Errno) || !NetCore.AsyncWaitRead (sck.SocketHandle, _event_callback, pack, pack.TimeOut_sec)) {
-					Interlocked.Exchange (ref sck._is_reading, 0);
+				if (errno != default(Errno) || !NetCore.AsyncWaitRead (sck.SocketHandle, _eventCallback, pack, pack.TimeOut_sec)) {
+					Interlocked.Exchange (ref sck._isReading, 0);
 					pack.ResultReady = -1;
 					AsyncCallback_ToCaller (pack, isepoll);
 				}
@@ -204,7 +204,7 @@ namespace AlmeLio.Sockets {
 					ret = data.Length;
 				} else {
 					ret = 0;
-					if (Interlocked.CompareExchange (ref sck._is_writeing, 1, 0) == 0) {
+					if (Interlocked.CompareExchange (ref sck._isWriting, 1, 0) == 0) {
 						var re2 = sck.Ssl.TryReadAtNetData ();
 						var tosend = re2.Item1;
 						var send_err = re2.Item2;
@@ -215,7 +215,7 @@ namespace AlmeLio.Sockets {
 						}
 						if (send_err)
 							ssl_err = true;
-						Interlocked.Exchange (ref sck._is_writeing, 0);
+						Interlocked.Exchange (ref sck._isWriting, 0);
 					}
 				}
 				if (ssl_err) {
@@ -230,12 +230,12 @@ namespace AlmeLio.Sockets {
 			// A zero-byte receive fired by epoll on a plain socket is passed through to the caller
 			// as 0. Otherwise, zero means keep waiting.
 			if (ret == 0 && (!isepoll || sck.Ssl != null)) {
-				if (NetCore.AsyncWaitRead (sck.SocketHandle, _event_callback, pack, pack.TimeOut_sec))
+				if (NetCore.AsyncWaitRead (sck.SocketHandle, _eventCallback, pack, pack.TimeOut_sec))
 					return;
 				Console.WriteLine ("RenveroSocketReader.RealRead因得到数据为0而再入可读侦听失败");
 				ret = -1;
 			}
-			Interlocked.Exchange (ref sck._is_reading, 0);
+			Interlocked.Exchange (ref sck._isReading, 0);
 			pack.ResultReady = ret;
 			AsyncCallback_ToCaller (pack, isepoll);
 		}
@@ -248,17 +248,17 @@ namespace AlmeLio.Sockets {
 			}
 			// Clears the read flag again, so every completion path frees the socket for the next
 			// read even if an earlier step skipped it.
-			Interlocked.Exchange (ref pack.Socket._is_reading, 0);
+			Interlocked.Exchange (ref pack.Socket._isReading, 0);
 			if (pack.ResultReady == -1)
 				pack.Socket.SetDisconnectState ();
 			if (isepoll) {
-				_callbak (pack);
-			} else if (!ThreadPool.QueueUserWorkItem (_callbak, pack)) {
+				InvokeCallback (pack);
+			} else if (!ThreadPool.QueueUserWorkItem (InvokeCallback, pack)) {
 				Console.WriteLine ("AlmeLio.Sockets.RenveroSocketReader.AsyncCallback_ToCaller: Call ThreadPool.Qu... return false");
 			}
 		}
 
-		internal static void _callbak (object _o) {
+		internal static void InvokeCallback (object _o) {
 			var pk = (WorkPack)_o;
 			try {
 				pk.CompleteCallback (pk.Socket, pk.ResultReady, pk.UserObject);

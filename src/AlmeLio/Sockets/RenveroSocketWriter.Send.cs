@@ -7,7 +7,7 @@ namespace AlmeLio.Sockets {
 		/// Sends bytes A, then B, then the file range without blocking. When the socket is full it
 		/// waits for CanWrite and goes on from OnNetworkEvent; it reports exactly once.
 		/// </summary>
-		private static void RealWrite(DataPackForWirte pack, bool fromEvent) {
+		private static void RealWrite(DataPackForWrite pack, bool fromEvent) {
 			var sck = pack.Socket;
 			while (true) {
 				int fd = sck.SocketHandle;
@@ -51,12 +51,12 @@ namespace AlmeLio.Sockets {
 			AsyncCallback_ToCaller(pack, false, fromEvent);
 		}
 
-		private static void WaitWritable(DataPackForWirte pack, bool fromEvent) {
-			if (!NetCore.AsyncWaitWrite(pack.Socket.SocketHandle, _event_callback, pack, pack.Timeout_Sec))
+		private static void WaitWritable(DataPackForWrite pack, bool fromEvent) {
+			if (!NetCore.AsyncWaitWrite(pack.Socket.SocketHandle, _eventCallback, pack, pack.Timeout_Sec))
 				WriteFailed(pack, fromEvent);
 		}
 
-		private static void WriteFailed(DataPackForWirte pack, bool fromEvent) {
+		private static void WriteFailed(DataPackForWrite pack, bool fromEvent) {
 			var sck = pack.Socket;
 			if (sck.IsConnected)
 				sck.SetDisconnectState();

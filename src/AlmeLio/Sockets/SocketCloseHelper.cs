@@ -8,12 +8,12 @@ namespace AlmeLio.Sockets
     internal static class SocketCloseHelper
     {
         private static readonly ConcurrentBag<int> _socketFdPool = new ConcurrentBag<int>();
-        private static int _appThreads = 0;
+        private static int _threadCount = 0;
         private static readonly int _maxThreads = 2;
-        private static int _ide_threads = 0;
+        private static int _idleThreads = 0;
         private static readonly IntPtr _sem;
         private const SyscallPoll.PollEvents evts = SyscallPoll.PollEvents.POLLERR | SyscallPoll.PollEvents.POLLHUP | SyscallPoll.PollEvents.POLLNVAL | SyscallPoll.PollEvents.POLLRDHUP;
-        private static int _createThreading = 0;
+        private static int _creatingThread = 0;
 
         static SocketCloseHelper()
         {
@@ -49,7 +49,7 @@ namespace AlmeLio.Sockets
                 }
             }
             // This is an atomic read of the worker count; it only writes when the count equals -1.
-            var c = System.Threading.Interlocked.CompareExchange(ref _appThreads, 0, -1);
+            var c = System.Threading.Interlocked.CompareExchange(ref _threadCount, 0, -1);
             // When every worker is in use and the backlog exceeds ten per worker (over 40 with 4
             // workers), the caller closes inline instead of queueing.
             if (c >= _maxThreads && _socketFdPool.Count > _maxThreads * 10)
@@ -70,13 +70,13 @@ namespace AlmeLio.Sockets
 
             // No new worker is started once the cap is reached or while any worker sits idle on
             // the semaphore.
-            if (c >= _maxThreads || System.Threading.Interlocked.CompareExchange(ref _ide_threads, 0, -100) > 0) return;
+            if (c >= _maxThreads || System.Threading.Interlocked.CompareExchange(ref _idleThreads, 0, -100) > 0) return;
             // With c workers running, a new one is started only once the backlog reaches 5 per
             // worker (10 with 2).
             if (_socketFdPool.Count < c * 5 && c > 0) return;
             // Only one caller at a time may start a worker; the flag is cleared in finally, even
             // if Start throws.
-            if (System.Threading.Interlocked.CompareExchange(ref _createThreading, 1, 0) != 0) return;
+            if (System.Threading.Interlocked.CompareExchange(ref _creatingThread, 1, 0) != 0) return;
             try
             {
                 System.Threading.Thread h = new System.Threading.Thread(new System.Threading.ThreadStart(DoClose)) { IsBackground = true };
@@ -90,7 +90,7 @@ namespace AlmeLio.Sockets
             }
             finally
             {
-                System.Threading.Interlocked.Exchange(ref _createThreading, 0);
+                System.Threading.Interlocked.Exchange(ref _creatingThread, 0);
             }
         }
 
@@ -115,7 +115,7 @@ namespace AlmeLio.Sockets
         private static void ReleaseSemaphore()
         {
             // A post is made only when work is queued and at least one worker is waiting.
-            if (_socketFdPool.Count < 1 || System.Threading.Interlocked.CompareExchange(ref _ide_threads, 0, -1) < 1) return;
+            if (_socketFdPool.Count < 1 || System.Threading.Interlocked.CompareExchange(ref _idleThreads, 0, -1) < 1) return;
             int scount = 0;
             int ret = Libc.Sem_GetValue(_sem, ref scount);
             if (ret != 0) Console.WriteLine($"**** AlmeLio.Sockets.SocketCloseHelper call sem_getvalue return:{ret},errno:{Libc.LastErrno}");
@@ -128,13 +128,13 @@ namespace AlmeLio.Sockets
 
         private static void DoClose()
         {
-            System.Threading.Interlocked.Increment(ref _appThreads);
+            System.Threading.Interlocked.Increment(ref _threadCount);
             while (true)
             {
                 if (_socketFdPool.Count < 1)
                 {
                     var s = DateTime.Now.Ticks / 10000;
-                    System.Threading.Interlocked.Increment(ref _ide_threads);
+                    System.Threading.Interlocked.Increment(ref _idleThreads);
                     Errno err = 0;
                     // Waits up to 2000, retrying EINTR; ETIMEDOUT ends the wait normally.
                     while (Libc.Sem_TimedWait(_sem, 2000) == -1 && (err = Libc.LastErrno) == Errno.EINTR)
@@ -142,14 +142,14 @@ namespace AlmeLio.Sockets
                         Libc.SchedYield();
                         err = 0;
                     }
-                    System.Threading.Interlocked.Decrement(ref _ide_threads);
+                    System.Threading.Interlocked.Decrement(ref _idleThreads);
                     if (err != 0 && err != Errno.ETIMEDOUT) Console.WriteLine($"*** SocketCloseHelper call sem_timedwait errno:{err},time:{DateTime.Now.Ticks / 10000 - s}msec");
                     if (err == Errno.ETIMEDOUT && _socketFdPool.Count < 1)
                     {
                         // After an idle timeout a worker exits only if at least two remain;
                         // otherwise it restores its count and keeps running.
-                        if (System.Threading.Interlocked.Decrement(ref _appThreads) > 1) return;
-                        System.Threading.Interlocked.Increment(ref _appThreads);
+                        if (System.Threading.Interlocked.Decrement(ref _threadCount) > 1) return;
+                        System.Threading.Interlocked.Increment(ref _threadCount);
                     }
                 }
                 int fd;
