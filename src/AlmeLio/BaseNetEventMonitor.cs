@@ -13,7 +13,7 @@ namespace AlmeLio
             {
                 long lastChecktimeSec = System.Threading.Interlocked.Read(ref PollEventStartTimeSec);
                 if (0 == lastChecktimeSec) return false;
-                long t = SelvaBex.RenveroFuncs.NowTimeNum - lastChecktimeSec;
+                long t = SelvaBex.RenveroFuncs.NowTimeSecUtc - lastChecktimeSec;
                 if (t > 8 && (t < 100000000L)) return true;
                 return false;
             }

@@ -221,7 +221,7 @@ namespace AlmeLio
 			}
 
 			if (ctx == IntPtr.Zero) {
-				ctx = LibSslHelper._defaultCtx;
+				ctx = LibSslHelper.DefaultCtx;
 			}
 			if (ctx == IntPtr.Zero) {
 				Console.WriteLine("*  DEBUG: AlmeLio.SslAcceptor.OnNetEvent方法中，创建CTX失败");

@@ -147,7 +147,7 @@ namespace PelteVex {
 				throw new Exception("参数非法");
 			}
 
-			int fd_listen = UnixSocketApis.socket(UnixSocketApis.AF_INET, UnixSocketApis.SOCK_STREAM, UnixSocketApis.IPPOROTO_IP);
+			int fd_listen = UnixSocketApis.socket(UnixSocketApis.AF_INET, UnixSocketApis.SOCK_STREAM, UnixSocketApis.IPPROTO_IP);
 
 			// Descriptors 0 to 2 are standard streams, so any value below 3 is treated as a
 			// failure.

@@ -52,7 +52,7 @@ namespace PelteVex {
 			if (!string.IsNullOrEmpty(startArg.UserName)) {
 				// Runs before the application domain is loaded, so the site code runs under the
 				// target user; on failure the worker continues under the current identity.
-				bool ok = RenveroFuncs.ChanageUser(startArg.UserName, true);
+				bool ok = RenveroFuncs.ChangeUser(startArg.UserName, true);
 				if (!ok)
 					Console.WriteLine("Aspd 更改用户进程身份失败。目标用户名是：{0}", startArg.UserName);
 			}
@@ -146,7 +146,7 @@ namespace PelteVex {
 			Console.WriteLine("AspdWorker 强制退出自身，站名：{0}", _sitename);
 		}
 
-		private static long lastCheckAutoExitTime = RenveroFuncs.NowTimeNum2;
+		private static long lastCheckAutoExitTime = RenveroFuncs.NowMonotonicMsec;
 
 		/// <summary>
 		/// 在asp.net worker process谢幕过程中调用，等待unload结束时发送信号通知
@@ -299,8 +299,8 @@ namespace PelteVex {
 				return;
 			}
 
-			long timeNum = RenveroFuncs.NowTimeNum2;
-			// Resource limits are checked at most once per 20000 units of NowTimeNum2.
+			long timeNum = RenveroFuncs.NowMonotonicMsec;
+			// Resource limits are checked at most once per 20000 ms.
 			if (timeNum - lastCheckAutoExitTime > 20000) {
 				lastCheckAutoExitTime = timeNum;
 				CheckAutoExit();

@@ -297,7 +297,7 @@ namespace SelvaBex
 
         [SuppressUnmanagedCodeSecurity]
         [DllImport(LibsslSo, SetLastError = true)]
-        internal static extern IntPtr SSL_get_servername(IntPtr ssl, int tlsextTye);
+        internal static extern IntPtr SSL_get_servername(IntPtr ssl, int tlsextType);
 
         /// <summary>
         /// The result is marshalled with the default bool rules, so any non-zero native result
@@ -426,7 +426,7 @@ namespace SelvaBex
 
         internal delegate SSL_TLSEXT_ERR DeleServerNameCallback(IntPtr a, IntPtr b, IntPtr c);
 
-        internal delegate int DeleSslVerifyCallbak(int ok, IntPtr x509_store_ctx);
+        internal delegate int DeleSslVerifyCallback(int ok, IntPtr x509_store_ctx);
         /// <summary>
         /// Maps an error code to a readable name for logs.
         /// </summary>
@@ -534,11 +534,11 @@ namespace SelvaBex
             return (int)SSL_CTX_Ctrl(ctx, 54, 0, arg);
         }
 
-        internal static void SSL_set_verify(IntPtr ssl, int mode, DeleSslVerifyCallbak callback)
+        internal static void SSL_set_verify(IntPtr ssl, int mode, DeleSslVerifyCallback callback)
         {
             // The same lifetime rule applies here: keep the delegate alive for as long as this SSL
             // object can run its verify callback.
-            IntPtr ptr = Marshal.GetFunctionPointerForDelegate<DeleSslVerifyCallbak>(callback);
+            IntPtr ptr = Marshal.GetFunctionPointerForDelegate<DeleSslVerifyCallback>(callback);
             SSL_set_verify(ssl, mode, ptr);
         }
 

@@ -20,32 +20,32 @@ namespace SelvaBex
         /// <summary>
         /// *ctx应用字典，用于缓存已经加载的Ctx。
         /// </summary>
-        private static readonly ConcurrentDictionary<string, IntPtr> _CtxBuffer;
+        private static readonly ConcurrentDictionary<string, IntPtr> _ctxByServerName;
         /// <summary>
         /// *默认的CTX：方法CreateCtx的传参serverNames里含有"*"的CTX，否则为第一个创建的CTX。
         /// </summary>
-        public static IntPtr _defaultCtx;
-        private delegate int Generate_Session_Callback(IntPtr a, IntPtr b, IntPtr c); 
+        public static IntPtr DefaultCtx;
+        private delegate int GenerateSessionIdCallback(IntPtr a, IntPtr b, IntPtr c); 
         /// <summary>
         /// *生成session id的回调，由SSL_CTX_set_generate_session_id注册。
         /// </summary>
-        private static readonly Generate_Session_Callback _deleSession_callback;
+        private static readonly GenerateSessionIdCallback _sessionIdCallback;
         /// <summary>
         /// *ssl servername 回调实例。握手时根据客户端请求的servername选择相应的CTX。
         /// </summary>
         private static readonly LibSslApis.DeleServerNameCallback _deleServerNameCallback;
-        private static readonly byte[] session_id_prefix;
+        private static readonly byte[] _sessionIdPrefix;
         static LibSslHelper()
         {
-            _CtxBuffer = new ConcurrentDictionary<string, IntPtr>();
-            _defaultCtx = IntPtr.Zero;
+            _ctxByServerName = new ConcurrentDictionary<string, IntPtr>();
+            DefaultCtx = IntPtr.Zero;
             // The delegate is held in a static field so the native side can keep calling it; a
             // delegate that got collected would leave OpenSSL holding a dangling function pointer.
-            _deleSession_callback = Generate_Session_Id;
+            _sessionIdCallback = Generate_Session_Id;
             // This stays rooted for the process lifetime for the same reason, since every context
             // registers it as its servername callback.
             _deleServerNameCallback = SSL_ServerName_Cb;
-            session_id_prefix = Encoding.ASCII.GetBytes("Jexus-WebServer..");
+            _sessionIdPrefix = Encoding.ASCII.GetBytes("Jexus-WebServer..");
             // Initialisation failures are swallowed, so a missing entry point in a given libssl
             // build does not abort type initialisation.
             try
@@ -109,7 +109,7 @@ namespace SelvaBex
             }
 
             /*取得生成session id的回调函数的函数指针 地址。*/
-            IntPtr pGenerate_Session_Id_deleg = Marshal.GetFunctionPointerForDelegate(_deleSession_callback);
+            IntPtr pGenerate_Session_Id_deleg = Marshal.GetFunctionPointerForDelegate(_sessionIdCallback);
             result = LibSslApis.SSL_CTX_set_generate_session_id(ctx, pGenerate_Session_Id_deleg); //注册生成session id的回调。
             if (result != 1) Console.WriteLine("LibSslHelper.CreateCtx() Call SSL_CTX_set_generate_session_id: return != 1");
 
@@ -134,7 +134,7 @@ namespace SelvaBex
             LibSslApis.SSL_CTX_set_tlsext_servername_callback(ctx, _deleServerNameCallback);
 
             //*设置协议。
-            SetCtxProtcol(ctx, version);
+            SetCtxProtocol(ctx, version);
 
             /*设置新的Diffie-Hellman(ECDH）握手时使用的临时椭圆曲线密钥，用于提供前向加密性。 ECDH 参数生成速度快，不需要特别长的时间，所以可以即时生成，或为每个客户端生成一个。 */
             IntPtr key = LibSslApis.EC_KEY_new_by_curve_name(415); //* NID_X9_62_prime256v1
@@ -159,14 +159,14 @@ namespace SelvaBex
                 foreach (string name in serverNames)
                 {
                     if (string.IsNullOrEmpty(name)) { continue; }
-                    _CtxBuffer[name] = ctx;
+                    _ctxByServerName[name] = ctx;
 
                     // A "*" name always takes over the default. Otherwise the first context
                     // created becomes the default, even if it has no names.
-                    if (name == "*" || _defaultCtx == IntPtr.Zero) _defaultCtx = ctx;
+                    if (name == "*" || DefaultCtx == IntPtr.Zero) DefaultCtx = ctx;
                 }
             }
-            if (_defaultCtx == IntPtr.Zero) _defaultCtx = ctx;
+            if (DefaultCtx == IntPtr.Zero) DefaultCtx = ctx;
 
             return ctx;
         }
@@ -181,13 +181,13 @@ namespace SelvaBex
                 // width is.
                 uint* p_id_len = (uint*)id_len;//*注：x64指针占8个字节，uint占4个字节。
                 uint msg_verify_count = 0;
-                int prefix_length = session_id_prefix.Length;
+                int prefix_length = _sessionIdPrefix.Length;
                 do
                 {
                     //*生成随机字符串，用openssl的rand生成算法。
                     if (LibSslApis.RAND_bytes((byte*)id, (int)*p_id_len) <= 0) return 0;
                     //*用固定前缀覆盖随机id的开头部分。
-                    Marshal.Copy(session_id_prefix, 0, id, session_id_prefix.Length < *p_id_len ? session_id_prefix.Length : (int)*p_id_len);
+                    Marshal.Copy(_sessionIdPrefix, 0, id, _sessionIdPrefix.Length < *p_id_len ? _sessionIdPrefix.Length : (int)*p_id_len);
                 } while (LibSslApis.SSL_has_matching_session_id(ssl, (byte*)id, *p_id_len) == 1 && ++msg_verify_count < 10); //* id已存在时重新生成。
                 // After 10 collisions in a row, returning 0 tells OpenSSL the id could not be
                 // generated.
@@ -201,7 +201,7 @@ namespace SelvaBex
         /// </summary>
         /// <param name="ctx"></param>
         /// <param name="version"></param>
-        private static void SetCtxProtcol(IntPtr ctx, string version)
+        private static void SetCtxProtocol(IntPtr ctx, string version)
         {
             // A null or empty version means TLS 1.2 only.
             if (string.IsNullOrEmpty(version)) version = "TLSv1.2";
@@ -326,7 +326,7 @@ namespace SelvaBex
             string[] parts = host_name.Split(new char[] { '.' });
             if (parts.Length < 2) return IntPtr.Zero;
             IntPtr ctx;
-            if (_CtxBuffer.TryGetValue(host_name, out ctx)) return ctx;
+            if (_ctxByServerName.TryGetValue(host_name, out ctx)) return ctx;
 
             // A two-label name is only looked up exactly, so "*.com"-style wildcards are never
             // tried.
@@ -339,7 +339,7 @@ namespace SelvaBex
             {
                 parts[i] = "*";
                 string name = string.Join(".", parts, i, parts.Length - i);
-                if (_CtxBuffer.TryGetValue(name, out ctx)) return ctx;
+                if (_ctxByServerName.TryGetValue(name, out ctx)) return ctx;
             }
             return IntPtr.Zero;
         }

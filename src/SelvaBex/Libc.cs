@@ -96,9 +96,9 @@ namespace SelvaBex
         /// it. Copy the fields first.
         /// </summary>
         [DllImport(LIBC, EntryPoint = "getpwnam", SetLastError = true)]
-        public static extern unsafe Passwd* GetPwAsName(string name);
+        public static extern unsafe Passwd* GetPwByName(string name);
         [DllImport(LIBC, EntryPoint = "getpwuid", SetLastError = true)]
-        public static extern unsafe Passwd* GetPwAsUid(uint uid);
+        public static extern unsafe Passwd* GetPwByUid(uint uid);
         [DllImport(LIBC, EntryPoint = "setegid", SetLastError = true)]
         public static extern int SetEGID(uint gid);
         [DllImport(LIBC, EntryPoint = "seteuid", SetLastError = true)]
@@ -263,7 +263,7 @@ namespace SelvaBex
         [DllImport("libc", EntryPoint = "clock_gettime", SetLastError = true), MethodImpl(MethodImplOptions.AggressiveInlining)]
         [SuppressUnmanagedCodeSecurity]
         public static extern int Clock_GetTime(int clc_id, ref TimeSpec tp);
-        public enum ITimerTye
+        public enum ITimerType
         {
             ITIMER_REAL,
             ITIMER_VIRTUAL,
@@ -302,10 +302,10 @@ namespace SelvaBex
 
         [DllImport("libc", EntryPoint = "getitimer", SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
-        public static extern unsafe int GetITimer(ITimerTye which, ITimerVal* currValue);
+        public static extern unsafe int GetITimer(ITimerType which, ITimerVal* currValue);
         [DllImport("libc", EntryPoint = "setitimer", SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
-        public static extern unsafe int SetITimer(ITimerTye which, ITimerVal* currValue, ITimerVal* oldValue);
+        public static extern unsafe int SetITimer(ITimerType which, ITimerVal* currValue, ITimerVal* oldValue);
         [DllImport("libc", EntryPoint = "alarm", SetLastError = true)]
         public static extern uint Alarm(uint seconds);
         //---------------------------------------------------------------------------------------libc process-----

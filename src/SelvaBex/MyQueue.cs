@@ -24,24 +24,24 @@ namespace SelvaBex
         {
             // Comparing with -100, a value the count never takes, makes this an atomic read that
             // writes nothing.
-            get { return Interlocked.CompareExchange(ref __count, 0, -100); }
+            get { return Interlocked.CompareExchange(ref _count, 0, -100); }
         }
 
-        private Item _fristItem = null;
+        private Item _firstItem = null;
         private Item _endItem = null;
-        private readonly FastLock _mylock = new FastLock();
+        private readonly FastLock _lock = new FastLock();
         /// <summary>
         /// This is a spin lock that is not reentrant: Enter on a thread that already holds it will
         /// spin forever.
         /// </summary>
         private sealed class FastLock
         {
-            int __lck_tag = 0;
+            int _lockTag = 0;
             internal void Enter()
             {
                 //*基于应用层的用户态实现 自旋锁。
                 long fail_count = 0;
-                while (Interlocked.CompareExchange(ref __lck_tag, 1, 0) == 1)
+                while (Interlocked.CompareExchange(ref _lockTag, 1, 0) == 1)
                 {
                     // Every 1683rd failed attempt yields the CPU. Multiples of 1683 that are also
                     // multiples of 4100 take the yield branch, so sleeps happen only on the other
@@ -64,13 +64,13 @@ namespace SelvaBex
             //*释放自旋锁。
             internal void Exit()
             {
-                Interlocked.Exchange(ref __lck_tag, 0);
+                Interlocked.Exchange(ref _lockTag, 0);
             }
 
 
         }
 
-        private int __count = 0;
+        private int _count = 0;
 
         /// <summary>
         /// *入队。
@@ -83,23 +83,23 @@ namespace SelvaBex
             try
             {
                 Item item = new Item { UserObject = value, Next = null };
-                _mylock.Enter();
+                _lock.Enter();
                 // The head and tail are both null or both set, and they change only while the lock
                 // is held.
-                if (_fristItem == null)
+                if (_firstItem == null)
                 {
-                    _fristItem = item;
+                    _firstItem = item;
                 }
                 else
                 {
                     _endItem.Next = item;
                 }
                 _endItem = item;
-                Interlocked.Increment(ref __count);
+                Interlocked.Increment(ref _count);
             }
             finally
             {
-                _mylock.Exit();
+                _lock.Exit();
             }
         }
         /// <summary>
@@ -111,25 +111,25 @@ namespace SelvaBex
         {
             try
             {
-                _mylock.Enter();
-                if (_fristItem == null)
+                _lock.Enter();
+                if (_firstItem == null)
                 {
                     result = default(T);
                     return false;
                 }
-                Interlocked.Decrement(ref __count);
-                Debug.Assert(__count > -1);
-                Item first = _fristItem;
-                _fristItem = _fristItem.Next;
+                Interlocked.Decrement(ref _count);
+                Debug.Assert(_count > -1);
+                Item first = _firstItem;
+                _firstItem = _firstItem.Next;
                 // Emptying the queue also clears the tail, so the next Enqueue sets a fresh head.
-                if (_fristItem == null) _endItem = null;
+                if (_firstItem == null) _endItem = null;
                 result = first.UserObject;
                 first = null;
                 return true;
             }
             finally
             {
-                _mylock.Exit();
+                _lock.Exit();
             }
         }
 

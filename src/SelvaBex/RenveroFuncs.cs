@@ -19,13 +19,10 @@ namespace SelvaBex
         public static long NowTimeMsecUtc => (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond;
 
         /// <summary>Milliseconds of a monotonic clock, for measuring waits.</summary>
-        public static long NowTimeTicks => _clock.ElapsedMilliseconds;
+        public static long NowMonotonicMsec => _clock.ElapsedMilliseconds;
 
         /// <summary>Seconds since the Unix epoch, UTC.</summary>
-        public static long NowTimeNum => NowTimeMsecUtc / 1000;
-
-        /// <summary>Milliseconds of a monotonic clock.</summary>
-        public static long NowTimeNum2 => _clock.ElapsedMilliseconds;
+        public static long NowTimeSecUtc => NowTimeMsecUtc / 1000;
 
         public static void Sleep(int msec) => Thread.Sleep(msec);
 
@@ -48,10 +45,10 @@ namespace SelvaBex
         /// Switches the process's effective group and user to those of the named user; with
         /// setHome, HOME and USER follow.
         /// </summary>
-        public static unsafe bool ChanageUser(string userName, bool setHome)
+        public static unsafe bool ChangeUser(string userName, bool setHome)
         {
             if (string.IsNullOrEmpty(userName)) return false;
-            Libc.Passwd* pw = Libc.GetPwAsName(userName);
+            Libc.Passwd* pw = Libc.GetPwByName(userName);
             if (pw == null) return false;
             uint uid = pw->UserId, gid = pw->GroupId;
             string home = pw->HomeDirectory == null ? null : Marshal.PtrToStringAnsi((IntPtr)pw->HomeDirectory);
@@ -84,7 +81,7 @@ namespace SelvaBex
         /// The length of the request head through its blank line (CRLF CRLF; with bareLf, LF LF
         /// also ends it), or 0 while the head is incomplete.
         /// </summary>
-        public static int GetHttpHandleSize(byte[] buffer, int size, bool bareLf)
+        public static int GetHttpHeadSize(byte[] buffer, int size, bool bareLf)
         {
             if (buffer == null) return 0;
             if (size > buffer.Length) size = buffer.Length;
@@ -146,7 +143,7 @@ namespace SelvaBex
         /// Header lines ("Name: value", up to a blank line or the end) into a collection; a line
         /// starting with a blank continues the value before it, and a line without ':' is skipped.
         /// </summary>
-        public static NameValueCollection SplitHttpHandle(byte[] buffer, int offset)
+        public static NameValueCollection SplitHttpHeader(byte[] buffer, int offset)
         {
             var headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
             if (buffer == null) return headers;

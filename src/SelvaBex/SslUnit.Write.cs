@@ -24,13 +24,13 @@ namespace SelvaBex
                     failed = ssl_err != LibSslApis.SSL_ERROR.SSL_ERROR_WANT_READ && ssl_err != LibSslApis.SSL_ERROR.SSL_ERROR_WANT_WRITE;
                     break;
                 }
-                int pending = LibSslApis.BIO_pending(_OUT_BIO);
+                int pending = LibSslApis.BIO_pending(_outBio);
                 if (pending < 1)
                     return (null, failed, 0);
                 byte[] buff = new byte[pending];
                 int rd;
                 fixed (byte* p = buff)
-                    rd = LibSslApis.BIO_read(_OUT_BIO, p, pending);
+                    rd = LibSslApis.BIO_read(_outBio, p, pending);
                 if (rd < 1)
                     return (null, failed, 0);
                 if (rd < pending) Array.Resize(ref buff, rd);

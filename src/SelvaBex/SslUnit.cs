@@ -23,17 +23,17 @@ namespace SelvaBex {
 
     public SslUnit(int sckfd, IntPtr ssl, IntPtr rbio, IntPtr wbio)
       : base(IntPtr.Zero, true) {
-      _socket_fd = sckfd;
-      _IN_BIO = rbio;
-      _OUT_BIO = wbio;
+      _socketFd = sckfd;
+      _inBio = rbio;
+      _outBio = wbio;
       handle = ssl;
     }
     #endregion
 
     #region Props.   -
-    private IntPtr _IN_BIO;
-    private IntPtr _OUT_BIO;
-    private int _socket_fd;
+    private IntPtr _inBio;
+    private IntPtr _outBio;
+    private int _socketFd;
     private readonly object _rwlock = new object();
 
     /// <summary>获取一个值，该值指示句柄是否无效。</summary>
@@ -79,25 +79,25 @@ namespace SelvaBex {
         // Input is written into the memory BIO only when there is something to write; a null
         // pointer or zero size goes straight to reading.
         if (!(data == null || size == 0)) {
-          LibSslApis.BIO_clear_retry_flags(_IN_BIO);
+          LibSslApis.BIO_clear_retry_flags(_inBio);
           int wd;
           // A short write returns (null, true) at once: no data, and the session is reported
           // closed.
-          if ((wd = LibSslApis.BIO_write(_IN_BIO, data, size)) != size) {
+          if ((wd = LibSslApis.BIO_write(_inBio, data, size)) != size) {
             WriteLine("****>>> 重要问题：SsllUnit.NetDataToLocalData中调用 BIO_write 函数返回值与应该写入值不同： 函数返回{0},应写入{1},BIO_should_retry:{2}", wd, size,
-              (object) LibSslApis.BIO_should_retry(_IN_BIO));
+              (object) LibSslApis.BIO_should_retry(_inBio));
             return (null, true);
           }
           //强制写入数据，用休眠的方式等待过程结束
           do {
-            if (LibSslApis.BIO_flush(_IN_BIO) > 0)
+            if (LibSslApis.BIO_flush(_inBio) > 0)
               break;
 
             Libc.USleep(10000);
-            bool flush;
+            bool shouldRetry;
             WriteLine("在SslUnit.NetDataToLocalData方法中，bio_write调用后再调用bio_slush返回非正数，调用BIO_should_retry返回:{0}",
-              flush = LibSslApis.BIO_should_retry(_IN_BIO));
-            if (!flush) break;
+              shouldRetry = LibSslApis.BIO_should_retry(_inBio));
+            if (!shouldRetry) break;
           } while (true);
         }
 
@@ -111,10 +111,10 @@ namespace SelvaBex {
         var closed = false;
         // Reading stops when neither the input BIO nor the SSL object holds bytes any more, or the
         // output buffer of max_return bytes is full, whichever comes first.
-        while ((LibSslApis.BIO_pending(_IN_BIO) > 0 || LibSslApis.SSL_pending(handle) > 0) && dt_len - offset > 0) {
+        while ((LibSslApis.BIO_pending(_inBio) > 0 || LibSslApis.SSL_pending(handle) > 0) && dt_len - offset > 0) {
           var rd = 0;
 
-          LibSslApis.BIO_clear_retry_flags(_IN_BIO);
+          LibSslApis.BIO_clear_retry_flags(_inBio);
           fixed (byte* buff_ptr = buff)
             rd = LibSslApis.SSL_read(handle, buff_ptr + offset, dt_len - offset);
 
@@ -131,7 +131,7 @@ namespace SelvaBex {
 
           var ssl_err = LibSslApis.SSL_get_error(handle, rd);
           var errno = Libc.GetLastError();
-          var retry = LibSslApis.BIO_should_retry(_IN_BIO);
+          var retry = LibSslApis.BIO_should_retry(_inBio);
           if (ssl_err
               != LibSslApis.SSL_ERROR.SSL_ERROR_WANT_READ
               && ssl_err != LibSslApis.SSL_ERROR.SSL_ERROR_SSL)
@@ -188,12 +188,12 @@ namespace SelvaBex {
       lock (_rwlock) {
         // Swapping the handle to zero first makes a second release return true without freeing the
         // SSL object twice.
-        var hp = Interlocked.Exchange(ref handle, IntPtr.Zero);
-        if (hp == IntPtr.Zero) return true;
-        LibSslHelper.CloseSslAndFree(hp);
-        _IN_BIO = IntPtr.Zero;
-        _OUT_BIO = IntPtr.Zero;
-        _socket_fd = 0;
+        var ssl = Interlocked.Exchange(ref handle, IntPtr.Zero);
+        if (ssl == IntPtr.Zero) return true;
+        LibSslHelper.CloseSslAndFree(ssl);
+        _inBio = IntPtr.Zero;
+        _outBio = IntPtr.Zero;
+        _socketFd = 0;
       }
 
       return true;

@@ -43,7 +43,7 @@ namespace SelvaBex {
         /// <summary>
         /// dummy for IP
         /// </summary>
-        static readonly public ushort IPPOROTO_IP = (ushort)OS.IPPROTO_IP_VALUE;
+        static readonly public ushort IPPROTO_IP = (ushort)OS.IPPROTO_IP_VALUE;
         static readonly private ushort SOL_TCP = (ushort)OS.SOL_TCP_VALUE;
         /// <summary>
         /// tcp
@@ -160,7 +160,7 @@ namespace SelvaBex {
         public static extern int getpeername(int sockfd, IntPtr peerAddr, ref int addrlen);
         [DllImportAttribute(LIBC, EntryPoint = "getsockname", SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
-        public static extern int getsockname(int sockfd, IntPtr loalAddr, ref int addrLen);
+        public static extern int getsockname(int sockfd, IntPtr localAddr, ref int addrLen);
 
         [DllImport("libc", SetLastError = true, EntryPoint = "recv")]
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -250,7 +250,7 @@ namespace SelvaBex {
             string strTmpFilePath =  "/tmp/" + Guid.NewGuid().ToString("N");
             byte[] pathBuf = Encoding.ASCII.GetBytes(strTmpFilePath);
 
-            int socket = UnixSocketApis.socket(AF_UNIX, SOCK_DGRAM, IPPOROTO_IP);
+            int socket = UnixSocketApis.socket(AF_UNIX, SOCK_DGRAM, IPPROTO_IP);
 
             byte[] buffer = new byte[110];
             fixed(byte* ptrB = buffer) {
@@ -372,7 +372,7 @@ namespace SelvaBex {
         /// <param name="addr"></param>
         /// <returns></returns>
         static public int ConnectStreamUnixSocket(byte[] addr) {
-            int sock = UnixSocketApis.socket(AF_UNIX, SOCK_STREAM, IPPOROTO_IP);
+            int sock = UnixSocketApis.socket(AF_UNIX, SOCK_STREAM, IPPROTO_IP);
             if (sock < 3) throw new Exception("Error to create unix socket file descriptor.");
 
             int nres = 0;
@@ -450,7 +450,7 @@ namespace SelvaBex {
 
             // Results below 3 are treated as failures, so stdin, stdout and stderr are never used
             // as the socket.
-            if ((sock = UnixSocketApis.socket(AF_INET, SOCK_STREAM, IPPOROTO_IP)) < 3)
+            if ((sock = UnixSocketApis.socket(AF_INET, SOCK_STREAM, IPPROTO_IP)) < 3)
                 return -1;
 
             // The socket is switched to non-blocking mode before connect, so connect returns
@@ -496,7 +496,7 @@ namespace SelvaBex {
                 // round.
                 while (true) {
                     count++;
-                    long startTime = RenveroFuncs.NowTimeTicks;
+                    long startTime = RenveroFuncs.NowMonotonicMsec;
                     nres = SyscallPoll.Poll(fdset, 1, timeOutMsc);
 
                     if (nres == 0) {
@@ -526,7 +526,7 @@ namespace SelvaBex {
                     ern = RenveroFuncs.GetLastError();
 
                     if (ern == Errno.EINTR || ern == Errno.EAGAIN) {
-                        timeOutMsc -= (int)(RenveroFuncs.NowTimeTicks - startTime);
+                        timeOutMsc -= (int)(RenveroFuncs.NowMonotonicMsec - startTime);
 
                         if (timeOutMsc > 5 && count < 20) {
                             Libc.SchedYield();
@@ -558,7 +558,7 @@ namespace SelvaBex {
         /// abstract names. It throws on failure and closes the socket if bind fails.
         /// </summary>
         static public int CreateAndBindLocalDgramSocket(string bindPath) {
-            int sock = UnixSocketApis.socket(AF_UNIX, SOCK_DGRAM, IPPOROTO_IP);
+            int sock = UnixSocketApis.socket(AF_UNIX, SOCK_DGRAM, IPPROTO_IP);
             if(sock < 3) {
                 Errno ern = RenveroFuncs.GetLastError();
                 throw new Exception(string.Format("Create domain socket error, Errno:{0}, Path:{1}", ern, bindPath));
@@ -583,7 +583,7 @@ namespace SelvaBex {
         /// </summary>
         static public bool SocketPair(ref int fd1,ref int fd2){
             int[] fds = new int[2];
-            int res = UnixSocketApis.socketpair(AF_UNIX, SOCK_STREAM, IPPOROTO_IP, fds);
+            int res = UnixSocketApis.socketpair(AF_UNIX, SOCK_STREAM, IPPROTO_IP, fds);
 
             if (res != 0) return false;
 
@@ -598,7 +598,7 @@ namespace SelvaBex {
         /// (131072 bytes) from pos and sends that chunk without blocking. It returns the bytes sent
         /// and advances pos, or returns -1 when nothing is read or the send fails.
         /// </summary>
-        unsafe private static long SendFileLoooong(int sck, int fd, ref long pos, long size) {
+        unsafe private static long SendFileByRead(int sck, int fd, ref long pos, long size) {
             byte[] tmp = new byte[size > 131072 ? 131072 : size];
             fixed (byte* ptr = tmp) {
                 // Seeks only for a nonzero position. At position 0 the read uses the current file
@@ -689,7 +689,7 @@ namespace SelvaBex {
             // of native sendfile.
             if (IntPtr.Size < 8 && pos > 2147483646)
             {
-                return SendFileLoooong(sock, fd, ref pos, size);
+                return SendFileByRead(sock, fd, ref pos, size);
             }
             else
                 return FuncSendFile(sock, fd, ref pos, size);
@@ -873,23 +873,23 @@ namespace SelvaBex {
             return totalSended;
         }
 
-        unsafe static public bool SendBytes_Block(int sck, byte[] buffer, int tm_out = 3000) {
+        unsafe static public bool SendBytes_Block(int sck, byte[] buffer, int timeout_ms = 3000) {
             fixed (byte* ptr = buffer) {
-                return SendBytes_Block(sck, ptr, buffer.Length, tm_out);
+                return SendBytes_Block(sck, ptr, buffer.Length, timeout_ms);
             }
         }
 
-        unsafe static public bool SendBytes_Block(int sck, byte[] buffer, int offset, int size, int tmout_ms = 3000) {
+        unsafe static public bool SendBytes_Block(int sck, byte[] buffer, int offset, int size, int timeout_ms = 3000) {
             fixed (byte* ptr = buffer) {
-                return SendBytes_Block(sck, ptr + offset, size, tmout_ms);
+                return SendBytes_Block(sck, ptr + offset, size, timeout_ms);
             }
         }
 
         /// <summary>
-        /// Returns true only if every byte was sent. On EAGAIN it waits up to tm_out_ms for
+        /// Returns true only if every byte was sent. On EAGAIN it waits up to timeout_ms for
         /// writability, and that wait restarts after each blocked send.
         /// </summary>
-        unsafe static public bool SendBytes_Block(int sck, byte* buffer, int size, int tm_out_ms = 3000) {
+        unsafe static public bool SendBytes_Block(int sck, byte* buffer, int size, int timeout_ms = 3000) {
             int totalSended = 0;
             while (size > 0) {
                 int nres = UnixSocketApis.send(sck, buffer + totalSended, (IntPtr)size, MSG_NOSIGNAL | MSG_DONTWAIT);
@@ -906,7 +906,7 @@ namespace SelvaBex {
                     var errno = Libc.GetLastError();
                     if (errno == (Errno)UnixSocketApis.EINTR) {
                         continue;
-                    } else if (errno == (Errno)UnixSocketApis.EAGAIN && UnixSocketApis.WaitState.OK == WaitForWrite(sck, tm_out_ms)) {
+                    } else if (errno == (Errno)UnixSocketApis.EAGAIN && UnixSocketApis.WaitState.OK == WaitForWrite(sck, timeout_ms)) {
                         continue;
                     }
 
@@ -941,7 +941,7 @@ namespace SelvaBex {
             fds[0].events = SyscallPoll.PollEvents.POLLIN | SyscallPoll.PollEvents.POLLHUP;
 
             while (true) {
-                long t1 = RenveroFuncs.NowTimeTicks;
+                long t1 = RenveroFuncs.NowMonotonicMsec;
                 int p = SyscallPoll.Poll(fds ,1, maxWaitTime);
                 if (p > 0) {
                     // Readiness without POLLIN, such as a bare hangup, is reported as ERR.
@@ -951,7 +951,7 @@ namespace SelvaBex {
                 }
                 
                 Errno en = p == 0 ? 0 : RenveroFuncs.GetLastError();
-                var elapseTime = (int)(RenveroFuncs.NowTimeTicks - t1);
+                var elapseTime = (int)(RenveroFuncs.NowMonotonicMsec - t1);
                 // A negative difference from a clock step is treated as 1, so the remaining time
                 // still shrinks.
                 if (elapseTime < 0) elapseTime = 1;
@@ -986,7 +986,7 @@ namespace SelvaBex {
             fds[0].events = SyscallPoll.PollEvents.POLLOUT  | SyscallPoll.PollEvents.POLLHUP;
 
             while (true) {
-                long t1 = RenveroFuncs.NowTimeTicks;
+                long t1 = RenveroFuncs.NowMonotonicMsec;
                 int p = SyscallPoll.Poll(fds, 1, maxWaitTime);
                 if (p > 0) {
 					if ((fds[0].revents & SyscallPoll.PollEvents.POLLOUT) == SyscallPoll.PollEvents.POLLOUT) return WaitState.OK;
@@ -995,7 +995,7 @@ namespace SelvaBex {
 				}
 
                 Errno en = p == 0 ? 0 : RenveroFuncs.GetLastError();
-                var usedtime = (int)(RenveroFuncs.NowTimeTicks - t1);
+                var usedtime = (int)(RenveroFuncs.NowMonotonicMsec - t1);
                 if (usedtime < 0) usedtime = 1;
                 if (en == 0  || en == (Errno)UnixSocketApis.EINTR || en == (Errno)UnixSocketApis.EAGAIN) {
 					maxWaitTime -= usedtime;

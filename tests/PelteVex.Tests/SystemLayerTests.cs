@@ -13,13 +13,13 @@ namespace PelteVex.Tests
         public void HeadSizeCountsThroughTheBlankLineAndIsZeroWhileIncomplete()
         {
             byte[] full = B("GET / HTTP/1.1\r\nHost: a\r\n\r\nBODY");
-            Assert.Equal(full.Length - 4, RenveroFuncs.GetHttpHandleSize(full, full.Length, false));
+            Assert.Equal(full.Length - 4, RenveroFuncs.GetHttpHeadSize(full, full.Length, false));
             byte[] partial = B("GET / HTTP/1.1\r\nHost: a\r\n");
-            Assert.Equal(0, RenveroFuncs.GetHttpHandleSize(partial, partial.Length, false));
+            Assert.Equal(0, RenveroFuncs.GetHttpHeadSize(partial, partial.Length, false));
             // The size argument bounds the search even when the buffer holds more.
-            Assert.Equal(0, RenveroFuncs.GetHttpHandleSize(full, 20, false));
+            Assert.Equal(0, RenveroFuncs.GetHttpHeadSize(full, 20, false));
             byte[] bareLf = B("GET / HTTP/1.1\nHost: a\n\n");
-            Assert.Equal(0, RenveroFuncs.GetHttpHandleSize(bareLf, bareLf.Length, false));
+            Assert.Equal(0, RenveroFuncs.GetHttpHeadSize(bareLf, bareLf.Length, false));
         }
 
         [Fact]
@@ -50,7 +50,7 @@ namespace PelteVex.Tests
         [Fact]
         public void HeaderLinesBecomeACaseInsensitiveCollection()
         {
-            var h = RenveroFuncs.SplitHttpHandle(B("Host: example.com:81\r\nX-Multi: a\r\nx-multi: b\r\nbroken line\r\nX-Long: one\r\n two\r\n\r\nignored: yes"), 0);
+            var h = RenveroFuncs.SplitHttpHeader(B("Host: example.com:81\r\nX-Multi: a\r\nx-multi: b\r\nbroken line\r\nX-Long: one\r\n two\r\n\r\nignored: yes"), 0);
             Assert.Equal("example.com:81", h["HOST"]);
             Assert.Equal(new[] { "a", "b" }, h.GetValues("X-Multi"));
             Assert.Equal("one two", h["X-Long"]);

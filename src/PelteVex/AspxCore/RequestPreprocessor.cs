@@ -54,7 +54,7 @@ namespace PelteVex.AspxCore
             // cannot yet hold a complete request header.
             if (size >= 17)
             {
-                int hsize = RenveroFuncs.GetHttpHandleSize(reqbuf, size, false);
+                int hsize = RenveroFuncs.GetHttpHeadSize(reqbuf, size, false);
                 if (hsize > 0)
                 {
                     ReqData reqdat = new ReqData { Buffer = reqbuf, DataSize = size, HandleSize = hsize, Socket = sock };
@@ -141,7 +141,7 @@ namespace PelteVex.AspxCore
             // Header lines start after the request line and run up to the end of the header at hs.
             byte[] tmpBuffer = new byte[hs - line_start];
             Buffer.BlockCopy(reqdat.Buffer, line_start, tmpBuffer, 0, tmpBuffer.Length);
-            oreq.HttpHeader = RenveroFuncs.SplitHttpHandle(tmpBuffer, 0);
+            oreq.HttpHeader = RenveroFuncs.SplitHttpHeader(tmpBuffer, 0);
 
             // Bytes received past the header are the start of the body. They are copied out
             // because the shared buffer is returned to the pool below.
