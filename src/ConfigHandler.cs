@@ -103,7 +103,7 @@ internal static class ConfigHandler
 
                 // The block is split at its first '=', so an '=' inside the braces stays in the
                 // value.
-                if (ConfigHandler.TrySpliteKeyValue(oldline, ref strkey, ref strvalue) == true)
+                if (ConfigHandler.TrySplitKeyValue(oldline, ref strkey, ref strvalue) == true)
                 {
                     ConfigHandler.AddKeyValue(kv, strkey, strvalue);
                 }
@@ -113,7 +113,7 @@ internal static class ConfigHandler
                 strkey = "";
                 strvalue = "";
 
-                if (ConfigHandler.TrySpliteKeyValue(strline, ref strkey, ref strvalue) == true)
+                if (ConfigHandler.TrySplitKeyValue(strline, ref strkey, ref strvalue) == true)
                 {
                     ConfigHandler.AddKeyValue(kv, strkey, strvalue);
                 }
@@ -208,7 +208,7 @@ internal static class ConfigHandler
         }
     }
 
-    private static bool TrySpliteKeyValue(string line, ref string key, ref string value)
+    private static bool TrySplitKeyValue(string line, ref string key, ref string value)
     {
         if (string.IsNullOrEmpty(line) == true)
             return false;

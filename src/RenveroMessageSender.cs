@@ -8,16 +8,16 @@ using SelvaBex;
 
 internal class RenveroMessageSender
 {
-    private static readonly byte[] _logsvr_UnixDomainSocketAddress;
-    private static readonly byte[] _msgser_UnixDomainSocketAddress;
+    private static readonly byte[] _logServerAddress;
+    private static readonly byte[] _msgServerAddress;
 
     static RenveroMessageSender()
     {
-        _logsvr_UnixDomainSocketAddress = SelvaBex.UnixSocketApis.CreateSockaddr_un("@jwslog_socket");
-        _msgser_UnixDomainSocketAddress = SelvaBex.UnixSocketApis.CreateSockaddr_un("@jwsmsg_socket");
+        _logServerAddress = SelvaBex.UnixSocketApis.CreateSockaddr_un(RenveroSharedConstConfigure.RenveroLogServerSocketAddress);
+        _msgServerAddress = SelvaBex.UnixSocketApis.CreateSockaddr_un(RenveroSharedConstConfigure.RenveroMsgServerSocketAddress);
     }
 
-    private static long NowTimeMsc
+    private static long NowTimeMsec
     {
         get
         {
@@ -25,22 +25,22 @@ internal class RenveroMessageSender
         }
     }
     private long _lastWriteLogErrTime = 0;
-    private int _socket_local;
+    private int _socketFd;
 
     ~RenveroMessageSender()
     {
-        if (_socket_local != 0)
+        if (_socketFd != 0)
         {
-            SelvaBex.UnixSocketApis.shutdown(_socket_local, SelvaBex.SocketShutdown.Both);
-            SelvaBex.Libc.Close(_socket_local);
-            _socket_local = 0;
+            SelvaBex.UnixSocketApis.shutdown(_socketFd, SelvaBex.SocketShutdown.Both);
+            SelvaBex.Libc.Close(_socketFd);
+            _socketFd = 0;
         }
     }
     public RenveroMessageSender()
     {
-        _socket_local = SelvaBex.UnixSocketApis.socket(SelvaBex.UnixSocketApis.AF_LOCAL, SelvaBex.UnixSocketApis.SOCK_DGRAM, 0);
-        SelvaBex.UnixSocketApis.SetSendTimeout(_socket_local, 1500);
-        SelvaBex.UnixSocketApis.SetRecvTimeout(_socket_local, 1500);
+        _socketFd = SelvaBex.UnixSocketApis.socket(SelvaBex.UnixSocketApis.AF_LOCAL, SelvaBex.UnixSocketApis.SOCK_DGRAM, 0);
+        SelvaBex.UnixSocketApis.SetSendTimeout(_socketFd, 1500);
+        SelvaBex.UnixSocketApis.SetRecvTimeout(_socketFd, 1500);
     }
 
     //消息格式                     
@@ -51,8 +51,8 @@ internal class RenveroMessageSender
     //App{name}消息
     public void WriteSiteLog(string webSiteName, byte[] msg, ushort size)
     {
-        if (_socket_local == 0) return;
-        if ((NowTimeMsc - _lastWriteLogErrTime) < 60 * 1000) return;
+        if (_socketFd == 0) return;
+        if ((NowTimeMsec - _lastWriteLogErrTime) < 60 * 1000) return;
         _lastWriteLogErrTime = 0;
 
         if (msg == null || size < 1) return;
@@ -77,16 +77,16 @@ internal class RenveroMessageSender
             {
                 unsafe
                 {
-                    fixed (byte* src = _logsvr_UnixDomainSocketAddress, msgBuf = buf)
+                    fixed (byte* src = _logServerAddress, msgBuf = buf)
                     {
-                        SelvaBex.UnixSocketApis.sendto(_socket_local, msgBuf, buf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, src, _logsvr_UnixDomainSocketAddress.Length);
+                        SelvaBex.UnixSocketApis.sendto(_socketFd, msgBuf, buf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, src, _logServerAddress.Length);
                     }
                 }//end of unsafe
             }//end of lock
         }
         catch
         {
-            _lastWriteLogErrTime = NowTimeMsc;
+            _lastWriteLogErrTime = NowTimeMsec;
             Console.WriteLine("RenveroMessageSender: Write site log error. site name:" + webSiteName);
         }
     }
@@ -94,8 +94,8 @@ internal class RenveroMessageSender
     //Renvero Runtime System Message
     public void WriteSystemLog(string msg)
     {
-        if (_socket_local == 0) return;
-        if ((NowTimeMsc - _lastWriteLogErrTime) < 60 * 1000) return;
+        if (_socketFd == 0) return;
+        if ((NowTimeMsec - _lastWriteLogErrTime) < 60 * 1000) return;
         _lastWriteLogErrTime = 0;
 
         if (String.IsNullOrEmpty(msg)) return;
@@ -114,16 +114,16 @@ internal class RenveroMessageSender
             {
                 unsafe
                 {
-                    fixed (byte* dst = _logsvr_UnixDomainSocketAddress, msgBuf = buf)
+                    fixed (byte* dst = _logServerAddress, msgBuf = buf)
                     {
-                        SelvaBex.UnixSocketApis.sendto(_socket_local, msgBuf, buf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, dst, _logsvr_UnixDomainSocketAddress.Length);
+                        SelvaBex.UnixSocketApis.sendto(_socketFd, msgBuf, buf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, dst, _logServerAddress.Length);
                     }
                 }
             }
         }
         catch (Exception err)
         {
-            _lastWriteLogErrTime = NowTimeMsc;
+            _lastWriteLogErrTime = NowTimeMsec;
             Console.WriteLine("RenveroMessageSender: Write syslong error:{0}{1}", Environment.NewLine, err.ToString());
         }
     }
@@ -137,9 +137,9 @@ internal class RenveroMessageSender
         {
             unsafe
             {
-                fixed (byte* msgDataptr = databuf, dstPtr = _msgser_UnixDomainSocketAddress)
+                fixed (byte* msgDataptr = databuf, dstPtr = _msgServerAddress)
                 {
-                    SelvaBex.UnixSocketApis.sendto(_socket_local, msgDataptr, databuf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, dstPtr, _msgser_UnixDomainSocketAddress.Length);
+                    SelvaBex.UnixSocketApis.sendto(_socketFd, msgDataptr, databuf.Length, SelvaBex.UnixSocketApis.MSG_NOSIGNAL, dstPtr, _msgServerAddress.Length);
                 }
             }
         }

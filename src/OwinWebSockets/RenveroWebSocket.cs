@@ -5,14 +5,13 @@ using System.Threading.Tasks;
 
 namespace OwinWebSockets
 {
-    using RenveroWebSocketWorker = WebSocketWorker;
 
     /// <summary>
     /// A <see cref="WebSocket"/> connected to a WebSocket client.
     /// </summary>
     internal sealed class RenveroWebSocket : WebSocket
     {
-        private RenveroWebSocketWorker _worker;
+        private WebSocketWorker _worker;
 
         /// <summary>
         /// Gets the reason why the close handshake was initiated.
@@ -32,7 +31,7 @@ namespace OwinWebSockets
         /// </summary>
         public override WebSocketState State { get { return (WebSocketState)_worker.WebSocketState; } }
 
-        public RenveroWebSocket(RenveroWebSocketWorker worker)
+        public RenveroWebSocket(WebSocketWorker worker)
         {
             _worker = worker;
         }
@@ -90,7 +89,7 @@ namespace OwinWebSockets
         {
             if (buffer.Count == 0) return new WebSocketReceiveResult(0, WebSocketMessageType.Text, false);
 
-            var res = await _worker.RecviveAsync(buffer, cancellationToken);
+            var res = await _worker.ReceiveAsync(buffer, cancellationToken);
             var msgTypeEnum = OpCodeToEnum(res.Item1);
 
             return new WebSocketReceiveResult(res.Item3, msgTypeEnum, res.Item2);

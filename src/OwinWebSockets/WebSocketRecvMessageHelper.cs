@@ -18,7 +18,7 @@ namespace OwinWebSockets
         const int _FRAME_LENGTH_MAX = 1024 * 1024 * 4;
 
         private readonly Queue<MessageFrame> _messageFrames = new Queue<MessageFrame>();
-        public void InsertFrist(MessageFrame frame)
+        public void InsertFirst(MessageFrame frame)
         {
             lock (_messageFrames)
             {

@@ -22,20 +22,20 @@ namespace PelteVex {
 		/// <summary>
 		/// 标志：宿主软件是否是Jws?
 		/// </summary>
-		private bool _host_at_jexus;
+		private bool _hostAtRenvero;
 		private IAspxApplicationHost _host;
 		
 		private string _defaultPage;
-		private bool _keep_Alive;
+		private bool _keepAlive;
 
 		/// <summary>
 		/// owin的startup所在的dll名字
 		/// </summary>
-		string _owin_dll_name = null;
+		string _owinDllName = null;
 		/// <summary>
 		/// owin的startup类型
 		/// </summary>
-		string _owin_typ_name = null;
+		string _owinTypeName = null;
 
 		public static string SiteName {
 			get { return _creator._name; }
@@ -119,11 +119,11 @@ namespace PelteVex {
 					_name = name,
 					_root = root,
 					_vpath = vpath,
-					_host_at_jexus = hostAtRenvero,
+					_hostAtRenvero = hostAtRenvero,
 					_defaultPage = defaultPage,
-					_keep_Alive = keep_alive,
-					_owin_dll_name = owindll,
-					_owin_typ_name = owintype
+					_keepAlive = keep_alive,
+					_owinDllName = owindll,
+					_owinTypeName = owintype
 				};
 				// The host is created inside the lock, and _creator is set only once it exists, so a
 				// later Init tries again after NewAspEngine threw.
@@ -146,7 +146,7 @@ namespace PelteVex {
 						_root);
 			host.SiteName = _name;
 
-			host.SetParameters(_broker, _defaultPage, _host_at_jexus, _keep_Alive, _owin_dll_name, _owin_typ_name);
+			host.SetParameters(_broker, _defaultPage, _hostAtRenvero, _keepAlive, _owinDllName, _owinTypeName);
 			return host;
 		}
 

@@ -22,9 +22,9 @@ namespace PelteVex {
 			_siteName = siteName;
 			_workCount = workCount < 1 ? 1 : workCount;
 			// Every worker inherits these, with the listener and the pipe (PELTEVEX_PIPE_FD_).
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, fd_listen.ToString());
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_NAME_KEY, siteName);
-			Environment.SetEnvironmentVariable(JexusSharedConstConfigure.ENV_ASPD_ROOT_KEY, rootPath);
+			Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, fd_listen.ToString());
+			Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_NAME_KEY, siteName);
+			Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_ROOT_KEY, rootPath);
 		}
 
 		public void Start() {

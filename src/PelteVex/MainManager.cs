@@ -94,11 +94,11 @@ namespace PelteVex {
 
 			//--------------------
 			// UNIX域的SOCKPATH文件删除
-			if (!string.IsNullOrEmpty(args.LisentUnixPath) && args.LisentUnixPath[0] != '@') {
-				if (File.Exists(args.LisentUnixPath)) {
+			if (!string.IsNullOrEmpty(args.ListenUnixPath) && args.ListenUnixPath[0] != '@') {
+				if (File.Exists(args.ListenUnixPath)) {
 					try {
-						Libc.UnLink(args.LisentUnixPath);
-						File.Delete(args.LisentUnixPath);
+						Libc.UnLink(args.ListenUnixPath);
+						File.Delete(args.ListenUnixPath);
 					} catch {
 					}
 				}
@@ -120,9 +120,9 @@ namespace PelteVex {
 			fd = 0;
 			//------------------------------
 			// 先尝试创建普通TCP的监听
-			if (args.LisentPort > 1) {
+			if (args.ListenPort > 1) {
 				try {
-					fd = CreateTcpListener(args.LisentPort, args.LisentIpaddress);
+					fd = CreateTcpListener(args.ListenPort, args.ListenIpaddress);
 				} catch (Exception ex) {
 					LogHelper.WriteSystemLog(ex.Message);
 				}
@@ -130,9 +130,9 @@ namespace PelteVex {
 			//--------end try tcp----------------
 			//-------------------------------
 			// 创建UNIX域监听方式
-			else if (!string.IsNullOrEmpty(args.LisentUnixPath)) {
+			else if (!string.IsNullOrEmpty(args.ListenUnixPath)) {
 				try {
-					fd = CreateUnixListener(args.LisentUnixPath);
+					fd = CreateUnixListener(args.ListenUnixPath);
 				} catch (Exception ex) {
 					LogHelper.WriteSystemLog(ex.Message);
 				}
@@ -165,12 +165,12 @@ namespace PelteVex {
 				UnixSocketApis.setsockopt(fd_listen, UnixSocketApis.SOL_SOCKET, UnixSocketApis.SO_REUSEADDR, &one, 4);
 			}
 
-			int bind_re = 0;
+			int bindResult = 0;
 			Errno bind_errno = 0;
 			// 重试次数
 			for (int i = 0; i < 5; i++) {
-				bind_re = UnixSocketApis.bind(fd_listen, addrBytes, (uint)addrBytes.Length);
-				if (bind_re == 0)
+				bindResult = UnixSocketApis.bind(fd_listen, addrBytes, (uint)addrBytes.Length);
+				if (bindResult == 0)
 					break;
 				bind_errno = Libc.GetLastError();
 				if (bind_errno == Errno.EINTR) {// 系统中断
@@ -182,7 +182,7 @@ namespace PelteVex {
 				}
 			}
 
-			if (bind_re != 0) {
+			if (bindResult != 0) {
 				Libc.Close(fd_listen);
 				throw new Exception("*** ERROR: PelteVex: Bind Port Failed! Errno:" + bind_errno);
 			}
@@ -226,8 +226,8 @@ namespace PelteVex {
 			}
 
 			byte[] addrBytes = UnixSocketApis.CreateSockaddr_un(path);
-			int bind_re = UnixSocketApis.bind(fd_listen, addrBytes, (uint)addrBytes.Length);
-			if (bind_re != 0) {
+			int bindResult = UnixSocketApis.bind(fd_listen, addrBytes, (uint)addrBytes.Length);
+			if (bindResult != 0) {
 				Errno bind_errno = Libc.GetLastError();
 				Libc.Close(fd_listen);
 				throw new Exception("*** ERROR: PelteVex: Create Unix Socket Listener, Bind Failure. Errno:" + bind_errno);
@@ -266,7 +266,7 @@ namespace PelteVex {
 			pfd[0].events = SyscallPoll.PollEvents.POLLIN;
 
 			// Each message on the pipe is exactly one 4-byte pid, written by a worker in
-			// SendSwithSignal.
+			// SendSwitchSignal.
 			byte* ptr_request = stackalloc byte[4];
 			int step_timer = 0;
 			for (; !_exitTag; step_timer++) {
@@ -306,7 +306,7 @@ namespace PelteVex {
 				step_timer = 0;
 				//-------------
 				// check timer
-				SiganlTimedCall();
+				SignalTimedCall();
 				//-------------
 			} // end while
 
@@ -323,7 +323,7 @@ namespace PelteVex {
 			Libc.Signal_Ignore(SigNum.SIGCLD);
 		}
 
-		static void SiganlTimedCall() {
+		static void SignalTimedCall() {
 			if (_exitTag) return;
 
 			int ppid = Libc.GetParentPid();

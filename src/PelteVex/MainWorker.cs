@@ -30,7 +30,7 @@ namespace PelteVex {
         /// <summary>
         /// 保存本工作进程的切换信号是否已经发送的bool变量。
         /// </summary>
-        static bool _writeSwithed = false;
+        static bool _writeSwitched = false;
 
 		internal static void RealMain(StartupArgs startArg) {
 			_ppid = Libc.GetParentPid();
@@ -66,7 +66,7 @@ namespace PelteVex {
 				    startArg.RootPath, 
 				    broker, 
 				    startArg.IndexPage,
-					startArg.HostAtJexus,
+					startArg.HostAtRenvero,
 					startArg.KeepAlive,
 					startArg.OwinMainAssemblyName,
 					startArg.OwinMainTypeName
@@ -81,7 +81,7 @@ namespace PelteVex {
 			if (thread_name.Length > 13) thread_name = thread_name.Substring(0, 13);
 			Thread.CurrentThread.Name = "_:" + thread_name;
 
-			_proc_max_cputime = startArg.MaxCupTime;
+			_proc_max_cputime = startArg.MaxCpuTime;
 			_proc_max_memory = startArg.MaxMemory;
 
 			//------------------------------
@@ -95,8 +95,8 @@ namespace PelteVex {
 				              _sitename);
 			Libc.Close(fd_listen);	// 监听socket没有再使用，关闭掉
 			// The worker tells the manager to start a replacement before it drains and unloads.
-			// _writeSwithed makes this a no-op if CheckAutoExit already sent the request.
-			SendSwithSignal();
+			// _writeSwitched makes this a no-op if CheckAutoExit already sent the request.
+			SendSwitchSignal();
 			//------------------
 			//
 			//------------------
@@ -235,7 +235,7 @@ namespace PelteVex {
 						memory
 						);
 					LogHelper.WriteSystemLog(s);
-					SendSwithSignal();
+					SendSwitchSignal();
 					_exitTag = true;
 					return;
 				}
@@ -259,15 +259,15 @@ namespace PelteVex {
 					cpuTime
 				);
 			LogHelper.WriteSystemLog(msg);
-			SendSwithSignal();
+			SendSwitchSignal();
 			_exitTag = true;
 		}
 
 		/// <summary>
 		/// 发送切换信号给主工作进程
 		/// </summary>
-		static unsafe void SendSwithSignal() {
-			if (_writeSwithed) return;
+		static unsafe void SendSwitchSignal() {
+			if (_writeSwitched) return;
 
 			//向主控进程发更换新工作进程的命令，附带PID包含给接收方
 			Console.WriteLine("PelteVex工作进程(PID:{0}) 向管理进程发送切换信号", Libc.GetPid());
@@ -275,17 +275,17 @@ namespace PelteVex {
 			int pid = Libc.GetPid();
 			*(int*)ptr_request = pid;
 			// A write smaller than PIPE_BUF is atomic, so pids from several workers never
-			// interleave. EINTR retries by recursion; other errors leave _writeSwithed false, so a
+			// interleave. EINTR retries by recursion; other errors leave _writeSwitched false, so a
 			// later call tries again.
 			if (Libc.Write(_pipe_fd, ptr_request, 4) == -1) { // 管道一次写入数据小于PIPE_BUF，则此操作原子
 				Errno errno = Libc.GetLastError();
 				if (errno == Errno.EINTR) { // 系统中断
 					Libc.SchedYield();
-					SendSwithSignal();
+					SendSwitchSignal();
 				} else
 					Console.WriteLine("  发送失败，Errno={0}", errno);
 			} else
-				_writeSwithed = true;
+				_writeSwitched = true;
 		}
 
 		static void SignalTimedCall() {

@@ -42,19 +42,19 @@ namespace PelteVex
         }//-end public static StartupArgs Args
 
         //---> parsed command line args --------------------
-        public string LisentIpaddress { get; private set; } = "0.0.0.0";
-        public int LisentPort { get; private set; } = -1;
-        public string LisentUnixPath { get; private set; } = null;
+        public string ListenIpaddress { get; private set; } = "0.0.0.0";
+        public int ListenPort { get; private set; } = -1;
+        public string ListenUnixPath { get; private set; } = null;
         public int ListenSocketFd { get; private set; } = 0;
         public string SiteName { get; private set; } = null;
         public string RootPath { get; private set; } = null;
         public string VirtualPath { get; private set; } = "/";
         public bool OK { get; private set; } = true;
-        public bool HostAtJexus { get; private set; } = false;
+        public bool HostAtRenvero { get; private set; } = false;
 
         public int WorkCount = 1;
         public int MaxMemory { get; private set; } = 0;
-        public int MaxCupTime = 0;
+        public int MaxCpuTime = 0;
         public string ErrorMessage { get; private set; } = null;
         public string IndexPage { get; private set; } = null;
         public string UserName { get; private set; } = null;
@@ -71,9 +71,9 @@ namespace PelteVex
 
             // A descriptor given only through ASPNET_BOUND_SCK_FD is found here too, because
             // ListenSocketFd is never set from the command line.
-            if (LisentPort < 1 && string.IsNullOrEmpty(LisentUnixPath))
+            if (ListenPort < 1 && string.IsNullOrEmpty(ListenUnixPath))
             {
-                if (!TryFindLiseneerPortOrUnixPath())
+                if (!TryFindListenerPortOrUnixPath())
                 {
                     ErrorMessage = "The Socket Listening Port Is Not Set.";
                     OK = false;
@@ -97,11 +97,11 @@ namespace PelteVex
 
             // Reached only when the listener lookup succeeded but yielded nothing usable, e.g.
             // ASPNETCORE_URLS with no port.
-            if (LisentPort < 1 
-                && string.IsNullOrEmpty(LisentUnixPath) 
+            if (ListenPort < 1 
+                && string.IsNullOrEmpty(ListenUnixPath) 
                 && ListenSocketFd == 0)
             {
-                LisentPort = 9000;
+                ListenPort = 9000;
 
                 string s = $" * Warning: The WebSite '{SiteName}' Listening Port Is Not Set:\n";
                 s += (new string(' ',18)) + "Set It To Default Value: 9000";
@@ -156,10 +156,10 @@ namespace PelteVex
                 }
             }//-if
 
-            if (LisentPort > 0)
+            if (ListenPort > 0)
             {
-                if (string.IsNullOrEmpty(LisentIpaddress))
-                    LisentIpaddress = "0.0.0.0";
+                if (string.IsNullOrEmpty(ListenIpaddress))
+                    ListenIpaddress = "0.0.0.0";
             }//-if
         }//-end StartupArgs
 
@@ -198,7 +198,7 @@ namespace PelteVex
                         OK = false;
                         return false;
                     }
-                    LisentPort = n;
+                    ListenPort = n;
                 }
                 else if (arg.StartsWith("--port:"))
                 {
@@ -209,7 +209,7 @@ namespace PelteVex
                         OK = false;
                         return false;
                     }
-                    LisentPort = n;
+                    ListenPort = n;
                 }
                 else
                 {
@@ -236,7 +236,7 @@ namespace PelteVex
                                 OK = false;
                                 return false;
                             }
-                            LisentPort = n;
+                            ListenPort = n;
                         }
                         else if (para.StartsWith("unix:"))
                         {
@@ -247,7 +247,7 @@ namespace PelteVex
                                 OK = false;
                                 return false;
                             }
-                            LisentUnixPath = para;
+                            ListenUnixPath = para;
                         }
                     }//if
                     else
@@ -437,7 +437,7 @@ namespace PelteVex
                     if (n > 3600 * 8) n = 3600 * 8;
                     if (n < 100) n = 0;
 
-                    MaxCupTime = n;
+                    MaxCpuTime = n;
                 }
             }
 
@@ -514,15 +514,15 @@ namespace PelteVex
           - ASPNET_BOUND_UNIX_PATH
           - ASPNET_BOUND_SCK_FD
         */
-        private bool TryFindLiseneerPortOrUnixPath()
+        private bool TryFindListenerPortOrUnixPath()
         {
             // A site name already given on the command line or in a config file stays when the
             // variable is unset.
-            string boundSiteName = Environment.GetEnvironmentVariable("ASPNET_BOUND_SITE_NAME");
+            string boundSiteName = Environment.GetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_NAME_KEY);
             if (!string.IsNullOrEmpty(boundSiteName))
             {
                 this.SiteName = boundSiteName;
-                Environment.SetEnvironmentVariable("ASPNET_BOUND_SITE_NAME", null);
+                Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_NAME_KEY, null);
             }
 
             #region read : "ASPNETCORE_URLS"
@@ -532,7 +532,7 @@ namespace PelteVex
             {
                 // Any non-empty value marks hosting as active and returns true, even if no port or
                 // path could be parsed from it.
-                this.HostAtJexus = true;
+                this.HostAtRenvero = true;
 
                 if (addrs.StartsWith("http://"))
                     addrs = addrs.Substring(7);
@@ -549,7 +549,7 @@ namespace PelteVex
 
                         if (st == "unix" && !string.IsNullOrEmpty(st2))
                         {
-                            this.LisentUnixPath = st2;
+                            this.ListenUnixPath = st2;
                         }
                         else if (!string.IsNullOrEmpty(st2))
                         {
@@ -557,10 +557,10 @@ namespace PelteVex
                             {
                                 if (n > 0)
                                 {
-                                    this.LisentPort = n;
+                                    this.ListenPort = n;
 
                                     if (!string.IsNullOrEmpty(st))
-                                        this.LisentIpaddress = st;
+                                        this.ListenIpaddress = st;
                                 }
                             }
                         }//-if
@@ -574,22 +574,22 @@ namespace PelteVex
 
             #region try read： ASPNET_BOUND_UNIX_PATH
 
-            string st_unix = Environment.GetEnvironmentVariable("ASPNET_BOUND_UNIX_PATH");
+            string st_unix = Environment.GetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_SOCK_KEY);
             if (!string.IsNullOrEmpty(st_unix))
             {
-                this.HostAtJexus = true;
-                this.LisentUnixPath = st_unix;
-                Environment.SetEnvironmentVariable("ASPNET_BOUND_UNIX_PATH", null);
+                this.HostAtRenvero = true;
+                this.ListenUnixPath = st_unix;
+                Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_SOCK_KEY, null);
                 return true;
             }
             #endregion
 
             #region read：ASPNET_BOUND_SCK_FD
 
-            string st_sck = Environment.GetEnvironmentVariable("ASPNET_BOUND_SCK_FD");
+            string st_sck = Environment.GetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_SOCKFD_KEY);
             if (!string.IsNullOrEmpty(st_sck))
             {
-                this.HostAtJexus = true;
+                this.HostAtRenvero = true;
 
                 bool b = Int32.TryParse(st_sck, out int n);
                 if (b)
@@ -598,7 +598,7 @@ namespace PelteVex
                         this.ListenSocketFd = n;
                 }
 
-                Environment.SetEnvironmentVariable("ASPNET_BOUND_SCK_FD", null);
+                Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_SOCKFD_KEY, null);
                 // Succeeds only for a positive descriptor; the variable is cleared either way.
                 return ListenSocketFd > 0;
             }
@@ -606,7 +606,7 @@ namespace PelteVex
             #endregion
 
             return false;
-        }//-TryFindLiseneerPortOrUnixPath
+        }//-TryFindListenerPortOrUnixPath
 
         private bool TryFindSiteRootPath()
         {
@@ -632,10 +632,10 @@ namespace PelteVex
             //------------------------------------------------------
             if (string.IsNullOrEmpty(RootPath))
             {
-                RootPath = Environment.GetEnvironmentVariable("ASPNET_BOUND_ROOT_PATH");
+                RootPath = Environment.GetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_ROOT_KEY);
                 if (!string.IsNullOrEmpty(RootPath))
                 {
-                    Environment.SetEnvironmentVariable("ASPNET_BOUND_ROOT_PATH", null);
+                    Environment.SetEnvironmentVariable(RenveroSharedConstConfigure.ENV_ASPD_ROOT_KEY, null);
                 }
             }//-if
 

@@ -125,7 +125,7 @@ namespace SelvaBex
         {
             if (line == null) return 0;
             string s = _latin1.GetString(line).Trim();
-            if (s.Length < 14 || s.Length > JexusSharedConstConfigure.MaxHttpHandleFirstLineLength) return 0;
+            if (s.Length < 14 || s.Length > RenveroSharedConstConfigure.MaxHttpFirstLineLength) return 0;
             int sp1 = s.IndexOf(' ');
             int sp2 = s.LastIndexOf(' ');
             if (sp1 < 1 || sp2 <= sp1 + 1) return 0;

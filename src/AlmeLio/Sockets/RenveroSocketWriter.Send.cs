@@ -36,7 +36,7 @@ namespace AlmeLio.Sockets {
 					}
 					if (sent == 0) {
 						// Nothing went out: the socket is full, or the file ended before the range did.
-						if (++pack.TrySendCountForZero > JexusSharedConstConfigure.MaxNoDataTransmission)
+						if (++pack.TrySendCountForZero > RenveroSharedConstConfigure.MaxNoDataTransmission)
 							WriteFailed(pack, fromEvent);
 						else
 							WaitWritable(pack, fromEvent);

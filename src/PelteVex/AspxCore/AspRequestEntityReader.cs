@@ -29,7 +29,7 @@ namespace PelteVex.AspxCore
 		public AspRequestEntityReader (
 			RenveroSocket socket,
 			byte [] preReady,
-			int consetLength)
+			int contentLength)
 		{
 			_socket = socket;
 
@@ -41,8 +41,8 @@ namespace PelteVex.AspxCore
 
 			// When the preloaded data already covers the declared length, nothing is ever read
 			// from the network.
-			BodyIsPreloaded = (_preEntitySize >= consetLength);
-			_nextMaxSizeFromNet = BodyIsPreloaded ? 0 : (consetLength - _preEntitySize);
+			BodyIsPreloaded = (_preEntitySize >= contentLength);
+			_nextMaxSizeFromNet = BodyIsPreloaded ? 0 : (contentLength - _preEntitySize);
 		}
 
 		public bool ReaderSocketError { get; private set; }

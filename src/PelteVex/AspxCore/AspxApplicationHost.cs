@@ -98,7 +98,7 @@ namespace PelteVex.AspxCore
 			_broker = broker;
 			_hostAtRenvero = hostAtRenvero;
 			DefaultPage.IndexPage = defaultPage;
-			AspxWorkerRequest._Def_Keep_Alive = keepAlive;
+			AspxWorkerRequest.DefaultKeepAlive = keepAlive;
 			if (!string.IsNullOrEmpty(owinDll))
 				_owin = new OwinEngine(owinDll, owinType, VPath, RequestCompleted);
 			RequestPreprocessor.Init(Dispatch);
@@ -166,10 +166,10 @@ namespace PelteVex.AspxCore
 		{
 			string physicalDir = System.IO.Path.GetFullPath(root);
 			if (!physicalDir.EndsWith("/")) physicalDir += "/";
-			string dynamicDir = string.Format("{0}/pid-{1}", JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, Libc.GetPid());
+			string dynamicDir = string.Format("{0}/pid-{1}", RenveroSharedConstConfigure.RenveroAspNetTempDirTopBase, Libc.GetPid());
 			// Shared by the workers of every user, as /tmp is: rwx for all, sticky (01777).
-			Directory.CreateDirectory(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase);
-			Libc.Syscall_chmod(JexusSharedConstConfigure.RenveroAspNetTempDirTopBase, 0x3FF);
+			Directory.CreateDirectory(RenveroSharedConstConfigure.RenveroAspNetTempDirTopBase);
+			Libc.Syscall_chmod(RenveroSharedConstConfigure.RenveroAspNetTempDirTopBase, 0x3FF);
 
 			string domainId = (name + vpath).Replace('/', '_').Replace(' ', '_')
 				+ Environment.GetEnvironmentVariable("__MONO_DOMAIN_ID_SUFFIX");

@@ -22,18 +22,18 @@ namespace PelteVex.AspxCore {
 		}
 
 		private int _addDataComplete;
-		private OutputComplteCallbak _sendEndCallback;
+		private OutputCompleteCallback _sendEndCallback;
 		private int _sending;
 		private readonly ConcurrentQueue<DataInfo> _requestDatas = new ConcurrentQueue<DataInfo>();
 		private readonly RenveroSocket _socket;
 		private bool _keepAlive;
 
-		private int _callCallbaked;
+		private int _callbackCalled;
 
 		public bool SocketError { get; private set; } = false;
-		public AspxStreamWriter(RenveroSocket sck, OutputComplteCallbak snededCallback) {
+		public AspxStreamWriter(RenveroSocket sck, OutputCompleteCallback sentCallback) {
 			_socket = sck;
-			_sendEndCallback = snededCallback;
+			_sendEndCallback = sentCallback;
 		}
 		~AspxStreamWriter() {
 			_sendEndCallback = null;
@@ -96,7 +96,7 @@ namespace PelteVex.AspxCore {
 		/// <param name="offset2"></param>
 		/// <param name="size2"></param>
 		/// <param name="filename"></param>
-		/// <param name="f_offst"></param>
+		/// <param name="f_offset"></param>
 		/// <param name="f_size"></param>
 		/// <returns></returns>
 		private bool Write(
@@ -107,7 +107,7 @@ namespace PelteVex.AspxCore {
 			int offset2,
 			int size2,
 			string filename,
-			long f_offst,
+			long f_offset,
 			long f_size) {
 			//大容量のデータが登録途中である場合、しばらく待つ
 			while (_requestDatas.Count > 10 &&
@@ -132,7 +132,7 @@ namespace PelteVex.AspxCore {
 				var datInf = new DataInfo {
 					Data = null,
 					FileName = filename,
-					Offset = f_offst,
+					Offset = f_offset,
 					Size = f_size
 				};
 				_requestDatas.Enqueue(datInf);
@@ -146,9 +146,9 @@ namespace PelteVex.AspxCore {
 		/// </summary>
 		/// <param name="keepAlive"></param>
 		public void CompleteAndFlush(bool keepAlive) {
-			// Once the completion callback has fired or is firing (_callCallbaked non-zero), later
+			// Once the completion callback has fired or is firing (_callbackCalled non-zero), later
 			// flushes do nothing.
-			if (Interlocked.CompareExchange(ref _callCallbaked, 0, -1) != 0) return;
+			if (Interlocked.CompareExchange(ref _callbackCalled, 0, -1) != 0) return;
 			// Only the first call moves _addDataComplete from 0 to 1; after that, Write returns
 			// false and any repeated flush is ignored.
 			if (Interlocked.CompareExchange(ref _addDataComplete, 1, 0) != 0) return;
@@ -168,20 +168,20 @@ namespace PelteVex.AspxCore {
 		private void ActivateCompleteCallbackFunc(bool isAsyncInvoke) {
 			// Claims the callback slot so that it fires at most once, even when the send loop and
 			// CompleteAndFlush race.
-			if (Interlocked.CompareExchange(ref _callCallbaked, 1, 0) != 0) return;
+			if (Interlocked.CompareExchange(ref _callbackCalled, 1, 0) != 0) return;
 			// The callback is held back until CompleteAndFlush has closed output; the slot is then
 			// released so a later call can fire it.
 			if (_sendEndCallback == null ||
 				Interlocked.CompareExchange(ref _addDataComplete, 0, -1) == 0) {
 				//補足状態以外の場合、ヤバイので中断してもらう
-				Interlocked.Exchange(ref _callCallbaked, 0);
+				Interlocked.Exchange(ref _callbackCalled, 0);
 				return;
 			}
 			try {
 				if (isAsyncInvoke)
 					ThreadPool.UnsafeQueueUserWorkItem(
 						o => {
-							if (o is OutputComplteCallbak reCall) {
+							if (o is OutputCompleteCallback reCall) {
 								reCall(this);
 							}
 						}, _sendEndCallback);
@@ -248,6 +248,6 @@ namespace PelteVex.AspxCore {
 			TrySend(null);
 		}
 
-		internal delegate void OutputComplteCallbak(AspxStreamWriter writer);
+		internal delegate void OutputCompleteCallback(AspxStreamWriter writer);
 	}
 }

@@ -230,7 +230,7 @@ namespace PelteVex.AspxCore
 			_serverVariables = reqdata.HttpHeader;
 			_localPort = reqdata.Socket.LocalAddrInfo.Port;
 			_remotePort = reqdata.Socket.RemoteAddrInfo.Port;
-			_keepAlive = _Def_Keep_Alive && reqdata.CanKeepAlive;
+			_keepAlive = DefaultKeepAlive && reqdata.CanKeepAlive;
 			_localAddress = reqdata.Socket.LocalAddrInfo.ToString();
 			_remoteAddress = reqdata.Socket.RemoteAddrInfo.ToString();
 
@@ -239,21 +239,21 @@ namespace PelteVex.AspxCore
 			_protocol = reqdata.HttpProtocol;
 			_mapPathCache = appHost.MapPathCache;
 			#region 客户端IP  https 标识
-			var forNifo = reqdata.HttpHeader.Get("X-Original-For");
-			if (!string.IsNullOrEmpty(forNifo))
+			var forInfo = reqdata.HttpHeader.Get("X-Original-For");
+			if (!string.IsNullOrEmpty(forInfo))
 			{
-				var index = forNifo.LastIndexOf(':');
+				var index = forInfo.LastIndexOf(':');
 				if (index > 1)
 				{
-					if (forNifo.IndexOf(':', 0, index) == -1 || (forNifo[0] == '[' && forNifo[index - 1] == ']'))
+					if (forInfo.IndexOf(':', 0, index) == -1 || (forInfo[0] == '[' && forInfo[index - 1] == ']'))
 					{
-						var sp = forNifo.Substring(index + 1).Trim();
+						var sp = forInfo.Substring(index + 1).Trim();
 						if (int.TryParse(sp, out var r))
 						{
 							if (r > 0 && r < 65536)
 							{
 								this._remotePort = r;
-								_remoteAddress = forNifo.Substring(0, index).TrimStart('[').TrimEnd(']');
+								_remoteAddress = forInfo.Substring(0, index).TrimStart('[').TrimEnd(']');
 							}
 						}
 					}
@@ -540,7 +540,7 @@ namespace PelteVex.AspxCore
 		public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
 		{
 			Console.WriteLine("**** PelteVex.AspxCore.AspxWorkRequest.BeginRead: call BeginRead Client data......");
-			var ascynResult = new ReadAsyncResult(state)
+			var asyncResult = new ReadAsyncResult(state)
 			{
 				UserCallbackFunc = callback,
 				RecvBuffer = buffer
@@ -550,44 +550,44 @@ namespace PelteVex.AspxCore
 				var recvSize = this._aspRequestReader.RecvFromRemote(buffer, offset, count); //同步读请求体.
 				if (recvSize != 0)
 				{
-					ascynResult.RealRecvSize = recvSize;
-					ascynResult.IsCompleted = true;
-					((AutoResetEvent)ascynResult.AsyncWaitHandle).Set();
-					if (ascynResult.UserCallbackFunc != null)
-						ascynResult.UserCallbackFunc(ascynResult);
-					return ascynResult;
+					asyncResult.RealRecvSize = recvSize;
+					asyncResult.IsCompleted = true;
+					((AutoResetEvent)asyncResult.AsyncWaitHandle).Set();
+					if (asyncResult.UserCallbackFunc != null)
+						asyncResult.UserCallbackFunc(asyncResult);
+					return asyncResult;
 				}
 			}
 
 			if (!(this._statusCode == 101))
 			{
-				ascynResult.RealRecvSize = 0;
-				ascynResult.IsCompleted = true;
-				((AutoResetEvent)ascynResult.AsyncWaitHandle).Set();
-				if (ascynResult.UserCallbackFunc != null)
-					ascynResult.UserCallbackFunc(ascynResult);
-				return ascynResult;
+				asyncResult.RealRecvSize = 0;
+				asyncResult.IsCompleted = true;
+				((AutoResetEvent)asyncResult.AsyncWaitHandle).Set();
+				if (asyncResult.UserCallbackFunc != null)
+					asyncResult.UserCallbackFunc(asyncResult);
+				return asyncResult;
 			}
 
 			var socket = _reqdata.Socket;
 
 			#region 异步开始
-			var asyncTask = socket.RecvAsync(ascynResult.RecvBuffer, offset, count, 30);
+			var asyncTask = socket.RecvAsync(asyncResult.RecvBuffer, offset, count, 30);
 			#endregion
 			asyncTask.ContinueWith((t)  /*异步完成时这里会被执行*/=>
 			{
 				var size = t.Result;
 				if (size == 0)
 					size = -1;
-				ascynResult.RealRecvSize = size;
-				ascynResult.IsCompleted = true;
-				((AutoResetEvent)ascynResult.AsyncWaitHandle).Set();
-				if (ascynResult.UserCallbackFunc != null)
-					ascynResult.UserCallbackFunc(ascynResult);
+				asyncResult.RealRecvSize = size;
+				asyncResult.IsCompleted = true;
+				((AutoResetEvent)asyncResult.AsyncWaitHandle).Set();
+				if (asyncResult.UserCallbackFunc != null)
+					asyncResult.UserCallbackFunc(asyncResult);
 			}
 			);
 
-			return ascynResult;
+			return asyncResult;
 		}
 		public override int EndRead(IAsyncResult asyncResult)
 		{
@@ -880,9 +880,9 @@ namespace PelteVex.AspxCore
 		}
 		public override void CloseConnection()
 		{
-			if (this._isRequestCloseed)
+			if (this._isRequestClosed)
 				return;
-			this._isRequestCloseed = true;
+			this._isRequestClosed = true;
 			//这一步表示 网页正常结束执行，发送 HTTP 响应头 + 正文数据.
 			if (!this._headersSent)
 			{
@@ -1181,7 +1181,7 @@ namespace PelteVex.AspxCore
 		private RequestData _reqdata; //用于异步读取数据.
 
 		/// <summary>(用于异步模式)是否已经完毕用户的请求或者回应.如果 Connection: Keep-Alive 则整个http连接事务结束.否则则进入下一个请求回合.</summary>
-		private bool _isRequestCloseed;
+		private bool _isRequestClosed;
 
 		private static readonly bool _customErrorsModeIsOff;
 
@@ -1196,7 +1196,7 @@ namespace PelteVex.AspxCore
 		private long _startTime;
 
 		private readonly string _contentTypeCharsetText;
-		internal static bool _Def_Keep_Alive = true;
+		internal static bool DefaultKeepAlive = true;
 		#endregion
 	}
 }

@@ -14,22 +14,22 @@ namespace PelteVex.AspxCore
     {
         public static void Init(Action<RequestData> next)
         {
-            NextPrecessFunction = next;
+            NextProcessFunction = next;
         }
 
         /// <summary>
         /// 声明还没有收到结束符 CRLF CRLF 之前，所允许接收的最大字节数
         /// </summary>
-		private const int MAX_HTTP_HANDLE_SIZE = 15872;
+		private const int MAX_HTTP_HEAD_SIZE = 15872;
         private struct ReqData
         {
             public RenveroSocket Socket;
             public byte[] Buffer;
             public int DataSize;
-            public int HandleSize;
+            public int HeadSize;
         }
 
-        private static Action<RequestData> NextPrecessFunction;
+        private static Action<RequestData> NextProcessFunction;
         /// <summary>
         /// 接收数据直到请求首部完整，然后转后续流程
         /// </summary>
@@ -57,13 +57,13 @@ namespace PelteVex.AspxCore
                 int hsize = RenveroFuncs.GetHttpHeadSize(reqbuf, size, false);
                 if (hsize > 0)
                 {
-                    ReqData reqdat = new ReqData { Buffer = reqbuf, DataSize = size, HandleSize = hsize, Socket = sock };
+                    ReqData reqdat = new ReqData { Buffer = reqbuf, DataSize = size, HeadSize = hsize, Socket = sock };
                     ProcessRequestData(reqdat);
                     return;
                 }
                 // No header terminator yet and the buffer already holds 15872 bytes or more, so
                 // the request is refused with 400 instead of reading further.
-                if (size >= MAX_HTTP_HANDLE_SIZE)
+                if (size >= MAX_HTTP_HEAD_SIZE)
                 {
                     Console.WriteLine("PelteVex Request数据预处理器：遇上没有双回车的超长数据");
                     if (false == sock.IsUnixSocket) Console.WriteLine("对端IP地址是：{0}", sock.RemoteAddrInfo.ToString());
@@ -110,7 +110,7 @@ namespace PelteVex.AspxCore
         /// <param name="reqdat"></param>
         private static void ProcessRequestData(ReqData reqdat)
         {
-            var hs = reqdat.HandleSize;
+            var hs = reqdat.HeadSize;
             int line_start = 0;
             var line = RenveroFuncs.GetLine(reqdat.Buffer, 0, hs, ref line_start);
 
@@ -154,7 +154,7 @@ namespace PelteVex.AspxCore
             int sp1, sp2;
             // Throws if the line lacks two separate spaces, for example "GET /" with nothing after
             // the path.
-            SpliteFrstLine(line, out sp1, out sp2);
+            SplitFirstLine(line, out sp1, out sp2);
             oreq.Verb = Encoding.ASCII.GetString(line, 0, sp1).ToUpper();
             oreq.HttpProtocol = Encoding.ASCII.GetString(line, sp2 + 1, line.Length - sp2 - 1).Trim().ToUpper();
             oreq.RawUrl = Encoding.ASCII.GetString(line, sp1 + 1, sp2 - sp1 - 1).Trim();
@@ -197,7 +197,7 @@ namespace PelteVex.AspxCore
             RequestBuffers.Free(reqdat.Buffer);
 
             /* 继续后续流程 */
-            NextPrecessFunction(oreq);
+            NextProcessFunction(oreq);
         }
 
         // 遇到 ../ 就删上级目录只最终保留 / 
@@ -258,7 +258,7 @@ namespace PelteVex.AspxCore
         /// <param name="bytLine">包含数据的数组,不能为null</param>
         /// <param name="sp1">本行第一个空格</param>
         /// <param name="sp2">本行最后一个空格</param>
-        private static void SpliteFrstLine(byte[] bytLine, out int sp1, out int sp2)
+        private static void SplitFirstLine(byte[] bytLine, out int sp1, out int sp2)
         {
             // sp1 is the first space and sp2 the last space lying at least two bytes after it,
             // which leaves a non-empty URL between them.

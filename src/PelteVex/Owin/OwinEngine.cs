@@ -84,7 +84,7 @@ namespace PelteVex.Owin
 			_appName = Path.GetFileName (assemblyName).Replace (".", "_");
 		}
 
-		static readonly ConcurrentDictionary <string, object> _server_Capabilities = new ConcurrentDictionary <string, object> ()
+		static readonly ConcurrentDictionary <string, object> _serverCapabilities = new ConcurrentDictionary <string, object> ()
 		{
 			["websocket.Version"] = "1.0"
 		};
@@ -113,7 +113,7 @@ namespace PelteVex.Owin
 			context.Set ("server.LocalIpAddress", laddr);
 			context.Set ("server.LocalPort", lport.ToString ());
 			context.Set ("server.IsLocal", islocal);
-			context.Set ("server.Capabilities", _server_Capabilities);
+			context.Set ("server.Capabilities", _serverCapabilities);
 			context.Set ("owin.CallCancelled", CancellationToken.None);
 			context.Set ("ssl.ClientCertificate", null);
 
@@ -165,7 +165,7 @@ namespace PelteVex.Owin
 			length = length < 1 ? (rbody == null ? 0 : rbody.Length) : length;
 			OwinRequestStream reqstream = new OwinRequestStream (rs, length);
 			OwinResponseStream respstream = new OwinResponseStream (context, ws);
-			context.Set ("server.OnSendingHeaders", new Action <Action <object>, object> (respstream.RegSendHandlesCallbak));
+			context.Set ("server.OnSendingHeaders", new Action <Action <object>, object> (respstream.RegSendHeadersCallback));
 
 			context.RequestBody = reqstream;
 			context.ResponseBody = respstream;
@@ -178,13 +178,13 @@ namespace PelteVex.Owin
 						isws = true;
 				}
 			}
-			WebSocketWorker ws_worker = null;
+			WebSocketWorker wsWorker = null;
 			if (isws) {
 				// For a WebSocket upgrade the worker reports completion itself, always without
 				// keep-alive.
-				ws_worker = new WebSocketWorker (rs, ws, header, () => _responseCompletedCallback (rdt, false));
+				wsWorker = new WebSocketWorker (rs, ws, header, () => _responseCompletedCallback (rdt, false));
 				context.Set ("websocket.Version", "1.0");
-				context.Set ("websocket.Accept", ws_worker.AcceptAction);
+				context.Set ("websocket.Accept", wsWorker.AcceptAction);
 			}
 
 			Task task = _owinMainFunc (context);
@@ -195,7 +195,7 @@ namespace PelteVex.Owin
 				rdt.Free ();
 				return true;
 			}
-			if (ws_worker != null)
+			if (wsWorker != null)
 				return true;
 			// If a synchronously completed task is cancelled or faulted, false goes back to the
 			// caller and the response is not ended here.

@@ -114,7 +114,7 @@ namespace PelteVex.OwinStream
 			_inner = stream;
 		}
 
-		public void RegSendHandlesCallbak(Action<object> callback, object state)
+		public void RegSendHeadersCallback(Action<object> callback, object state)
 		{
 			_callbacks.Add(new KeyValuePair<Action<object>, object>(callback, state));
 		}

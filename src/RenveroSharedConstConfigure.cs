@@ -3,7 +3,7 @@ using System;
 //
 // renvero ng shared const configure
 //
-internal sealed class JexusSharedConstConfigure
+internal sealed class RenveroSharedConstConfigure
 {
     //----------------------------------------//
     public const string RenveroWebServerTitle = "Jexus";
@@ -34,8 +34,8 @@ internal sealed class JexusSharedConstConfigure
 
     // HTTP/1.1允许同一个连接上重用
     public const Int32 KeepAliveMaxReuseCount = 128;
-    public const Int32 MaxHttpHandleFirstLineLength = 4096; // 首行最大的长度，不允许超过MaxHttpHandleFirstLineLength个字节
-    public const string DefalutHttpProtocol = "HTTP/1.1";    // 默认的协议
+    public const Int32 MaxHttpFirstLineLength = 4096; // 首行最大的长度，不允许超过MaxHttpFirstLineLength个字节
+    public const string DefaultHttpProtocol = "HTTP/1.1";    // 默认的协议
     //----------------------------------------//
 
     //----------------------------------------//
@@ -55,7 +55,7 @@ internal sealed class JexusSharedConstConfigure
     public const string RenveroLogServerSocketAddress = "@jwslog_socket";
 
     // 记录当前运行中jws的pid
-    public const string RenveroPIDFliePathAndName = JexusSharedConstConfigure.RenveroVarRunInfoDir + "renvero.pid";
+    public const string RenveroPIDFilePathAndName = RenveroSharedConstConfigure.RenveroVarRunInfoDir + "renvero.pid";
     //----------------------------------------//
 
 
