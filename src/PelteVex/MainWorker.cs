@@ -135,7 +135,7 @@ namespace PelteVex {
 
 			//----------------
 			// 清除asp.net为整个网站创建的文件夹
-			string tmp_asp_dir = string.Format("/tmp/renvero-asp-temp/pid-{0}", Libc.GetPid());
+			string tmp_asp_dir = string.Format("{0}/pid-{1}", RenveroSharedConstConfigure.RenveroAspNetTempDirTopBase, Libc.GetPid());
 			if (Directory.Exists(tmp_asp_dir)) {
 				Console.WriteLine("AspdWorker 删除asp.net临时文件夹，网站：{0}", _sitename);
 				try {

@@ -507,7 +507,7 @@ namespace PelteVex
         }//-end ParseConfigFile
 
         /*
-        Try read lisenning port & site name
+        Try read listening port & site name
         Key：
           - ASPNET_BOUND_SITE_NAME
           - ASPNETCORE_URLS

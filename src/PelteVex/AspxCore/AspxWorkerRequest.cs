@@ -85,7 +85,7 @@ namespace PelteVex.AspxCore
 				_responseHeaders.Append("Connection: close\r\n");
 			}
 			else
-				_responseHeaders.AppendFormat("Keep-Alive: timeout={0}\r\n", (int)10);
+				_responseHeaders.AppendFormat("Keep-Alive: timeout={0}\r\n", 10);
 		}
 
 		public long ProcessTime { get; private set; }
@@ -474,8 +474,7 @@ namespace PelteVex.AspxCore
 		}
 		public override byte[] GetPreloadedEntityBody()
 		{
-			var buffer = this._aspRequestReader?.GetPreloadedEntityBody();
-			return buffer;
+			return this._aspRequestReader?.GetPreloadedEntityBody();
 		}
 		public override bool IsEntireEntityBodyIsPreloaded()
 		{
@@ -839,8 +838,7 @@ namespace PelteVex.AspxCore
 
 			try
 			{
-				var handle2 = new SafeFileHandle(handle, false);
-				fs = new FileStream(handle2, FileAccess.Read);
+				fs = new FileStream(new SafeFileHandle(handle, false), FileAccess.Read);
 				SendFromStream(fs, offset, length);
 			}
 			catch (Exception ex)
@@ -957,7 +955,7 @@ namespace PelteVex.AspxCore
 				return this._unknownHeaders = new string[0][];
 
 			var count = this._serverVariables.Count;
-			var resutl = new ArrayList();
+			var result = new ArrayList();
 			for (var index = 0; index < count; ++index)
 			{
 				var key = this._serverVariables.GetKey(index);
@@ -969,15 +967,15 @@ namespace PelteVex.AspxCore
 					continue;
 				foreach (var value in values)
 				{
-					resutl.Add(new string[] { key, value });
+					result.Add(new string[] { key, value });
 				}
 			}
 
-			if (resutl.Count != 0)
+			if (result.Count != 0)
 			{
-				this._unknownHeaders = new string[resutl.Count][];
-				for (var index = 0; index < resutl.Count; index++)
-					this._unknownHeaders[index] = (string[])resutl[index];
+				this._unknownHeaders = new string[result.Count][];
+				for (var index = 0; index < result.Count; index++)
+					this._unknownHeaders[index] = (string[])result[index];
 				return this._unknownHeaders;
 			}
 
@@ -1159,7 +1157,7 @@ namespace PelteVex.AspxCore
 				return;
 
 			var val = on ? (byte)1 : (byte)0;
-			UnixSocketApis.setsockopt(this._reqdata.Socket.SocketHandle, 6, 3, &val, 1);
+			UnixSocketApis.setsockopt(this._reqdata.Socket.SocketHandle, UnixSocketApis.IPPROTO_TCP, UnixSocketApis.TCP_CORK, &val, 1);
 		}
 		private void SendTestMsg()
 		{

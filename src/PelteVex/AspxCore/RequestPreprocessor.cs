@@ -207,7 +207,7 @@ namespace PelteVex.AspxCore
             // pops one segment, and never goes above root. For example "/a/./b/../c/" becomes
             // "/a/c/".
             if (string.IsNullOrEmpty(path)) return "/";
-            bool IsDir = path.EndsWith("/");
+            bool isDir = path.EndsWith("/");
 
             path = path.Replace("\\", "/");
             while ((path.IndexOf('\\') != -1))
@@ -241,15 +241,15 @@ namespace PelteVex.AspxCore
             }  // for
 
             if (cnt == 0) return "/";
-            string[] nnn;
+            string[] parts;
             // The leading empty slot gives the leading '/', and an extra trailing slot keeps a
             // trailing '/' for directory paths.
-            if (IsDir) nnn = new string[cnt + 2];
-            else nnn = new string[cnt + 1];
+            if (isDir) parts = new string[cnt + 2];
+            else parts = new string[cnt + 1];
 
-            Array.Copy(newarr, 0, nnn, 1, cnt);
+            Array.Copy(newarr, 0, parts, 1, cnt);
 
-            return string.Join("/", nnn);
+            return string.Join("/", parts);
         }
 
         /// <summary>
@@ -308,9 +308,9 @@ namespace PelteVex.AspxCore
             hostDomain = arr[0].Trim();
             try
             {
-                int _port = 0;
+                int port = 0;
                 // An empty or non-numeric port leaves hostPort unchanged.
-                if ((arr[1].Trim() != "") && Int32.TryParse(arr[1].Trim(), out _port)) hostPort = _port;
+                if ((arr[1].Trim() != "") && Int32.TryParse(arr[1].Trim(), out port)) hostPort = port;
             }
             catch { }
         }
