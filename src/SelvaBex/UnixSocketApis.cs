@@ -437,9 +437,9 @@ namespace SelvaBex {
         /// </summary>
         /// <param name="ip"></param>
         /// <param name="port"></param>
-        /// <param name="timeOutMsc"></param>
+        /// <param name="timeoutMsec"></param>
         /// <returns></returns>
-        unsafe static public int TcpConnect_Nonblock(string ip, int port, int timeOutMsc) {
+        unsafe static public int TcpConnect_Nonblock(string ip, int port, int timeoutMsec) {
             byte[] addr =  (ip == "127.0.0.1")? CreateSockaddr_In(16777343, (ushort)port):CreateSockaddr_In(ip, (ushort)port);
 
             if (addr == null)
@@ -497,7 +497,7 @@ namespace SelvaBex {
                 while (true) {
                     count++;
                     long startTime = RenveroFuncs.NowMonotonicMsec;
-                    nres = SyscallPoll.Poll(fdset, 1, timeOutMsc);
+                    nres = SyscallPoll.Poll(fdset, 1, timeoutMsec);
 
                     if (nres == 0) {
                         Libc.Close(sock);
@@ -526,9 +526,9 @@ namespace SelvaBex {
                     ern = RenveroFuncs.GetLastError();
 
                     if (ern == Errno.EINTR || ern == Errno.EAGAIN) {
-                        timeOutMsc -= (int)(RenveroFuncs.NowMonotonicMsec - startTime);
+                        timeoutMsec -= (int)(RenveroFuncs.NowMonotonicMsec - startTime);
 
-                        if (timeOutMsc > 5 && count < 20) {
+                        if (timeoutMsec > 5 && count < 20) {
                             Libc.SchedYield();
 
                             fdset[0].fd = sock;
@@ -737,24 +737,24 @@ namespace SelvaBex {
                 totalsize += size2;
             }
 
-            long already_sended_length = 0;
+            long sentLength = 0;
             /// 发送...
             while (true) {
                 long nres = 0;
                 fixed (iovec* iov = iovs) {
-                    nres = WritevFrom(sock, iov, iovCount, already_sended_length);
+                    nres = WritevFrom(sock, iov, iovCount, sentLength);
                 }
 
                 // 返回0 说明失败，为什么返回0？？
                 if (nres == 0) {
-                    Console.WriteLine("UnixSocketApis中，调用pwritev返回值为0，之前已写入长度是：{0}", already_sended_length);
+                    Console.WriteLine("UnixSocketApis中，调用pwritev返回值为0，之前已写入长度是：{0}", sentLength);
                     continue;
                 }
 
                 // 发送成功，检查是否全部发送成功
                 if (nres > 0) {
-                    already_sended_length += nres;
-                    if (already_sended_length < totalsize) {
+                    sentLength += nres;
+                    if (sentLength < totalsize) {
                         // 出现了部分发送的情况.
                         continue;
                     }
@@ -771,7 +771,7 @@ namespace SelvaBex {
                         size2 = 0;
                     }
 
-                    return already_sended_length;
+                    return sentLength;
                 } else {
                     // 出错 检查errno
                     var errno = RenveroFuncs.GetLastError();
@@ -784,18 +784,18 @@ namespace SelvaBex {
                     // by 50 with size2 reduced by 50.
                     if (errno == 0 || errno == Errno.ENOENT || errno == (Errno)EAGAIN || errno == Errno.EAGAIN) {
                         long tmp = size1;
-                        long sizeSended = already_sended_length - tmp;
-                        if (sizeSended < 0) {
-                            tmp = already_sended_length;
-                            sizeSended = 0;
+                        long sentOfBuf2 = sentLength - tmp;
+                        if (sentOfBuf2 < 0) {
+                            tmp = sentLength;
+                            sentOfBuf2 = 0;
                         }
                         
                         offset1 += tmp;
                         size1 -= tmp;
 
-                        offset2 += sizeSended;
-                        size2 -= sizeSended;
-                        return already_sended_length;
+                        offset2 += sentOfBuf2;
+                        size2 -= sentOfBuf2;
+                        return sentLength;
                     }
 
                     return -1;
@@ -828,7 +828,7 @@ namespace SelvaBex {
             if (IntPtr.Size < 8 && size > int.MaxValue)
                 size = (long)int.MaxValue;
 
-            int totalSended = 0, hasRetryCount = 0;
+            int totalSent = 0, hasRetryCount = 0;
             while (size > 0) {
                 // MSG_NOSIGNAL turns a closed peer into an EPIPE error instead of a SIGPIPE that
                 // would end the process.
@@ -840,7 +840,7 @@ namespace SelvaBex {
                 }
 
                 if (nres > 0) {
-                    totalSended += nres;
+                    totalSent += nres;
                     ptr += nres;
                     size -= nres;
                     hasRetryCount = 0;
@@ -870,7 +870,7 @@ namespace SelvaBex {
                 }
             }
 
-            return totalSended;
+            return totalSent;
         }
 
         unsafe static public bool SendBytes_Block(int sck, byte[] buffer, int timeout_ms = 3000) {
@@ -890,15 +890,15 @@ namespace SelvaBex {
         /// writability, and that wait restarts after each blocked send.
         /// </summary>
         unsafe static public bool SendBytes_Block(int sck, byte* buffer, int size, int timeout_ms = 3000) {
-            int totalSended = 0;
+            int totalSent = 0;
             while (size > 0) {
-                int nres = UnixSocketApis.send(sck, buffer + totalSended, (IntPtr)size, MSG_NOSIGNAL | MSG_DONTWAIT);
+                int nres = UnixSocketApis.send(sck, buffer + totalSent, (IntPtr)size, MSG_NOSIGNAL | MSG_DONTWAIT);
 
                 // A send that returns 0 ends the loop, so the result is false if bytes remain.
                 if (nres == 0) break;
 
                 if (nres > 0) {
-                    totalSended += nres;
+                    totalSent += nres;
                     size -= nres;
                     continue;
 
